@@ -28,7 +28,7 @@ namespace VelraLixClass.CPod
     }
 
     /// <summary>The loaded devices, by serial number.</summary>
-    public class CIPodManager
+    public partial class CIPodManager
     {
         private static readonly CIPodManager Instance = new CIPodManager();
         private readonly Dictionary<string, IPod> _pods = new Dictionary<string, IPod>();

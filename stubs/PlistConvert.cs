@@ -10,7 +10,7 @@ using Claunia.PropertyList;
 
 namespace IPhoneConnector
 {
-    public static class IPhoneConnectionListener
+    public static partial class IPhoneConnectionListener
     {
         public delegate void FailToConnectHandler(string udid, string errMsg);
         public delegate void OpenServiceFaildHandler();
@@ -109,7 +109,7 @@ namespace IPhoneConnector
     }
 
     /// <summary>The connection to one device; here the device is a folder.</summary>
-    public class IPhone
+    public partial class IPhone
     {
         public string DeviceId { get; private set; }
 
