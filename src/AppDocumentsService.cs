@@ -395,7 +395,7 @@ namespace MacIosService
                 }
                 catch (SystemException ex)
                 {
-                    SysLog.LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    LogMessager.WriteDebug("RendMessge" + ex.Message);
                     SendErr(ex.Message);
                     Close();
                 }

@@ -113,8 +113,11 @@ namespace IPhoneConnector
     {
         public string DeviceId { get; private set; }
 
-        /// <summary>The device folder, root of the phone's file system.</summary>
-        public string RootPath { get; private set; }
+        private string _rootPath;
+
+        /// <summary>The device folder, root of the phone's file system; on a thread that has an app's container
+        /// open (TestDEMO.AppContainer), that container.</summary>
+        public string RootPath { get { return OpenedRoot ?? _rootPath; } private set { _rootPath = value; } }
 
         public IPhone(string deviceId, string rootPath)
         {
