@@ -13,15 +13,26 @@ namespace VelraLixClass
     {
         public const string IdentityFile = "device.plist";
 
-        private readonly NSDictionary _plist;
+        private NSDictionary _plist;
+        private readonly string _file;
+        private DateTime _read;
 
         public DeviceInfo(string folder)
         {
-            _plist = (NSDictionary)PropertyListParser.Parse(Path.Combine(folder, IdentityFile));
+            _file = Path.Combine(folder, IdentityFile);
+            Reload();
+        }
+
+        /// <summary>Reads the identity file again.</summary>
+        internal void Reload()
+        {
+            _read = File.GetLastWriteTimeUtc(_file);
+            _plist = (NSDictionary)PropertyListParser.Parse(_file);
         }
 
         internal string Get(string key, string fallback)
         {
+            if (File.Exists(_file) && File.GetLastWriteTimeUtc(_file) != _read) Reload();
             NSObject o;
             return _plist.TryGetValue(key, out o) ? o.ToString() : fallback;
         }
