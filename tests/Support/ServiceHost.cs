@@ -93,10 +93,17 @@ namespace MacIosService.Tests
             return create;
         }
 
-        /// <summary>Asks the device's CreateService for a named service and connects to it.</summary>
+        private readonly Dictionary<string, Client> _creates = new Dictionary<string, Client>();
+
+        /// <summary>
+        /// Asks the device's CreateService for a named service and connects to it. The device's CreateService
+        /// connection is opened once and kept, as the desktop client does: a second listener connection would
+        /// wait for the first one to answer the listener's ShakeHands.
+        /// </summary>
         public Client OpenService(string udid, string serviceName)
         {
-            Client create = OpenDevice(udid);
+            Client create;
+            if (!_creates.TryGetValue(udid, out create)) _creates[udid] = create = OpenDevice(udid);
             create.Send(Client.Message("CreateService", udid, "ServiceName", serviceName));
             Dictionary<object, object> reply = create.Receive();
             Assert.AreEqual("CreateService", reply["Command"], "reply: " + Client.Describe(reply));
