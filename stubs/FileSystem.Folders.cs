@@ -27,14 +27,6 @@ namespace VelraLixClass.Entity
     }
 }
 
-namespace VelraLixClass
-{
-    public partial class IPod
-    {
-        public IPhoneConnector.IPhone iPhoneObject { get { return (IPhoneConnector.IPhone)FileSystem.GetProvider(); } }
-    }
-}
-
 namespace VelraLixClass.IPodDevice.FileSystems
 {
     using VelraLixClass.Entity;
