@@ -6,7 +6,7 @@ namespace VelraLixTools.SysLog
 {
     public static class LogMessager
     {
-        public enum LogMessageType { Debug, Info, Err }
+        public enum LogMessageType { Debug, Info, Err, Error }
 
         private static readonly object Sync = new object();
 
