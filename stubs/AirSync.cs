@@ -40,11 +40,15 @@ namespace VelraLixClass.Transfer.MediaTrans
                 InputPassCodeMessageHandler h = InputPassCodeMessageEvent;
                 if (h != null) h(_ipod);
             }
-            else if (YesPwd != null)
+            else
             {
-                YesPwd();
+                if (YesPwd != null) YesPwd();
+                Transfer();
             }
         }
+
+        /// <summary>The transfer itself, in the partial file that has it (stubs/MediaTransfer.cs for tracks).</summary>
+        partial void Transfer();
     }
 }
 

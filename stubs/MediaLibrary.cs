@@ -39,8 +39,6 @@ namespace VelraLixClass
             get { return FileSystem.FileExists(PurchasesFile) ? new Purchase(LoadTracks(PurchasesFile)) : null; }
         }
 
-        public IPhoneConnector.IPhone iPhoneObject { get { return FileSystem.GetProvider() as IPhoneConnector.IPhone; } }
-
         public string DriveLetter { get { return FileSystem.DriveLetter; } }
 
         /// <summary>Reloads the track list from the device folder.</summary>

@@ -12,10 +12,12 @@ using VelraLixClass.CommonEnum;
 using VelraLixClass.Parsers.iTunesDB;
 using VelraLix.Transfer.PrepareData;
 
-namespace VelraLixClass.Transfer.MediaTrans
+namespace VelraLixClass
 {
-    public enum SyncCtrType { AddTrack, UpdateTrack }
-
+    /// <summary>
+    /// Progress events of a transfer. It lives in VelraLixClass because VelraLixClass.Transfer.MediaTrans.AbstractProgress
+    /// is a namespace (stubs/AirSync.cs); every service that names this class imports VelraLixClass.
+    /// </summary>
     public abstract class AbstractProgress
     {
         public delegate void SyncCigErrorMsgHandler(int errorCode);
@@ -50,11 +52,12 @@ namespace VelraLixClass.Transfer.MediaTrans
         protected void OnCreated(Track t) { if (TrackCreateCompletedEvent != null) TrackCreateCompletedEvent(t); }
         protected void OnComplete() { if (FileProgressCompleteEvent != null) FileProgressCompleteEvent("MSG_COM_Transfer_Completed", null); }
     }
+}
 
-    public class AirSync : AbstractProgress
+namespace VelraLixClass.Transfer.MediaTrans
+{
+    public partial class AirSync : global::VelraLixClass.AbstractProgress
     {
-        private readonly IPod _device;
-        private readonly SyncCtrType _type;
         private readonly Nodes _node;
         private readonly List<NewTrack> _newTracks;
         private readonly long _playlistId;
@@ -68,7 +71,7 @@ namespace VelraLixClass.Transfer.MediaTrans
         /// <summary>Writes the edited device tracks back (UpdateTrack); writeDatabase false leaves Tracks.plist alone.</summary>
         public AirSync(IPod device, List<Track> tracks, SyncCtrType type, string node, bool writeDatabase)
         {
-            _device = device;
+            _ipod = device;
             _type = type;
             UpdsteTracks = tracks;
             AddTracks = new List<Track>();
@@ -78,7 +81,7 @@ namespace VelraLixClass.Transfer.MediaTrans
         /// <summary>Copies the prepared files onto the device as tracks of the category (AddTrack), into the playlist when playlistId is not 0.</summary>
         public AirSync(IPod device, SyncCtrType type, Nodes node, List<NewTrack> newTracks, long playlistId)
         {
-            _device = device;
+            _ipod = device;
             _type = type;
             _node = node;
             _newTracks = newTracks;
@@ -92,14 +95,16 @@ namespace VelraLixClass.Transfer.MediaTrans
             return _type == SyncCtrType.UpdateTrack ? UpdsteTracks.Count > 0 : _newTracks != null;
         }
 
+        /// <summary>Starts the transfer (startProgress: after the passcode check).</summary>
         public void StartTransfer()
         {
             startProgress();
         }
 
-        public void startProgress()
+        partial void Transfer()
         {
-            if (_type == SyncCtrType.UpdateTrack) Update(); else Add();
+            if (_type == SyncCtrType.UpdateTrack && UpdsteTracks != null) Update();
+            else if (_type == SyncCtrType.AddTrack && _newTracks != null) Add();
         }
 
         private void Update()
@@ -120,14 +125,14 @@ namespace VelraLixClass.Transfer.MediaTrans
                 }
                 OnTotal("{0}", t.Title);
             }
-            if (_writeDatabase) _device.SaveTracks();
+            if (_writeDatabase) _ipod.SaveTracks();
             OnComplete();
         }
 
         private void Add()
         {
             OnStart();
-            List<Playlist> playlists = MediaOperate.AbstractProcedure.LoadPlaylists(_device);
+            List<Playlist> playlists = MediaOperate.AbstractProcedure.LoadPlaylists(_ipod);
             Playlist playlist = playlists.Find(p => p.Id == _playlistId);
             if (_playlistId != 0 && playlist == null)
             {
@@ -135,8 +140,8 @@ namespace VelraLixClass.Transfer.MediaTrans
                 return;
             }
             OnCount(_newTracks.Count);
-            long id = _device.NewId();
-            List<Track> all = _device.Tracks.BindingList;
+            long id = _ipod.NewId();
+            List<Track> all = _ipod.Tracks.BindingList;
             foreach (NewTrack n in _newTracks)
             {
                 string name = Path.GetFileName(n.FilePath);
@@ -160,9 +165,9 @@ namespace VelraLixClass.Transfer.MediaTrans
                 t.FileSize = new DataTypes.IPodTrackSize(new FileInfo(n.FilePath).Length);
                 t.DateAdded = t.DateLastModified = DateTimeOffset.UtcNow;
                 OnMessage("Copying {0}", name);
-                _device.FileSystem.CopyFileToDevice(n.FilePath, t.FilePath);
+                _ipod.FileSystem.CopyFileToDevice(n.FilePath, t.FilePath);
                 if (!string.IsNullOrEmpty(n.ArtworkPath) && File.Exists(n.ArtworkPath)) SetArtwork(t, n.ArtworkPath);
-                if (t.MediaType == MediaType.Ringtone) RingtoneList.Add(_device, t);
+                if (t.MediaType == MediaType.Ringtone) RingtoneList.Add(_ipod, t);
                 all.Add(t);
                 AddTracks.Add(t);
                 if (playlist != null) playlist.TrackIds = playlist.TrackIds.Concat(new[] { id }).ToList();
@@ -170,8 +175,8 @@ namespace VelraLixClass.Transfer.MediaTrans
                 OnCreated(t);
                 OnTotal("{0}", name);
             }
-            _device.SaveTracks();
-            if (playlist != null) MediaOperate.AbstractProcedure.SavePlaylists(_device, playlists);
+            _ipod.SaveTracks();
+            if (playlist != null) MediaOperate.AbstractProcedure.SavePlaylists(_ipod, playlists);
             OnComplete();
         }
 
@@ -179,7 +184,7 @@ namespace VelraLixClass.Transfer.MediaTrans
         private void SetArtwork(Track t, string localPicture)
         {
             string devicePath = "/iTunes_Control/Artwork/" + t.DBId.ToString("X") + Path.GetExtension(localPicture);
-            _device.FileSystem.CopyFileToDevice(localPicture, devicePath);
+            _ipod.FileSystem.CopyFileToDevice(localPicture, devicePath);
             t.DeviceArtworkPath = devicePath;
             t.Fields["ArtworkList"] = new object[]
             {
