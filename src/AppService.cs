@@ -540,7 +540,7 @@ namespace MacIosService
         /// </summary>
         private VelraLixClass.CommonEnum.Nodes ToNodes(string s)
         {
-            if (s == " Category_Playlist")
+            if (s == "Category_Playlist")
             {
                 return VelraLixClass.CommonEnum.Nodes.Category_Playlist;
             }
