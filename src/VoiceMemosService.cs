@@ -14,14 +14,14 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using DearMobClass;
-using DearMobClass.DataTypes;
-using DearMobClass.IPodDevice.FileSystems;
-using DearMobClass.Parsers;
-using DearMobClass.Parsers.iTunesDB;
-using DearMobClass.Parsers.Recordings;
-using DearMobClass.Utils;
-using DearMobTools.SysLog;
+using VelraLixClass;
+using VelraLixClass.DataTypes;
+using VelraLixClass.IPodDevice.FileSystems;
+using VelraLixClass.Parsers;
+using VelraLixClass.Parsers.iTunesDB;
+using VelraLixClass.Parsers.Recordings;
+using VelraLixClass.Utils;
+using VelraLixTools.SysLog;
 using WinModelHelper;
 namespace MacIosService
 {

@@ -1,0 +1,26 @@
+// Stand-in for the maker's libraries as the voice memo and all-media services name them: the namespaces their
+// usings list, and WinModelHelper.CommonEnum, the category list under the name VoiceMemosService uses.
+namespace VelraLixClass.Utils { internal static class NamespaceMarker { } }
+namespace VelraLix.Transfer.MediaTransfer { internal static class NamespaceMarker { } }
+namespace VelraLixClass.Transfer.FileBackUp { internal static class NamespaceMarker { } }
+namespace VelraLixClass.Parsers.iTunesCDB { internal static class NamespaceMarker { } }
+namespace VelraLixClass.Parsers.iTunesCDB.Sync { internal static class NamespaceMarker { } }
+namespace VelraLixClass.Parsers.Photo { internal static class NamespaceMarker { } }
+
+namespace WinModelHelper
+{
+    /// <summary>Categories of the device's content (the same list as VelraLixClass.CommonEnum.Nodes).</summary>
+    public static class CommonEnum
+    {
+        public enum Nodes { AllMedia, Applications, Audiobook, Bookmark, Calendar, Contacts, FileSystem, HomeVideo, Movies, Music, MusicVideo, Note, Photos, Playlist, PodCasts, Ringtone, Storage, TVShow, VoiceMemos, iBooks, iTunesLib, iTunesU }
+    }
+}
+
+namespace VelraLixClass.Parsers.Recordings
+{
+    public partial class RecordingFile
+    {
+        /// <summary>Points the handle at the device whose Recordings/ it reads and changes.</summary>
+        public void initDevice(IPod device) { _device = device; }
+    }
+}
