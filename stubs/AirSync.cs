@@ -29,10 +29,14 @@ namespace VelraLixClass.Transfer.MediaTrans
         {
             _ipod = ipod;
             _type = type;
+            _items = tracks;
         }
 
+        /// <summary>What the four-argument constructor was given to transfer (ContrType_exchange: the photos, stubs/Photos.cs).</summary>
+        private readonly object _items;
+
         /// <summary>Starts the sync: a device whose identity file now says PasscodeLocked asks for its passcode.</summary>
-        public void startProgress()
+        public override void startProgress()
         {
             bool locked = new DeviceInfo(((IPhoneConnector.IPhone)_ipod.FileSystem.GetProvider()).RootPath).PasscodeLocked;
             if (locked)

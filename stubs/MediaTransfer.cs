@@ -42,6 +42,9 @@ namespace VelraLixClass
         public event TrackCreateCompletedHandler TrackCreateCompletedEvent;
         public event FileProgressCompleteHandle FileProgressCompleteEvent;
 
+        /// <summary>Starts the transfer; each transfer class overrides it.</summary>
+        public virtual void startProgress() { }
+
         protected void OnStart() { if (StartProgressEvent != null) StartProgressEvent(); }
         protected void OnCount(int n) { if (TransferFileCountEvent != null) TransferFileCountEvent(n); }
         protected void OnType(string t) { if (CurrentTransferTypeEvent != null) CurrentTransferTypeEvent(t); }
@@ -105,6 +108,7 @@ namespace VelraLixClass.Transfer.MediaTrans
         {
             if (_type == SyncCtrType.UpdateTrack && UpdsteTracks != null) Update();
             else if (_type == SyncCtrType.AddTrack && _newTracks != null) Add();
+            else if (_type == SyncCtrType.ContrType_exchange) TransferPhotos();
         }
 
         private void Update()
@@ -247,7 +251,7 @@ namespace VelraLix.Transfer.PrepareData
     /// Sorts the files of an import: those the device plays go to PrepareTracks, those that need converting to
     /// ConvertTracks, and missing or unknown ones to ResultDataManager's failed list.
     /// </summary>
-    public class PrepareImport
+    public partial class PrepareImport
     {
         private static readonly PrepareImport _instance = new PrepareImport();
         private static readonly string[] Audio = { ".mp3", ".m4a", ".aac", ".wav", ".aif", ".aiff", ".m4b", ".m4r" };
