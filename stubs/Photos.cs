@@ -357,7 +357,6 @@ namespace VelraLixClass.Transfer.MediaOperate
         {
             error = null;
             parms = null;
-            if (_albums.Count == 0) { error = "No photos to delete."; return null; }
             List<Dictionary<object, object>> photos = DeviceStore.Load(Device.FileSystem, PhotoManager.PhotosFile);
             List<Dictionary<object, object>> albums = DeviceStore.Load(Device.FileSystem, PhotoManager.AlbumsFile);
             HashSet<int> gone = new HashSet<int>();

@@ -280,5 +280,53 @@ namespace MacIosService.Tests
             object[] source = { new Dictionary<object, object> { { "Key", "7" }, { "Path", "/DCIM/100APPLE/IMG_0007.JPG" }, { "IsEdit", false } } };
             Assert.AreEqual("err", Run("ExportPhoto", "source", source, "destination", target).Single()["Command"]);
         }
+
+        [Test]
+        public void GetThumbnailScalesThePictureWhenTheDeviceHasNoThumbnail()
+        {
+            Library();
+            File.WriteAllBytes(Local("/DCIM/100APPLE/IMG_0001.JPG"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEElEQVR4nGP4z8AARwzIHABvqgf5gNwAKAAAAABJRU5ErkJggg=="));
+            Run("GetPhoto", "AlbumType", "CameraRoll");
+            object[] items = { new Dictionary<object, object> { { "FilePath", "/DCIM/100APPLE/IMG_0001.JPG" }, { "Thumbnail", "/PhotoData/Thumbnails/V2/none" }, { "PhotoKey", "1" } } };
+            Dictionary<object, object> reply = Run("GetThumbnail", "PhotoPath", _host.Dir, "ThumbnailList", items).Single();
+            string thumb = (string)((Dictionary<object, object>)reply["ThumbnailList"])["/DCIM/100APPLE/IMG_0001.JPG"];
+            byte[] jpeg = File.ReadAllBytes(thumb);
+            CollectionAssert.AreEqual(new byte[] { 0xFF, 0xD8 }, jpeg.Take(2));
+        }
+
+        [Test]
+        public void DeletePhotosAlbumWithEmptyListsDeletesNothing()
+        {
+            Library();
+            Dictionary<object, object> ids = new Dictionary<object, object> { { "1", new object[0] } };
+            Dictionary<object, object> ok = Run("DeletePhotosAlbum", "DelteType", "0", "dbidlist", ids).Last();
+            Assert.AreEqual("OK", ok["state"]);
+            Assert.AreEqual("0 photo(s) deleted.", ok["msg"]);
+            Assert.AreEqual(4, Read(PhotosFile).Count);
+        }
+
+        [Test]
+        public void DeletePhotosAlbumOfAPhotoNotInTheAlbumReportsAnError()
+        {
+            Library();
+            Dictionary<object, object> ids = new Dictionary<object, object> { { "2", new object[] { "3" } } };
+            Dictionary<object, object> last = Run("DeletePhotosAlbum", "DelteType", "0", "dbidlist", ids).Last();
+            Assert.AreEqual("Error", last["state"]);
+            Assert.AreEqual("No photo with the key 3 in the album 2.", last["msg"]);
+            CollectionAssert.AreEqual(new[] { 1 }, Keys(Read(AlbumsFile)[1]));
+        }
+
+        [Test]
+        public void ExportPhoto1TakesTheEditedRenderInPlaceOfTheOriginal()
+        {
+            Library();
+            Put("/PhotoData/Mutations/DCIM/100APPLE/IMG_0003/Adjustments/FullSizeRender.jpg", "edited");
+            Dictionary<object, object> source = new Dictionary<object, object> { { "1", "/DCIM/100APPLE/IMG_0001.JPG" }, { "3", "/DCIM/100APPLE/IMG_0003.HEIC" } };
+            Assert.AreEqual("ok", Run("ExportPhoto1", "source", source, "destination", _host.Dir).Last()["state"]);
+            Assert.AreEqual("jpeg1", File.ReadAllText(Path.Combine(_host.Dir, "IMG_1.JPG")));
+            Assert.AreEqual("live-video", File.ReadAllText(Path.Combine(_host.Dir, "IMG_1.MOV")));
+            Assert.AreEqual("edited", File.ReadAllText(Path.Combine(_host.Dir, "IMG_3.JPG")));
+            Assert.IsFalse(File.Exists(Path.Combine(_host.Dir, "IMG_3.HEIC")));
+        }
     }
 }
