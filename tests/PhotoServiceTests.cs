@@ -328,5 +328,29 @@ namespace MacIosService.Tests
             Assert.AreEqual("edited", File.ReadAllText(Path.Combine(_host.Dir, "IMG_3.JPG")));
             Assert.IsFalse(File.Exists(Path.Combine(_host.Dir, "IMG_3.HEIC")));
         }
+
+        [Test]
+        public void GetPanoramasBeforeAnyGetPhotoListsNothing()
+        {
+            Library();
+            Dictionary<object, object> reply = Run("GetPanoramas").Single();
+            Assert.AreEqual("OK", reply["state"]);
+            CollectionAssert.IsEmpty((object[])reply["Photolist"]);
+        }
+
+        [Test]
+        public void AddPhotoOnADeviceBeforeIos5GoesThroughTheFileImporter()
+        {
+            Library();
+            Dictionary<object, object> identity = (Dictionary<object, object>)IPhoneConnectionListener.ManagedPropertyListFromXMLData(File.ReadAllBytes(Path.Combine(_dev, "device.plist")));
+            identity["ProductVersion"] = "4.3.5";
+            File.WriteAllBytes(Path.Combine(_dev, "device.plist"), IPhoneConnectionListener.CreatePlistStringdata(identity));
+            string a = Path.Combine(_host.Dir, "old.gif");
+            File.WriteAllText(a, "gif");
+            object[] paths = { new Dictionary<object, object> { { "path", a }, { "albumName", "" }, { "albumsKey", "1" } } };
+            Assert.AreEqual("ok", Run("AddPhoto", "path", paths).Last()["state"]);
+            Assert.AreEqual("gif", File.ReadAllText(Local("/DCIM/100APPLE/IMG_0005.GIF")));
+            CollectionAssert.AreEqual(new[] { 1, 2, 3, 5 }, Keys(Read(AlbumsFile)[0]));
+        }
     }
 }
