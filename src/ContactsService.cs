@@ -9,17 +9,17 @@
  * fields. Final replies carry Command, the device's SerialNumberForHashing as Udid and a state,
  * and Close follows only when SendData returns true.
  */
-using DearMobClass;
-using DearMobClass.Common;
-using DearMobClass.Parsers.Information;
-using DearMobClass.Parsers.Information.Factory;
-using DearMobClass.Parsers.Information.Interface;
-using DearMobClass.Parsers.Information.Service;
-using DearMobClass.Track;
-using DearMobClass.Transfer;
-using DearMobClass.Transfer.MediaTrans;
-using DearMobTools;
-using DearMobTools.SysLog;
+using VelraLixClass;
+using VelraLixClass.Common;
+using VelraLixClass.Parsers.Information;
+using VelraLixClass.Parsers.Information.Factory;
+using VelraLixClass.Parsers.Information.Interface;
+using VelraLixClass.Parsers.Information.Service;
+using VelraLixClass.Track;
+using VelraLixClass.Transfer;
+using VelraLixClass.Transfer.MediaTrans;
+using VelraLixTools;
+using VelraLixTools.SysLog;
 using IPhoneConnector;
 using System;
 using System.Collections.Generic;
@@ -431,12 +431,12 @@ namespace MacIosService
                                             // stays open for the final reply.
                                             Service_Contact.AddContactHandler handle = delegate (string msg)
                                             {
-                                                Dictionary<object, object> Response = new Dictionary<object, object>();
-                                                Response.Add("Command", "AddContactsList");
-                                                Response.Add("state", "progress");
-                                                Response.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                                                Response.Add("msg", msg);
-                                                this.SendData(Response);//send
+                                                Dictionary<object, object> Progress = new Dictionary<object, object>();
+                                                Progress.Add("Command", "AddContactsList");
+                                                Progress.Add("state", "progress");
+                                                Progress.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
+                                                Progress.Add("msg", msg);
+                                                this.SendData(Progress);//send
                                             };
                                             // The handler is attached only for the duration of
                                             // InsertContacts and removed right after it returns.

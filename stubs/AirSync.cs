@@ -9,7 +9,7 @@ namespace VelraLixClass.Transfer.MediaTrans
     public enum SyncCtrType { AIRSYNC_IMPORTFILE, AIRSYNC_UPDATEFILEINFO, AddOrUpdate, AddTrack, Cancel, ContrType_exchange, Sync, SyncCigUTF8, UpdateTrack }
 
     /// <summary>The categories as the sync engine names them (the same list as VelraLixClass.CommonEnum.Nodes).</summary>
-    public static class CommonEnum
+    public static partial class CommonEnum
     {
         public enum Nodes { AllMedia, Applications, Audiobook, Bookmark, Calendar, Category_AllMedia, Category_Applications, Category_Audiobook, Category_Bookmark, Category_Calendar, Category_Contact, Category_FileSystem, Category_HomeVideo, Category_Movies, Category_Music, Category_MusicVideo, Category_Note, Category_Photos, Category_Playlist, Category_PodCasts, Category_Ringtone, Category_Storage, Category_TVShow, Category_VoiceMemos, Category_iBooks, Category_iTunesLib, Category_iTunesU, Contacts, FileSystem, HomeVideo, LibraryPhoto, Movies, Music, MusicVideo, Node_Contact, Note, Photos, Playlist, PodCasts, Ringtone, Storage, TVShow, VoiceMemos, device, iBooks, iTunesLib, iTunesU }
     }

@@ -109,6 +109,7 @@ namespace VelraLixClass.Transfer.MediaTrans
             if (_type == SyncCtrType.UpdateTrack && UpdsteTracks != null) Update();
             else if (_type == SyncCtrType.AddTrack && _newTracks != null) Add();
             else if (_type == SyncCtrType.ContrType_exchange) TransferPhotos();
+            else if (_contacts) SyncContacts();
         }
 
         private void Update()
