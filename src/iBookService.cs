@@ -368,7 +368,7 @@ namespace MacIosService
                                 };
                                 // Import-preparation state is read here only to add its queued
                                 // conversion and app counts to the file total.
-                                PrepareImport _pri = PrepareData.PrepareImport.getInstence();
+                                PrepareImport _pri = PrepareImport.getInstence();
 
                                 int _totalCount = 0;
                                 // The total is the transferred-file count plus queued conversions
@@ -524,7 +524,7 @@ namespace MacIosService
                                 // no playlist.
                                 _playListid = (long)_value["Playid"];
                             }
-                            PrepareImport _pri = PrepareData.PrepareImport.getInstence();
+                            PrepareImport _pri = PrepareImport.getInstence();
                             // Import state is initialised for this device and category before any
                             // paths are queued. The Prepare calls below fill PrepareTracks, which
                             // the sync then takes.
@@ -595,7 +595,7 @@ namespace MacIosService
                             // Fetched again through getInstence. The closures below read its
                             // conversion, app and prepared-track collections when the events fire,
                             // not when they are attached.
-                            PrepareImport _pri1 = PrepareData.PrepareImport.getInstence();
+                            PrepareImport _pri1 = PrepareImport.getInstence();
                             int _totalCount = 0;
                             // Same total as in the update branch, using this request's preparation
                             // state: transferred files plus queued conversions plus queued apps.
@@ -748,7 +748,7 @@ namespace MacIosService
                                 {
                                     // Stub tracks carry only the id and the voice-memo type, which
                                     // is all the DeleteTrack procedure receives for recordings.
-                                    _deletelist.Add(new Track() { DBId = long.Parse(_temobj[i]), MediaType = MediaType.Voicememo });
+                                    _deletelist.Add(new Track() { DBId = long.Parse(_temobj[i]), MediaType = MediaType.VoiceMemo });
                                     dic.Add(int.Parse(_temobj[i]), _pathlist[i]);
                                 }
                                 // The recordings are removed here first. The stub tracks built
@@ -1029,7 +1029,7 @@ namespace MacIosService
         /// </summary>
         private void ConvertMediaFiles(bool isRingtone, string cmdname)
         {
-            PrepareImport _prinfo = PrepareData.PrepareImport.getInstence();
+            PrepareImport _prinfo = PrepareImport.getInstence();
             if (_prinfo.ConvertTracks != null && _prinfo.ConvertTracks.Count > 0)
             {
                 // Without the ffmpeg file, each conversion track's file name is recorded as a
@@ -1107,14 +1107,14 @@ namespace MacIosService
                             MediaConverter _mediaCv = MediaConverter.getInstence();
                             if (_mediaCv.OutputPathList != null && _mediaCv.OutputPathList.Count > 0)
                             {
-                                PrepareImport _prinfo1 = PrepareData.PrepareImport.getInstence();
+                                PrepareImport _prinfo1 = PrepareImport.getInstence();
                                 _prinfo1.OnDispose();
                                 _mediaCv.ReInit();
                                 _prinfo1.ConvertArtwork = _prinfo.ConvertArtwork;
                             }
                             else
                             {
-                                PrepareImport _prinfo1 = PrepareData.PrepareImport.getInstence();
+                                PrepareImport _prinfo1 = PrepareImport.getInstence();
                                 _prinfo1.OnDispose();
                                 _mediaCv.ReInit();
                                 this.TransferComplete(messID, parms, "AddTracks");

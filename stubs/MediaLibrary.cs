@@ -47,16 +47,18 @@ namespace VelraLixClass
             lock (this)
             {
                 _tracksStamp = TracksStamp();
-                _tracks = new TrackList(LoadTracks(TracksFile));
+                _tracks = new TrackList(LoadTracks(TracksFile).Concat(LoadBooks()).ToList());
             }
         }
 
-        /// <summary>Writes the loaded track list (with any changes made to it) back to Tracks.plist.</summary>
+        /// <summary>Writes the loaded track list (with any changes made to it) back to Tracks.plist, its books to Books.plist.</summary>
         internal void SaveTracks()
         {
             lock (this)
             {
-                DeviceStore.Save(FileSystem, TracksFile, (_tracks ?? Tracks).BindingList.Select(t => t.Fields).ToList());
+                List<Track> all = (_tracks ?? Tracks).BindingList;
+                DeviceStore.Save(FileSystem, TracksFile, all.Where(t => !IsBookRecord(t)).Select(t => t.Fields).ToList());
+                SaveBooks(all.Where(IsBookRecord));
                 RefreshMusic();
             }
         }
@@ -65,7 +67,7 @@ namespace VelraLixClass
         internal long NewId()
         {
             long max = 1L << 40;
-            foreach (Dictionary<object, object> r in DeviceStore.Load(FileSystem, TracksFile).Concat(DeviceStore.Load(FileSystem, PlaylistsFile)))
+            foreach (Dictionary<object, object> r in DeviceStore.Load(FileSystem, TracksFile).Concat(DeviceStore.Load(FileSystem, PlaylistsFile)).Concat(DeviceStore.Load(FileSystem, BooksFile)))
                 foreach (string key in new[] { "DBId", "Id" })
                     if (r.ContainsKey(key) && !(r[key] is string)) max = Math.Max(max, Convert.ToInt64(r[key]));
             return max + 1;
@@ -78,9 +80,9 @@ namespace VelraLixClass
             foreach (Dictionary<object, object> r in DeviceStore.Load(FileSystem, devicePath))
             {
                 Track t = new Track(r);
-                t.FileIsExist = !string.IsNullOrEmpty(t.FilePath) && FileSystem.FileExists(t.FilePath);
+                t.FileIsExist = !string.IsNullOrEmpty(t.FilePath) && MediaExists(t.FilePath);
                 t._NewfileSize = new IPodTrackSize(t.FileSize == null ? 0 : t.FileSize.ByteCount);
-                t._NewfileSize.NewByteCount = t.FileIsExist ? FileSystem.GetFileLength(t.FilePath) : 0;
+                t._NewfileSize.NewByteCount = t.FileIsExist ? MediaLength(t.FilePath) : 0;
                 foreach (Playlist p in playlists.Select(d => new Playlist(d)))
                     if (p.TrackIds.Contains(t.DBId)) t.PlaylistPids.Add(p.Id);
                 tracks.Add(t);
@@ -92,7 +94,7 @@ namespace VelraLixClass
         {
             string a = FileSystem.LocalPath(TracksFile), b = FileSystem.LocalPath(PlaylistsFile);
             Func<string, string> s = f => File.Exists(f) ? File.GetLastWriteTimeUtc(f).Ticks + ":" + new FileInfo(f).Length : "-";
-            return s(a) + "|" + s(b);
+            return s(a) + "|" + s(b) + "|" + s(FileSystem.LocalPath(BooksFile));
         }
     }
 

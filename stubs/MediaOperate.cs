@@ -172,7 +172,7 @@ namespace VelraLixClass.Transfer.MediaOperate
             List<Track> all = Device.Tracks.BindingList;
             foreach (Track t in all.Where(t => ids.Contains(t.DBId)))
             {
-                if (t.FileIsExist) Device.FileSystem.DeleteFile(t.FilePath);
+                Device.DeleteMedia(t);
                 if (t.MediaType == MediaType.Ringtone) MediaTrans.RingtoneList.Remove(Device, t);
             }
             all.RemoveAll(t => ids.Contains(t.DBId));

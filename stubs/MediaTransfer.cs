@@ -92,7 +92,7 @@ namespace VelraLixClass.Transfer.MediaTrans
 
         public bool PrepareData()
         {
-            return _type == SyncCtrType.UpdateTrack ? UpdsteTracks.Count > 0 : _newTracks != null;
+            return _type == SyncCtrType.UpdateTrack || _type == SyncCtrType.AIRSYNC_UPDATEFILEINFO ? UpdsteTracks.Count > 0 : _newTracks != null;
         }
 
         /// <summary>Starts the transfer (startProgress: after the passcode check).</summary>
@@ -103,8 +103,8 @@ namespace VelraLixClass.Transfer.MediaTrans
 
         partial void Transfer()
         {
-            if (_type == SyncCtrType.UpdateTrack && UpdsteTracks != null) Update();
-            else if (_type == SyncCtrType.AddTrack && _newTracks != null) Add();
+            if ((_type == SyncCtrType.UpdateTrack || _type == SyncCtrType.AIRSYNC_UPDATEFILEINFO) && UpdsteTracks != null) Update();
+            else if ((_type == SyncCtrType.AddTrack || _type == SyncCtrType.AIRSYNC_IMPORTFILE) && _newTracks != null) Add();
         }
 
         private void Update()
@@ -158,14 +158,16 @@ namespace VelraLixClass.Transfer.MediaTrans
                 t.DBId = id;
                 t.Title = n.Title;
                 t.FileType = ext.TrimStart('.').ToUpperInvariant();
-                t.FilePath = t.MediaType == MediaType.Ringtone
+                t.FilePath = IPod.IsBookRecord(t) ? "/Books/" + id.ToString("X") + ext
+                    : t.MediaType == MediaType.Ringtone
                     ? "/iTunes_Control/Ringtones/" + id.ToString("X") + ext
                     : "/iTunes_Control/Music/F" + (id % 50).ToString("00") + "/" + id.ToString("X") + ext;
                 t.SrcFilePath = n.FilePath;
                 t.FileSize = new DataTypes.IPodTrackSize(new FileInfo(n.FilePath).Length);
                 t.DateAdded = t.DateLastModified = DateTimeOffset.UtcNow;
                 OnMessage("Copying {0}", name);
-                _ipod.FileSystem.CopyFileToDevice(n.FilePath, t.FilePath);
+                if (!IPod.IsBookRecord(t)) _ipod.FileSystem.CopyFileToDevice(n.FilePath, t.FilePath);
+                else if (!CopyBookToDevice(n.FilePath, t)) return;
                 if (!string.IsNullOrEmpty(n.ArtworkPath) && File.Exists(n.ArtworkPath)) SetArtwork(t, n.ArtworkPath);
                 if (t.MediaType == MediaType.Ringtone) RingtoneList.Add(_ipod, t);
                 all.Add(t);
@@ -247,7 +249,7 @@ namespace VelraLix.Transfer.PrepareData
     /// Sorts the files of an import: those the device plays go to PrepareTracks, those that need converting to
     /// ConvertTracks, and missing or unknown ones to ResultDataManager's failed list.
     /// </summary>
-    public class PrepareImport
+    public partial class PrepareImport
     {
         private static readonly PrepareImport _instance = new PrepareImport();
         private static readonly string[] Audio = { ".mp3", ".m4a", ".aac", ".wav", ".aif", ".aiff", ".m4b", ".m4r" };
@@ -269,7 +271,7 @@ namespace VelraLix.Transfer.PrepareData
             OnDispose();
             _node = node;
             bool video = node == Nodes.Category_Movies || node == Nodes.Category_MusicVideo || node == Nodes.Category_HomeVideo || node == Nodes.Category_TVShow;
-            bool audio = node == Nodes.Category_Music || node == Nodes.Category_Ringtone || node == Nodes.Category_Audiobook;
+            bool audio = node == Nodes.Category_Music || node == Nodes.Category_Ringtone || node == Nodes.Category_Audiobook || node == Nodes.Category_iBooks;
             SupportVideo = SupportVideoConvert = !audio;
             SupportAudio = SupportAudioConvert = !video;
         }
@@ -305,9 +307,9 @@ namespace VelraLix.Transfer.PrepareData
         {
             string ext = Path.GetExtension(path).ToLowerInvariant();
             bool isVideo = Video.Contains(ext) || (ToConvert.Contains(ext) && new[] { ".avi", ".wmv", ".mkv", ".flv", ".mpg", ".mpeg", ".3gp" }.Contains(ext));
-            NewTrack t = new NewTrack { FilePath = path, ArtworkPath = artwork, MediaType = TypeOf(isVideo) };
+            NewTrack t = new NewTrack { FilePath = path, ArtworkPath = artwork, MediaType = BookType(ext, TypeOf(isVideo)) };
             bool supported = isVideo ? SupportVideo : SupportAudio;
-            if (!File.Exists(path) || !supported || !(Audio.Contains(ext) || Video.Contains(ext) || ToConvert.Contains(ext)))
+            if (!File.Exists(path) || !supported || !(Audio.Contains(ext) || Video.Contains(ext) || ToConvert.Contains(ext) || IsBookFile(ext)))
                 VelraLixClass.Transfer.ResultData.ResultDataManager.getInstence().AddFailedToCollection(Path.GetFileName(path));
             else if (ToConvert.Contains(ext) || (_node == Nodes.Category_Ringtone && ext != ".m4r"))
                 ConvertTracks.Add(t);

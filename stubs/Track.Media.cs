@@ -9,7 +9,7 @@ using VelraLixClass.DataTypes;
 
 namespace VelraLixClass.Parsers.iTunesDB
 {
-    public enum MediaType { Audio, Movie, MusicVideo, HomeVideo, TVShow, Podcast, VideoPodcast, Audiobook, iTunesU, Ringtone, VoiceMemo }
+    public enum MediaType { Audio, Movie, MusicVideo, HomeVideo, TVShow, Podcast, VideoPodcast, Audiobook, iTunesU, Ringtone, VoiceMemo, Books, PDFBooks }
 
     /// <summary>One artwork file of a track (record key ArtworkList: array of {FormatType, FilePath}).</summary>
     public class Artwork
