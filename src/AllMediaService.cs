@@ -13,6 +13,7 @@ using VelraLixClass.Parsers.iTunesCDB;
 using VelraLixClass.Parsers.iTunesCDB.Sync;
 using VelraLixClass.Parsers.Photo;
 using VelraLixClass.DataTypes;
+using CommonEnum = VelraLixClass.CommonEnum;
 namespace MacIosService
 {
     public class AllMediaService : ServiceBase

@@ -97,7 +97,7 @@ namespace VelraLixClass
     }
 
     /// <summary>The device's track list.</summary>
-    public class TrackList
+    public partial class TrackList
     {
         public List<Track> BindingList { get; private set; }
 
@@ -127,7 +127,7 @@ namespace VelraLixClass.Databinding
 namespace VelraLixClass.Parsers.iTunesDB
 {
     /// <summary>One playlist record of Playlists.plist; Tracks are resolved from the device's track list.</summary>
-    public class Playlist
+    public partial class Playlist
     {
         public readonly Dictionary<object, object> Fields;
 

@@ -271,6 +271,7 @@ namespace VelraLix.Transfer.PrepareData
         public void InitPrepareData(VelraLixClass.IPod device, Nodes node)
         {
             OnDispose();
+            FailedAtStart = VelraLixClass.Transfer.ResultData.ResultDataManager.getInstence().FailedCollection.Count;
             _node = node;
             bool video = node == Nodes.Category_Movies || node == Nodes.Category_MusicVideo || node == Nodes.Category_HomeVideo || node == Nodes.Category_TVShow;
             bool audio = node == Nodes.Category_Music || node == Nodes.Category_Ringtone || node == Nodes.Category_Audiobook;
@@ -305,8 +306,14 @@ namespace VelraLix.Transfer.PrepareData
             PreparePlaylists.Clear();
         }
 
+        /// <summary>Takes a file of a category other issues sort (photos: stubs/AllMedia.cs).</summary>
+        partial void SortPhoto(string path, ref bool taken);
+
         private void Sort(string path, string artwork)
         {
+            bool taken = false;
+            SortPhoto(path, ref taken);
+            if (taken) return;
             string ext = Path.GetExtension(path).ToLowerInvariant();
             bool isVideo = Video.Contains(ext) || (ToConvert.Contains(ext) && new[] { ".avi", ".wmv", ".mkv", ".flv", ".mpg", ".mpeg", ".3gp" }.Contains(ext));
             NewTrack t = new NewTrack { FilePath = path, ArtworkPath = artwork, MediaType = TypeOf(isVideo) };

@@ -9,7 +9,7 @@ using VelraLixClass.DataTypes;
 
 namespace VelraLixClass.Parsers.iTunesDB
 {
-    public enum MediaType { Audio, Movie, MusicVideo, HomeVideo, TVShow, Podcast, VideoPodcast, Audiobook, iTunesU, Ringtone, VoiceMemo }
+    public enum MediaType { Audio, Movie, MusicVideo, HomeVideo, TVShow, Podcast, VideoPodcast, Audiobook, iTunesU, Ringtone, VoiceMemo, App, AudioAndVideo, Books, iTunesUGroup, iTunesUVideo, PDFBooks, Photo, TVAndMusic, Video }
 
     /// <summary>One artwork file of a track (record key ArtworkList: array of {FormatType, FilePath}).</summary>
     public class Artwork
@@ -73,9 +73,11 @@ namespace VelraLixClass.Parsers.iTunesDB
             set { Set("MediaType", value.ToString()); }
         }
 
+        /// <summary>Worked out from MediaType unless set (record key IsVideo).</summary>
         public bool IsVideo
         {
-            get { MediaType t = MediaType; return t == MediaType.Movie || t == MediaType.MusicVideo || t == MediaType.HomeVideo || t == MediaType.TVShow || t == MediaType.VideoPodcast; }
+            set { Set("IsVideo", value); }
+            get { object o; if (Fields.TryGetValue("IsVideo", out o) && o is bool) return (bool)o; MediaType t = MediaType; return t == MediaType.Movie || t == MediaType.MusicVideo || t == MediaType.HomeVideo || t == MediaType.TVShow || t == MediaType.VideoPodcast; }
         }
 
         /// <summary>Size in bytes as recorded (record key FileSize); null when not recorded.</summary>

@@ -4,8 +4,6 @@ namespace VelraLixClass.Utils { internal static class NamespaceMarker { } }
 namespace VelraLix.Transfer.MediaTransfer { internal static class NamespaceMarker { } }
 namespace VelraLixClass.Transfer.FileBackUp { internal static class NamespaceMarker { } }
 namespace VelraLixClass.Parsers.iTunesCDB { internal static class NamespaceMarker { } }
-namespace VelraLixClass.Parsers.iTunesCDB.Sync { internal static class NamespaceMarker { } }
-namespace VelraLixClass.Parsers.Photo { internal static class NamespaceMarker { } }
 
 namespace WinModelHelper
 {
