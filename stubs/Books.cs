@@ -98,9 +98,6 @@ namespace VelraLixClass.Parsers.iTunesDB
 {
     public partial class Track
     {
-        /// <summary>Hash of a book's package (record key PackageHash).</summary>
-        public string PackageHash { get { return Text("PackageHash"); } set { Set("PackageHash", value); } }
-
         /// <summary>Local file of the item's picture (set by IBookManager; not stored).</summary>
         internal string ArtworkFile;
 
@@ -172,7 +169,7 @@ namespace VelraLixClass.Transfer.MediaTrans
     public partial class AirSync
     {
         /// <summary>
-        /// Puts a book file at t.FilePath: an .epub is unpacked into that folder and gives the title and author of
+        /// Puts a book file at t.FilePath: an .epub (or .ibooks) is unpacked into that folder and gives the title and author of
         /// its OPF, a .pdf is copied. Sets PersistentID and BookSize; an .epub that is no zip raises the file error.
         /// </summary>
         private bool CopyBookToDevice(string localFile, Track t)
@@ -229,19 +226,17 @@ namespace VelraLix.Transfer.PrepareData
 {
     public partial class PrepareImport
     {
-        private static readonly string[] BookFiles = { ".epub", ".pdf" };
-
-        /// <summary>A book file, taken only into the books category.</summary>
+        /// <summary>A book file (BookFiles: stubs/AllMedia.cs), taken only into the books category.</summary>
         private bool IsBookFile(string ext)
         {
             return _node == Nodes.Category_iBooks && BookFiles.Contains(ext);
         }
 
-        /// <summary>In the books category: Books for .epub, PDFBooks for .pdf, Audiobook for audio; elsewhere the type given.</summary>
+        /// <summary>In the books category: PDFBooks for .pdf, Books for the other book files, Audiobook for audio; elsewhere the type given.</summary>
         private MediaType BookType(string ext, MediaType other)
         {
             if (_node != Nodes.Category_iBooks) return other;
-            return ext == ".pdf" ? MediaType.PDFBooks : ext == ".epub" ? MediaType.Books : MediaType.Audiobook;
+            return ext == ".pdf" ? MediaType.PDFBooks : BookFiles.Contains(ext) ? MediaType.Books : MediaType.Audiobook;
         }
     }
 }

@@ -99,7 +99,7 @@ namespace VelraLixClass
     }
 
     /// <summary>The device's track list.</summary>
-    public class TrackList
+    public partial class TrackList
     {
         public List<Track> BindingList { get; private set; }
 
@@ -129,7 +129,7 @@ namespace VelraLixClass.Databinding
 namespace VelraLixClass.Parsers.iTunesDB
 {
     /// <summary>One playlist record of Playlists.plist; Tracks are resolved from the device's track list.</summary>
-    public class Playlist
+    public partial class Playlist
     {
         public readonly Dictionary<object, object> Fields;
 

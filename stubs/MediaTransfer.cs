@@ -42,6 +42,9 @@ namespace VelraLixClass
         public event TrackCreateCompletedHandler TrackCreateCompletedEvent;
         public event FileProgressCompleteHandle FileProgressCompleteEvent;
 
+        /// <summary>Starts the transfer; each transfer class overrides it.</summary>
+        public virtual void startProgress() { }
+
         protected void OnStart() { if (StartProgressEvent != null) StartProgressEvent(); }
         protected void OnCount(int n) { if (TransferFileCountEvent != null) TransferFileCountEvent(n); }
         protected void OnType(string t) { if (CurrentTransferTypeEvent != null) CurrentTransferTypeEvent(t); }
@@ -105,6 +108,7 @@ namespace VelraLixClass.Transfer.MediaTrans
         {
             if ((_type == SyncCtrType.UpdateTrack || _type == SyncCtrType.AIRSYNC_UPDATEFILEINFO) && UpdsteTracks != null) Update();
             else if ((_type == SyncCtrType.AddTrack || _type == SyncCtrType.AIRSYNC_IMPORTFILE) && _newTracks != null) Add();
+            else if (_type == SyncCtrType.ContrType_exchange) TransferPhotos();
         }
 
         private void Update()
@@ -269,6 +273,7 @@ namespace VelraLix.Transfer.PrepareData
         public void InitPrepareData(VelraLixClass.IPod device, Nodes node)
         {
             OnDispose();
+            FailedAtStart = VelraLixClass.Transfer.ResultData.ResultDataManager.getInstence().FailedCollection.Count;
             _node = node;
             bool video = node == Nodes.Category_Movies || node == Nodes.Category_MusicVideo || node == Nodes.Category_HomeVideo || node == Nodes.Category_TVShow;
             bool audio = node == Nodes.Category_Music || node == Nodes.Category_Ringtone || node == Nodes.Category_Audiobook || node == Nodes.Category_iBooks;
@@ -303,8 +308,14 @@ namespace VelraLix.Transfer.PrepareData
             PreparePlaylists.Clear();
         }
 
+        /// <summary>Takes a file of a category other issues sort (photos: stubs/AllMedia.cs).</summary>
+        partial void SortPhoto(string path, ref bool taken);
+
         private void Sort(string path, string artwork)
         {
+            bool taken = false;
+            SortPhoto(path, ref taken);
+            if (taken) return;
             string ext = Path.GetExtension(path).ToLowerInvariant();
             bool isVideo = Video.Contains(ext) || (ToConvert.Contains(ext) && new[] { ".avi", ".wmv", ".mkv", ".flv", ".mpg", ".mpeg", ".3gp" }.Contains(ext));
             NewTrack t = new NewTrack { FilePath = path, ArtworkPath = artwork, MediaType = BookType(ext, TypeOf(isVideo)) };
