@@ -43,10 +43,14 @@ namespace VelraLixClass.Parsers.Recordings
         /// <summary>True when the device has its recordings list.</summary>
         public bool CheckRecordingDB() { return _device.FileSystem.FileExists(ListFile); }
 
-        /// <summary>The recordings in the list (read afresh on every call, so reload changes nothing).</summary>
+        /// <summary>The recordings in the list (read afresh on every call, so reload changes nothing); a record without
+        /// Sizelength takes its file's length.</summary>
         public List<RecordingEntry> GetRecordingFile(bool reload)
         {
-            return DeviceStore.Load(_device.FileSystem, ListFile).Select(d => new RecordingEntry(d)).ToList();
+            List<RecordingEntry> list = DeviceStore.Load(_device.FileSystem, ListFile).Select(d => new RecordingEntry(d)).ToList();
+            foreach (RecordingEntry e in list.Where(e => !e.Fields.ContainsKey("Sizelength") && !string.IsNullOrEmpty(e.Path) && _device.FileSystem.FileExists(e.Path)))
+                e.Fields["Sizelength"] = _device.FileSystem.GetFileLength(e.Path);
+            return list;
         }
 
         /// <summary>Removes the recordings whose Z_PK is a key and deletes the files the values name (a device path, or a name in /Recordings/).</summary>

@@ -45,7 +45,7 @@ namespace MacIosService.Tests
 
         private static long L(object o) { return Convert.ToInt64(o); }
 
-        /// <summary>Two memos with their files: Z_PK 3 (Pid 30, 5 bytes) and Z_PK 4 (Pid 40, 3 bytes).</summary>
+        /// <summary>Two memos with their files: Z_PK 3 (Pid 30, 5 bytes recorded) and Z_PK 4 (Pid 40, size not recorded, 3 bytes).</summary>
         private void TwoMemos()
         {
             Directory.CreateDirectory(Local("/Recordings"));
@@ -54,7 +54,7 @@ namespace MacIosService.Tests
             Dictionary<object, object>[] records =
             {
                 new Dictionary<object, object> { { "Name", "Lecture" }, { "Path", "/Recordings/1.m4a" }, { "Pid", 30 }, { "Z_PK", 3 }, { "Sizelength", 5 }, { "Timelength", 4.5 }, { "Time", "2024-05-01 10:00:00" } },
-                new Dictionary<object, object> { { "Name", "Call" }, { "Path", "/Recordings/2.m4a" }, { "Pid", 40 }, { "Z_PK", 4 }, { "Sizelength", 3 }, { "Timelength", 2.0 } }
+                new Dictionary<object, object> { { "Name", "Call" }, { "Path", "/Recordings/2.m4a" }, { "Pid", 40 }, { "Z_PK", 4 }, { "Timelength", 2.0 } }
             };
             File.WriteAllBytes(Local(ListFile), IPhoneConnectionListener.CreatePlistStringdata(records));
         }
@@ -79,6 +79,7 @@ namespace MacIosService.Tests
             Assert.AreEqual("VoiceMemo", list[0]["MediaTypeName"]);
             Assert.AreEqual("/Recordings/1.m4a", list[0]["FilePath"]);
             Assert.AreEqual(5, L(((Dictionary<object, object>)list[0]["IPodTrackSize"])["ByteCount"]));
+            Assert.AreEqual(3, L(((Dictionary<object, object>)list[1]["IPodTrackSize"])["ByteCount"]));
             Assert.AreEqual(new DateTime(2024, 5, 1, 10, 0, 0), ((DateTime)list[0]["DateAdded"]).ToLocalTime());
         }
 
