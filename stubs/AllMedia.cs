@@ -1,7 +1,7 @@
 // Stand-in for the maker's sync engine as AllMediaService drives it (AirSync with SyncCigUTF8): one request's
 // changes to a category are applied to the device folder in one go. Playlist edits (IPod.Playlists) and track
 // removals/edits (IPod.Tracks) are made on the loaded lists and written to Playlists.plist/Tracks.plist when the
-// sync runs; queued local files are copied onto the device and recorded as tracks (books to /Books/); removed
+// sync runs; queued local files are copied onto the device and recorded as tracks (books to /Books/ as stubs/Books.cs keeps them); removed
 // tracks lose their file, their record and their playlist entries. Photo syncs copy pictures into an album and take
 // photos out of albums through the photo stand-ins (stubs/Photos.cs). Never raises SyncCigErrorMsgEvent.
 using System;
@@ -271,6 +271,7 @@ namespace VelraLixClass.Transfer.MediaTrans
             // Files the preparation turned down (missing, or of a kind the category does not take) count as failed.
             int failed = VelraLixClass.Transfer.ResultData.ResultDataManager.getInstence().FailedCollection.Count - PrepareImport.getInstence().FailedAtStart;
             int copied = 0;
+            List<Track> missing = new List<Track>();
             foreach (Track t in _delTracks)
             {
                 OnType(t.MediaType.ToString());
@@ -297,11 +298,19 @@ namespace VelraLixClass.Transfer.MediaTrans
                 if (!File.Exists(t.SrcFilePath))
                 {
                     failed++;
+                    missing.Add(t);
                     OnError("MSG_COM_File_Not_Exist", name);
                     continue;
                 }
                 OnMessage("Copying {0}", name);
-                _ipod.FileSystem.CopyFileToDevice(t.SrcFilePath, t.FilePath);
+                if (!IPod.IsBookRecord(t)) _ipod.FileSystem.CopyFileToDevice(t.SrcFilePath, t.FilePath);
+                else if (!CopyBookToDevice(t.SrcFilePath, t))
+                {
+                    // Not a book (CopyBookToDevice has said so): the track is dropped like a missing file.
+                    failed++;
+                    missing.Add(t);
+                    continue;
+                }
                 t.FileSize = new DataTypes.IPodTrackSize(new FileInfo(t.SrcFilePath).Length);
                 t.DateAdded = t.DateLastModified = DateTimeOffset.UtcNow;
                 if (!string.IsNullOrEmpty(t.ArtworkPath) && File.Exists(t.ArtworkPath))
@@ -319,7 +328,7 @@ namespace VelraLixClass.Transfer.MediaTrans
                 OnTotal("{0}", name);
             }
             // Tracks that did not reach the device leave the playlists they were put in.
-            foreach (Track t in _planned.Where(x => !File.Exists(x.SrcFilePath)))
+            foreach (Track t in missing)
             {
                 foreach (Playlist p in _ipod.Playlists.Items) p.RemoveTrack(t);
                 AddTracks.Remove(t);

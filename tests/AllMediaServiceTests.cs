@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using IPhoneConnector;
 using NUnit.Framework;
@@ -186,7 +187,9 @@ namespace MacIosService.Tests
             Put("/Books/old.pdf", "%PDF");
             Put("/Books/Thumbnails/900.png", "png");
             Write("/Books/Books.plist", new[] { new Dictionary<object, object> { { "DBId", 900 }, { "PersistentID", "900" }, { "Title", "Old" }, { "MediaType", "PDFBooks" }, { "FilePath", "/Books/old.pdf" } } });
-            string book = LocalFile("Story.epub", "epub");
+            string book = Path.Combine(_host.Dir, "Story.epub");
+            using (ZipArchive zip = ZipFile.Open(book, ZipArchiveMode.Create))
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("mimetype").Open())) w.Write("application/epub+zip");
             Dictionary<object, object> ok = Sync("nodes", "Category_iBooks",
                 "AddTracks", new object[] { new Dictionary<object, object> { { "LocalPath", book }, { "ArtworkPath", "" }, { "MediaTypeName", "Books" } } },
                 "DeleteTracks", new object[] { new Dictionary<object, object> { { "PersistentID", "900" }, { "BookSize", "4" } } }).Last();
@@ -196,7 +199,17 @@ namespace MacIosService.Tests
             Dictionary<object, object> added = Read("/Books/Books.plist").Single();
             Assert.AreEqual("Books", added["MediaType"]);
             StringAssert.StartsWith("/Books/", (string)added["FilePath"]);
-            Assert.AreEqual("epub", File.ReadAllText(Local((string)added["FilePath"])));
+            Assert.AreEqual("application/epub+zip", File.ReadAllText(Path.Combine(Local((string)added["FilePath"]), "mimetype")));
+        }
+
+        [Test]
+        public void AllMediaTurnsDownABookThatIsNoEpub()
+        {
+            string book = LocalFile("Fake.epub", "not a zip");
+            List<Dictionary<object, object>> replies = Sync("nodes", "Category_iBooks",
+                "AddTracks", new object[] { new Dictionary<object, object> { { "LocalPath", book }, { "ArtworkPath", "" }, { "MediaTypeName", "Books" } } });
+            StringAssert.Contains("is not an EPUB book", (string)replies.Last()["msg"]);
+            Assert.IsFalse(File.Exists(Local("/Books/Books.plist")) && Read("/Books/Books.plist").Count > 0);
         }
 
         [Test]
