@@ -78,16 +78,16 @@ namespace VelraLixClass
 
         public void initIBookManager(IPod device) { _device = device; }
 
-        /// <summary>Reads the device's lists again.</summary>
+        /// <summary>Takes the books from the device's track list (read again when its files changed).</summary>
         public void RefreshBooksData()
         {
-            _device.RefreshMusic();
             List<Track> books = _device.Tracks.BindingList.Where(t => IPod.IsBookRecord(t) || t.MediaType == MediaType.Audiobook).ToList();
             foreach (Track t in books)
             {
+                // Artwork set through an edit (DeviceArtworkPath) comes before the book's thumbnail.
                 string thumbnail = IPod.BookThumbnails + t.PersistentID + ".png";
-                if (!string.IsNullOrEmpty(t.PersistentID) && _device.FileSystem.FileExists(thumbnail)) t.ArtworkFile = _device.FileSystem.LocalPath(thumbnail);
-                else if (!string.IsNullOrEmpty(t.DeviceArtworkPath) && _device.FileSystem.FileExists(t.DeviceArtworkPath)) t.ArtworkFile = _device.FileSystem.LocalPath(t.DeviceArtworkPath);
+                if (!string.IsNullOrEmpty(t.DeviceArtworkPath) && _device.FileSystem.FileExists(t.DeviceArtworkPath)) t.ArtworkFile = _device.FileSystem.LocalPath(t.DeviceArtworkPath);
+                else if (!string.IsNullOrEmpty(t.PersistentID) && _device.FileSystem.FileExists(thumbnail)) t.ArtworkFile = _device.FileSystem.LocalPath(thumbnail);
             }
             BookTracks = books;
         }

@@ -185,13 +185,16 @@ namespace MacIosService.Tests
         public void UpdteTracksWritesTheEditedBookFields()
         {
             TwoBooks();
-            Dictionary<object, object> edit = new Dictionary<object, object> { { "DBId", "22" }, { "Title", "Paper II" }, { "Artist", "Bea" } };
+            string cover = Path.Combine(_host.Dir, "cover.png");
+            File.WriteAllText(cover, "cover");
+            Dictionary<object, object> edit = new Dictionary<object, object> { { "DBId", "22" }, { "Title", "Paper II" }, { "Artist", "Bea" }, { "ArtworkPath", cover } };
             Dictionary<object, object> ok = Run("UpdteTracks", "nodes", "Category_iBooks", "dbidlist", new object[] { edit }).Last();
             Assert.AreEqual("ok", ok["state"]);
             Assert.AreEqual("Paper II", List(ok).Single()["Title"]);
             Dictionary<object, object> record = Read(BooksFile).Single(r => L(r["DBId"]) == 22);
             Assert.AreEqual("Paper II", record["Title"]);
             Assert.AreEqual("Bea", record["Artist"]);
+            Assert.AreEqual("cover", File.ReadAllText(Local((string)record["DeviceArtworkPath"])));
             Assert.AreEqual("Whale", Read(BooksFile).Single(r => L(r["DBId"]) == 21)["Title"]);
         }
 
