@@ -165,7 +165,7 @@ namespace MacIosService
                 }
                 catch (SystemException ex)
                 {
-                    SysLog.LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    LogMessager.WriteDebug("RendMessge" + ex.Message);
                     SendErr(ex.Message);
                     Close();
                 }
