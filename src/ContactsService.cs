@@ -209,7 +209,7 @@ namespace MacIosService
                                                     // this group gets a GroupInfo dictionary with the
                                                     // group's name and id; with 3 groups, 200 contacts
                                                     // and 10 members each, this does 3 × 200 × 10 = 6000
-                                                    // string comparisons.
+                                                    // string comparisons. A contact in several groups keeps the last one.
                                                     List<object> ContactLists = sendObj["Contactslist"] as List<object>;
                                                     for (int k = 0; k < ContactLists.Count; k++)
                                                     {
@@ -222,7 +222,7 @@ namespace MacIosService
                                                             if (ContactObj["Key"].ToString() == ((List<object>)vContact.GroupList[i].members)[j].ToString())
                                                             {
                                                                 Dictionary<object, object> gs = new Dictionary<object, object>();
-                                                                ContactObj.Add("GroupInfo", gs);
+                                                                ContactObj["GroupInfo"] = gs;
                                                                 if (!string.IsNullOrEmpty(vContact.GroupList[i].GroupName))
                                                                     gs.Add("GroupName", vContact.GroupList[i].GroupName);
                                                                 if (!string.IsNullOrEmpty(vContact.GroupList[i].GroupId))

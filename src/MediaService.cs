@@ -1420,55 +1420,55 @@ namespace MacIosService
                                     if (map.ContainsKey("Year"))
                                     {
                                         uint year = uint.Parse(map["Year"].ToString());
-                                        UpdsteTracks[i].Year = year;
+                                        device.Tracks[j].Year = year;
                                     }
 
                                     if (map.ContainsKey("Title"))
                                     {
                                         string title = map["Title"].ToString();
-                                        UpdsteTracks[i].Title = title;
+                                        device.Tracks[j].Title = title;
                                     }
 
                                     if (map.ContainsKey("Album"))
                                     {
                                         string album = map["Album"].ToString();
-                                        UpdsteTracks[i].Album = album;
+                                        device.Tracks[j].Album = album;
                                     }
 
                                     if (map.ContainsKey("Artist"))
                                     {
                                         string artist = map["Artist"].ToString();
-                                        UpdsteTracks[i].Artist = artist;
+                                        device.Tracks[j].Artist = artist;
                                     }
 
                                     if (map.ContainsKey("AlbumArtist"))
                                     {
                                         string albumartist = map["AlbumArtist"].ToString();
-                                        UpdsteTracks[i].AlbumArtist = albumartist;
+                                        device.Tracks[j].AlbumArtist = albumartist;
                                     }
 
                                     if (map.ContainsKey("Comment"))
                                     {
                                         string commit = map["Comment"].ToString();
-                                        UpdsteTracks[i].Comment = commit;
+                                        device.Tracks[j].Comment = commit;
                                     }
 
                                     if (map.ContainsKey("Genre"))
                                     {
                                         string genre = map["Genre"].ToString();
-                                        UpdsteTracks[i].Genre = genre;
+                                        device.Tracks[j].Genre = genre;
                                     }
 
                                     if (map.ContainsKey("Composer"))
                                     {
                                         string composer = map["Composer"].ToString();
-                                        UpdsteTracks[i].Composer = composer;
+                                        device.Tracks[j].Composer = composer;
                                     }
 
                                     if (map.ContainsKey("ArtworkPath"))
                                     {
                                         string artworkPath = map["ArtworkPath"].ToString();
-                                        UpdsteTracks[i].ArtworkPath = artworkPath;
+                                        device.Tracks[j].ArtworkPath = artworkPath;
                                     }
 
                                     // Each requested id edits at most its first matching device

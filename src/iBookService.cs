@@ -289,42 +289,42 @@ namespace MacIosService
                                             // "abc" or "-1" makes uint.Parse throw, which ends the
                                             // whole request through the outer catch.
                                             uint _thechild = uint.Parse(_tempdic["Year"].ToString());
-                                            _updatelist[i].Year = _thechild;
+                                            device.Tracks[j].Year = _thechild;
                                         }
                                         if (_tempdic.ContainsKey("Title"))
                                         {
                                             string _thechild = _tempdic["Title"].ToString();
-                                            _updatelist[i].Title = _thechild;
+                                            device.Tracks[j].Title = _thechild;
                                         }
                                         if (_tempdic.ContainsKey("Album"))
                                         {
                                             string _thechild = _tempdic["Album"].ToString();
-                                            _updatelist[i].Album = _thechild;
+                                            device.Tracks[j].Album = _thechild;
                                         }
                                         if (_tempdic.ContainsKey("Artist"))
                                         {
                                             string _thechild = _tempdic["Artist"].ToString();
-                                            _updatelist[i].Artist = _thechild;
+                                            device.Tracks[j].Artist = _thechild;
                                         }
                                         if (_tempdic.ContainsKey("AlbumArtist"))
                                         {
                                             string _thechild = _tempdic["AlbumArtist"].ToString();
-                                            _updatelist[i].AlbumArtist = _thechild;
+                                            device.Tracks[j].AlbumArtist = _thechild;
                                         }
                                         if (_tempdic.ContainsKey("Comment"))
                                         {
                                             string _thechild = _tempdic["Comment"].ToString();
-                                            _updatelist[i].Comment = _thechild;
+                                            device.Tracks[j].Comment = _thechild;
                                         }
                                         if (_tempdic.ContainsKey("Genre"))
                                         {
                                             string _thechild = _tempdic["Genre"].ToString();
-                                            _updatelist[i].Genre = _thechild;
+                                            device.Tracks[j].Genre = _thechild;
                                         }
                                         if (_tempdic.ContainsKey("Composer"))
                                         {
                                             string _thechild = _tempdic["Composer"].ToString();
-                                            _updatelist[i].Composer = _thechild;
+                                            device.Tracks[j].Composer = _thechild;
                                         }
                                         if (_tempdic.ContainsKey("ArtworkPath"))
                                         {
@@ -332,7 +332,7 @@ namespace MacIosService
                                             // ArtworkPath here is a path supplied by the client
                                             // for new artwork; it is set on the track and passed
                                             // to the update sync with the other fields.
-                                            _updatelist[i].ArtworkPath = _thechild;
+                                            device.Tracks[j].ArtworkPath = _thechild;
                                         }
                                         break;
                                     }

@@ -156,11 +156,13 @@ namespace VelraLixClass.Transfer.MediaTrans
                 OnFileName(name);
                 if (!File.Exists(n.FilePath))
                 {
+                    Undo();
                     OnError("The file {0} can't be read.", name);
                     return;
                 }
                 string ext = Path.GetExtension(n.FilePath).ToLowerInvariant();
                 t.DBId = id;
+                t.PersistentID = id.ToString();
                 t.Title = n.Title;
                 t.FileType = ext.TrimStart('.').ToUpperInvariant();
                 t.FilePath = IPod.IsBookRecord(t) ? "/Books/" + id.ToString("X") + ext
@@ -172,19 +174,31 @@ namespace VelraLixClass.Transfer.MediaTrans
                 t.DateAdded = t.DateLastModified = DateTimeOffset.UtcNow;
                 OnMessage("Copying {0}", name);
                 if (!IPod.IsBookRecord(t)) _ipod.FileSystem.CopyFileToDevice(n.FilePath, t.FilePath);
-                else if (!CopyBookToDevice(n.FilePath, t)) return;
+                else if (!CopyBookToDevice(n.FilePath, t)) { Undo(); return; }
                 if (!string.IsNullOrEmpty(n.ArtworkPath) && File.Exists(n.ArtworkPath)) SetArtwork(t, n.ArtworkPath);
                 if (t.MediaType == MediaType.Ringtone) RingtoneList.Add(_ipod, t);
-                all.Add(t);
                 AddTracks.Add(t);
                 if (playlist != null) playlist.TrackIds = playlist.TrackIds.Concat(new[] { id }).ToList();
                 id++;
                 OnCreated(t);
                 OnTotal("{0}", name);
             }
+            all.AddRange(AddTracks);
             _ipod.SaveTracks();
             if (playlist != null) MediaOperate.AbstractProcedure.SavePlaylists(_ipod, playlists);
             OnComplete();
+        }
+
+        /// <summary>Takes back the files of a failed import's earlier tracks, which are not yet in the track list.</summary>
+        private void Undo()
+        {
+            foreach (Track t in AddTracks)
+            {
+                _ipod.FileSystem.DeleteItem(t.FilePath);
+                if (!string.IsNullOrEmpty(t.DeviceArtworkPath)) _ipod.FileSystem.DeleteItem(t.DeviceArtworkPath);
+                if (t.MediaType == MediaType.Ringtone) RingtoneList.Remove(_ipod, t);
+            }
+            AddTracks.Clear();
         }
 
         /// <summary>Copies a local picture to /iTunes_Control/Artwork/ and makes it the track's artwork.</summary>

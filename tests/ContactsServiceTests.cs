@@ -117,7 +117,15 @@ namespace MacIosService.Tests
             group = (Dictionary<object, object>)((object[])List()["GroupList"]).Single();
             Assert.AreEqual("Family", group["GroupName"]);
 
-            Assert.AreEqual("ok", Run("DeleteGroupList", "GroupList", new object[] { D("GroupId", id) }).Last()["state"]);
+            // A contact in two groups is listed with one GroupInfo.
+            Assert.AreEqual("ok", Run("AddGroupList", "GroupList", new object[] { D("GroupName", "Work", "members", new object[] { "1" }) }).Last()["state"]);
+            Dictionary<object, object> two = List();
+            Assert.AreEqual("GetContactsList", two["Command"]);
+            object[] groups = (object[])two["GroupList"];
+            Assert.AreEqual(2, groups.Length);
+            Assert.IsInstanceOf<Dictionary<object, object>>(Contacts(two).Single(c => "1".Equals(c["Key"]))["GroupInfo"]);
+
+            Assert.AreEqual("ok", Run("DeleteGroupList", "GroupList", groups.Select(g => (object)D("GroupId", ((Dictionary<object, object>)g)["GroupId"])).ToArray()).Last()["state"]);
             Assert.IsFalse(List().ContainsKey("GroupList"));
         }
 

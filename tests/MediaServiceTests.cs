@@ -146,7 +146,8 @@ namespace MacIosService.Tests
         {
             TwoTracksInAPlaylist();
             Dictionary<object, object> edit = new Dictionary<object, object> { { "DBId", "12" }, { "Title", "New" }, { "Year", "2010" } };
-            Dictionary<object, object> ok = Run("UpdteTracks", "nodes", "Category_Music", "dbidlist", new object[] { edit }).Last();
+            Dictionary<object, object> unknown = new Dictionary<object, object> { { "DBId", "999999" }, { "Title", "x" } };
+            Dictionary<object, object> ok = Run("UpdteTracks", "nodes", "Category_Music", "dbidlist", new object[] { unknown, edit }).Last();
             Assert.AreEqual("ok", ok["state"]);
             Assert.AreEqual("New", ((Dictionary<object, object>)((object[])ok["Trackslist"]).Single())["Title"]);
             Dictionary<object, object> record = Read(TracksFile).Single(r => L(r["DBId"]) == 12);

@@ -84,6 +84,9 @@ namespace MacIosService.Tests
             return ((object[])reply["Trackslist"]).Cast<Dictionary<object, object>>().ToList();
         }
 
+        /// <summary>An edit of an id no book has, skipped by UpdteTracks.</summary>
+        private static readonly Dictionary<object, object> Unknown = new Dictionary<object, object> { { "DBId", "999999" }, { "Title", "x" } };
+
         private static long L(object o) { return Convert.ToInt64(o); }
 
         /// <summary>A small .epub: container.xml naming an OPF with title and author.</summary>
@@ -156,6 +159,12 @@ namespace MacIosService.Tests
             Assert.AreEqual("PDFBooks", notes["MediaType"]);
             Assert.AreEqual("%PDF-1.4", File.ReadAllText(Local((string)notes["FilePath"])));
             Assert.IsFalse(File.Exists(Local(TracksFile)) && Read(TracksFile).Count > 0);
+
+            string m4b = Path.Combine(_host.Dir, "story.m4b");
+            File.WriteAllText(m4b, "audio");
+            Assert.AreEqual("ok", Run("AddTracks", "nodes", "Category_iBooks", "path", new object[] { m4b }).Last()["state"]);
+            Dictionary<object, object> story = List(Run("GetTracks", "ArtworkPath", _host.Dir).Single()).Single(t => "story".Equals(t["Title"]));
+            Assert.AreEqual("Audiobook", story["MediaTypeName"]);
         }
 
         [Test]
@@ -175,10 +184,13 @@ namespace MacIosService.Tests
         {
             string bad = Path.Combine(_host.Dir, "bad.epub");
             File.WriteAllText(bad, "not a zip");
-            Dictionary<object, object> off = Run("AddTracks", "nodes", "Category_iBooks", "path", new object[] { bad }).Last();
+            string good = MakeEpub("good.epub", "Good", "Ann");
+            Dictionary<object, object> off = Run("AddTracks", "nodes", "Category_iBooks", "path", new object[] { good, bad }).Last();
             Assert.AreEqual("off", off["state"]);
             StringAssert.Contains("bad.epub", (string)off["msg"]);
             Assert.IsFalse(File.Exists(Local(BooksFile)));
+            Assert.AreEqual(0, Directory.GetFileSystemEntries(Local("/Books")).Length);
+            Assert.AreEqual(0, List(Run("GetTracks", "ArtworkPath", _host.Dir).Single()).Count);
         }
 
         [Test]
@@ -188,7 +200,7 @@ namespace MacIosService.Tests
             string cover = Path.Combine(_host.Dir, "cover.png");
             File.WriteAllText(cover, "cover");
             Dictionary<object, object> edit = new Dictionary<object, object> { { "DBId", "22" }, { "Title", "Paper II" }, { "Artist", "Bea" }, { "ArtworkPath", cover } };
-            Dictionary<object, object> ok = Run("UpdteTracks", "nodes", "Category_iBooks", "dbidlist", new object[] { edit }).Last();
+            Dictionary<object, object> ok = Run("UpdteTracks", "nodes", "Category_iBooks", "dbidlist", new object[] { Unknown, edit }).Last();
             Assert.AreEqual("ok", ok["state"]);
             Assert.AreEqual("Paper II", List(ok).Single()["Title"]);
             Dictionary<object, object> record = Read(BooksFile).Single(r => L(r["DBId"]) == 22);
