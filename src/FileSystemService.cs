@@ -1,7 +1,5 @@
-// Stand-in for the maker's base of the file services (MacIosService.FileSystemService), missing from src/:
-// the device file system fields and the size, time, copy-in and export helpers that AllFileSystemService and
-// AppDocumentsService call. It derives from ServiceBase, so src/MacIosService.csproj compiles it and
-// stubs/Stubs.csproj leaves stubs/Services/ out. Copies send no messages of their own.
+// The base of the file services (AllFileSystemService, AppDocumentsService): the device file system fields and
+// the size, time, copy-in and export helpers they call. Copies send no messages of their own.
 using System;
 using System.Collections.Generic;
 using System.IO;
