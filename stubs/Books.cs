@@ -170,11 +170,10 @@ namespace VelraLixClass.Transfer.MediaTrans
     {
         /// <summary>
         /// Puts a book file at t.FilePath: an .epub (or .ibooks) is unpacked into that folder and gives the title and author of
-        /// its OPF, a .pdf is copied. Sets PersistentID and BookSize; an .epub that is no zip raises the file error.
+        /// its OPF, a .pdf is copied. Sets BookSize (the callers set PersistentID); an .epub that is no zip raises the file error.
         /// </summary>
         private bool CopyBookToDevice(string localFile, Track t)
         {
-            t.PersistentID = t.DBId.ToString();
             t.BookSize = new FileInfo(localFile).Length;
             if (t.MediaType == MediaType.PDFBooks)
             {

@@ -84,9 +84,6 @@ namespace MacIosService.Tests
             return ((object[])reply["Trackslist"]).Cast<Dictionary<object, object>>().ToList();
         }
 
-        /// <summary>An edit of an id no book has, skipped by UpdteTracks.</summary>
-        private static readonly Dictionary<object, object> Unknown = new Dictionary<object, object> { { "DBId", "999999" }, { "Title", "x" } };
-
         private static long L(object o) { return Convert.ToInt64(o); }
 
         /// <summary>A small .epub: container.xml naming an OPF with title and author.</summary>
@@ -200,7 +197,8 @@ namespace MacIosService.Tests
             string cover = Path.Combine(_host.Dir, "cover.png");
             File.WriteAllText(cover, "cover");
             Dictionary<object, object> edit = new Dictionary<object, object> { { "DBId", "22" }, { "Title", "Paper II" }, { "Artist", "Bea" }, { "ArtworkPath", cover } };
-            Dictionary<object, object> ok = Run("UpdteTracks", "nodes", "Category_iBooks", "dbidlist", new object[] { Unknown, edit }).Last();
+            Dictionary<object, object> unknown = new Dictionary<object, object> { { "DBId", "999999" }, { "Title", "x" } };
+            Dictionary<object, object> ok = Run("UpdteTracks", "nodes", "Category_iBooks", "dbidlist", new object[] { unknown, edit }).Last();
             Assert.AreEqual("ok", ok["state"]);
             Assert.AreEqual("Paper II", List(ok).Single()["Title"]);
             Dictionary<object, object> record = Read(BooksFile).Single(r => L(r["DBId"]) == 22);
