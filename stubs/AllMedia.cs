@@ -306,8 +306,9 @@ namespace VelraLixClass.Transfer.MediaTrans
                 if (!IPod.IsBookRecord(t)) _ipod.FileSystem.CopyFileToDevice(t.SrcFilePath, t.FilePath);
                 else if (!CopyBookToDevice(t.SrcFilePath, t))
                 {
-                    // Not a book (CopyBookToDevice has said so): the track is dropped like a missing file.
+                    // Not a book: the track is dropped like a missing file.
                     failed++;
+                    OnError("The file {0} is not an EPUB book.", name);
                     missing.Add(t);
                     continue;
                 }

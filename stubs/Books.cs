@@ -170,7 +170,7 @@ namespace VelraLixClass.Transfer.MediaTrans
     {
         /// <summary>
         /// Puts a book file at t.FilePath: an .epub (or .ibooks) is unpacked into that folder and gives the title and author of
-        /// its OPF, a .pdf is copied. Sets BookSize (the callers set PersistentID); an .epub that is no zip raises the file error.
+        /// its OPF, a .pdf is copied. Sets BookSize (the callers set PersistentID); an .epub that is no zip gives false (the callers report it).
         /// </summary>
         private bool CopyBookToDevice(string localFile, Track t)
         {
@@ -188,7 +188,6 @@ namespace VelraLixClass.Transfer.MediaTrans
             catch (InvalidDataException)
             {
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
-                OnError("The file {0} is not an EPUB book.", Path.GetFileName(localFile));
                 return false;
             }
             ReadOpf(folder, t);

@@ -174,7 +174,12 @@ namespace VelraLixClass.Transfer.MediaTrans
                 t.DateAdded = t.DateLastModified = DateTimeOffset.UtcNow;
                 OnMessage("Copying {0}", name);
                 if (!IPod.IsBookRecord(t)) _ipod.FileSystem.CopyFileToDevice(n.FilePath, t.FilePath);
-                else if (!CopyBookToDevice(n.FilePath, t)) { Undo(); return; }
+                else if (!CopyBookToDevice(n.FilePath, t))
+                {
+                    Undo();
+                    OnError("The file {0} is not an EPUB book.", name);
+                    return;
+                }
                 if (!string.IsNullOrEmpty(n.ArtworkPath) && File.Exists(n.ArtworkPath)) SetArtwork(t, n.ArtworkPath);
                 if (t.MediaType == MediaType.Ringtone) RingtoneList.Add(_ipod, t);
                 AddTracks.Add(t);
