@@ -308,7 +308,7 @@ namespace VelraLixClass.Transfer.MediaTrans
                 {
                     // Not a book: the track is dropped like a missing file.
                     failed++;
-                    OnError("The file {0} is not an EPUB book.", name);
+                    OnError(NotABookMessage, name);
                     missing.Add(t);
                     continue;
                 }

@@ -168,6 +168,9 @@ namespace VelraLixClass.Transfer.MediaTrans
 {
     public partial class AirSync
     {
+        /// <summary>The file error for a book file that is no EPUB, sent by the callers of CopyBookToDevice.</summary>
+        private const string NotABookMessage = "The file {0} is not an EPUB book.";
+
         /// <summary>
         /// Puts a book file at t.FilePath: an .epub (or .ibooks) is unpacked into that folder and gives the title and author of
         /// its OPF, a .pdf is copied. Sets BookSize (the callers set PersistentID); an .epub that is no zip gives false (the callers report it).

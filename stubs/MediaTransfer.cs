@@ -177,7 +177,7 @@ namespace VelraLixClass.Transfer.MediaTrans
                 else if (!CopyBookToDevice(n.FilePath, t))
                 {
                     Undo();
-                    OnError("The file {0} is not an EPUB book.", name);
+                    OnError(NotABookMessage, name);
                     return;
                 }
                 if (!string.IsNullOrEmpty(n.ArtworkPath) && File.Exists(n.ArtworkPath)) SetArtwork(t, n.ArtworkPath);
