@@ -225,8 +225,14 @@ namespace MacIosService
                                         File.Delete(toLocalFolderPath);
                                     }
                                     device.FileSystem.FileCopyProgress += fileProgress;
-                                    device.FileSystem.CopyFileFromDevice(item.ToString(), toLocalFolderPath);
-                                    device.FileSystem.FileCopyProgress -= fileProgress;
+                                    try
+                                    {
+                                        device.FileSystem.CopyFileFromDevice(item.ToString(), toLocalFolderPath);
+                                    }
+                                    finally
+                                    {
+                                        device.FileSystem.FileCopyProgress -= fileProgress;
+                                    }
                                     if (File.Exists(toLocalFolderPath))
                                     {
                                         Dictionary<object, object> ValueObj2 = new Dictionary<object, object>();
@@ -255,11 +261,10 @@ namespace MacIosService
                                     fileSystem.DeleteItem(item.ToString());
                                     if (!fileSystem.FileExists(item.ToString()))
                                     {
-                                        isDelete = true;
-                                    }
-                                    else if (!fileSystem.DirectoryExists(item.ToString()))
-                                    {
-                                        isDelete = true;
+                                        if (!fileSystem.DirectoryExists(item.ToString()))
+                                        {
+                                            isDelete = true;
+                                        }
                                     }
                                     if (isDelete)
                                     {

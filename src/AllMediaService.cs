@@ -26,7 +26,7 @@ namespace MacIosService
 
         private MediaType ToMediaType(string s)
         {
-            if (s == " App")
+            if (s == "App")
             {
                 return MediaType.App;
             }
@@ -106,7 +106,7 @@ namespace MacIosService
         }
         private VelraLixClass.CommonEnum.Nodes ToNodes(string s)
         {
-            if (s == " Category_Playlist")
+            if (s == "Category_Playlist")
             {
                 return VelraLixClass.CommonEnum.Nodes.Category_Playlist;
             }
@@ -757,6 +757,7 @@ namespace MacIosService
                                     _import.PreparePlaylists.Clear();
                                     if (_import.TransApps.Count > 0)
                                     {
+                                        handl.Set();
                                         return;
                                     }
                                     sendmsg.Add("Command", "AllMedia");

@@ -287,8 +287,14 @@ namespace MacIosService
                                     if (System.IO.File.Exists(newpath))
                                         System.IO.File.Delete(newpath);
                                     device.FileSystem.FileCopyProgress += filecopyHandler;
-                                    device.FileSystem.CopyFileFromDevice(FilePath.ToString(), newpath);
-                                    device.FileSystem.FileCopyProgress -= filecopyHandler;
+                                    try
+                                    {
+                                        device.FileSystem.CopyFileFromDevice(FilePath.ToString(), newpath);
+                                    }
+                                    finally
+                                    {
+                                        device.FileSystem.FileCopyProgress -= filecopyHandler;
+                                    }
                                     if (System.IO.File.Exists(newpath))
                                     {
                                         Dictionary<object, object> objValue3 = new Dictionary<object, object>();
@@ -319,11 +325,10 @@ namespace MacIosService
                                     fileSystem.DeleteItem(FilePath.ToString());
                                     if (!fileSystem.FileExists(FilePath.ToString()))
                                     {
-                                        deleteFlag = true;
-                                    }
-                                    else if (!fileSystem.DirectoryExists(FilePath.ToString()))
-                                    {
-                                        deleteFlag = true;
+                                        if (!fileSystem.DirectoryExists(FilePath.ToString()))
+                                        {
+                                            deleteFlag = true;
+                                        }
                                     }
                                     if (deleteFlag)
                                     {

@@ -178,8 +178,14 @@ namespace MacIosService
                                         if (local != null && device.FileSystem.FileExists(realpath))
                                         {
                                             device.FileSystem.FileCopyProgress += fHandler;
-                                            device.FileSystem.CopyFileFromDevice(realpath, local);
-                                            device.FileSystem.FileCopyProgress -= fHandler;
+                                            try
+                                            {
+                                                device.FileSystem.CopyFileFromDevice(realpath, local);
+                                            }
+                                            finally
+                                            {
+                                                device.FileSystem.FileCopyProgress -= fHandler;
+                                            }
                                             ((List<object>)objValue1["pathList"]).Add(local);
                                             ((List<object>)objValue1["DBId"]).Add(source[i]);
                                         }

@@ -127,6 +127,7 @@ namespace MacIosService
                 if (udid != string.Empty)
                 {
                   Dictionary<object, object> dic = new Dictionary<object, object>();
+                    lock (passLisst)
                     if (!passLisst.ContainsKey(udid))
                     {
                     passLisst.Add(udid, false);
@@ -143,7 +144,7 @@ namespace MacIosService
                     {
                         if (SendData(dic))
                         {
-                            passLisst[udid] = true;
+                            lock (passLisst) passLisst[udid] = true;
                         }
                     }
                 }
@@ -257,8 +258,8 @@ namespace MacIosService
                             }
                         }
 
-                        // Every entry is dropped here, whether or not its notice was written.
-                        DeleteDeivceList.Clear();
+                        // Entries whose notice was written are dropped; the others wait for the next client.
+                        foreach (string key in DeleteDeivceList.Where(d => d.Value).Select(d => d.Key).ToList()) DeleteDeivceList.Remove(key);
 
                         //发送过滤已经发送过的设备
                         List<string> removelist = null;
@@ -267,6 +268,7 @@ namespace MacIosService
                             // Successful keys are collected and flagged after the loop, because
                             // assigning into passLisst while enumerating it throws
                             // InvalidOperationException.
+                            lock (passLisst)
                             foreach (KeyValuePair<string, Boolean> item1 in passLisst)
                             {
                                 if (!item1.Value)
@@ -296,6 +298,7 @@ namespace MacIosService
 
                         if (removelist != null && removelist.Count > 0)
                         {
+                            lock (passLisst)
                             for (int i = 0; i < removelist.Count; i++)
                             {
                                 this.passLisst[removelist[i]] = true;
@@ -307,6 +310,7 @@ namespace MacIosService
                         //发送开始连接状态
                         if (this.DeivceBaselist.Count > 0)
                         {
+                            lock (DeivceBaselist)
                             foreach (KeyValuePair<string, DeviceBaseInfo> item in DeivceBaselist)
                             {
                                 DeviceBaseInfo info = item.Value;
@@ -340,6 +344,7 @@ namespace MacIosService
                         //发送真正连接状态
                         if (this.Ipodlist.Count > 0)
                         {
+                            lock (Ipodlist)
                             foreach (KeyValuePair<string, IPod> item in Ipodlist)
                             {
                                 if (!item.Value.IsSend)
@@ -366,11 +371,16 @@ namespace MacIosService
                                 service.Name = "CreateService";
                                 service.device = item.Value;
                                
-                                // If a service is already registered for this udid, that entry is
-                                // kept and the new service is not stored.
+                                // A service already registered for this udid was never announced; it is
+                                // closed and the new service takes its place.
                                 if (!ServiceList.ContainsKey(item.Key))
                                 {
                                     ServiceList.Add(item.Key, service);
+                                }
+                                else
+                                {
+                                    ServiceList[item.Key].Close();
+                                    ServiceList[item.Key] = service;
                                 }
 
                                 service.IsHost = true;
@@ -455,6 +465,7 @@ namespace MacIosService
         private string GetSerialnumber(string s)
         {
 
+            lock (DeivceBaselist)
             foreach (KeyValuePair<string, DeviceBaseInfo> item in DeivceBaselist)
             {
                 DeviceBaseInfo info1 = item.Value;
@@ -472,6 +483,7 @@ namespace MacIosService
         /// </summary>
         private string GetUdid(string s)
         {
+            lock (DeivceBaselist)
             foreach (KeyValuePair<string, DeviceBaseInfo> item in DeivceBaselist)
             {
                 DeviceBaseInfo info1 = item.Value;
@@ -510,9 +522,8 @@ namespace MacIosService
 
                 if (!SendData(dic))
                 {
-                    // Add throws if the same udid is already queued; the outer handler then logs
-                    // it, and the cleanup that follows does not run.
-                    DeleteDeivceList.Add(udid, false);
+                    // A udid already queued stays queued once.
+                    lock (DeleteDeivceList) DeleteDeivceList[udid] = false;
                 }
 
                 if (value != null)

@@ -646,7 +646,7 @@ namespace MacIosService
                                         if (track.ArtworkList.Count > 0)
                                         {
                                             string artName = Path.GetFileName(track.ArtworkList[0].FilePath);
-                                            valList.Add("ArtworkPath", artName);
+                                            valList["ArtworkPath"] = artName;
                                         }
 
                                         IUlist.Add(valList);
@@ -1929,10 +1929,9 @@ namespace MacIosService
                         };
 
                         // On completion the queued tracks and playlists are cleared. When apps are
-                        // pending, it returns with no reply and without releasing the wait. When
-                        // conversions are pending, ConvertMediaFiles takes over and this handler
-                        // does not release the wait; only the plain path sends ok with the
-                        // Trackslist and releases it.
+                        // pending, it releases the wait with no reply. When conversions are
+                        // pending, ConvertMediaFiles takes over before the wait is released; only
+                        // the plain path sends ok with the Trackslist.
                         iProgress.FileProgressCompleteEvent += delegate(string messID, object[] parms)
                         {
                             Dictionary<object, object> resultList = new Dictionary<object, object>();
@@ -1944,6 +1943,7 @@ namespace MacIosService
 
                             if (currentImport.TransApps.Count > 0)
                             {
+                                _Event.Set();
                                 return;
                             }
 
@@ -1952,6 +1952,7 @@ namespace MacIosService
                                 // Conversion progress replies are tagged AddTracks because that
                                 // name is passed here.
                                 ConvertMediaFiles(false, "AddTracks");
+                                _Event.Set();
                             }
                             else
                             {
@@ -2220,19 +2221,23 @@ namespace MacIosService
                                  string tarPath = Path.Combine(Patch, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
 
                                  device.FileSystem.FileCopyProgress += fileCopyEventHandler;
-
-                                 // The encrypting copy runs whenever the request asked for it,
-                                 // even when isEncryptOP is false.
-                                 if (isTempEncrypt)
+                                 try
                                  {
-                                     device.FileSystem.CopyFileFromDeviceWithEncrypt(map.First().Value.ToString(), tarPath, modeltype);
+                                     // The encrypting copy runs whenever the request asked for it,
+                                     // even when isEncryptOP is false.
+                                     if (isTempEncrypt)
+                                     {
+                                         device.FileSystem.CopyFileFromDeviceWithEncrypt(map.First().Value.ToString(), tarPath, modeltype);
+                                     }
+                                     else
+                                     {
+                                         device.FileSystem.CopyFileFromDevice(map.First().Value.ToString(), tarPath);
+                                     }
                                  }
-                                 else
+                                 finally
                                  {
-                                     device.FileSystem.CopyFileFromDevice(map.First().Value.ToString(), tarPath);
+                                     device.FileSystem.FileCopyProgress -= fileCopyEventHandler;
                                  }
-
-                                 device.FileSystem.FileCopyProgress -= fileCopyEventHandler;
 
                                  (resultList["pathList"] as List<object>).Add(tarPath);
 
@@ -2279,17 +2284,21 @@ namespace MacIosService
                                              (resultList["DBId"] as List<object>).Add(map.First().Key);
 
                                              device.FileSystem.FileCopyProgress += fileCopyEventHandler;
-
-                                             if (isTempEncrypt)
+                                             try
                                              {
-                                                 device.FileSystem.CopyFileFromDeviceWithEncrypt(map.First().Value.ToString(), newpath, modeltype);
+                                                 if (isTempEncrypt)
+                                                 {
+                                                     device.FileSystem.CopyFileFromDeviceWithEncrypt(map.First().Value.ToString(), newpath, modeltype);
+                                                 }
+                                                 else
+                                                 {
+                                                     device.FileSystem.CopyFileFromDevice(map.First().Value.ToString(), newpath);
+                                                 }
                                              }
-                                             else
+                                             finally
                                              {
-                                                 device.FileSystem.CopyFileFromDevice(map.First().Value.ToString(), newpath);
+                                                 device.FileSystem.FileCopyProgress -= fileCopyEventHandler;
                                              }
-
-                                             device.FileSystem.FileCopyProgress -= fileCopyEventHandler;
 
                                          }
                                          catch (SystemException ex)
@@ -2375,10 +2384,14 @@ namespace MacIosService
                                  string tarPath = Path.Combine(Patch, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
 
                                  device.FileSystem.FileCopyProgress += fileCopyEventHandler;
-
-                                 device.FileSystem.CopyFileFromDevice(map.First().Value.ToString(), tarPath);
-
-                                 device.FileSystem.FileCopyProgress -= fileCopyEventHandler;
+                                 try
+                                 {
+                                     device.FileSystem.CopyFileFromDevice(map.First().Value.ToString(), tarPath);
+                                 }
+                                 finally
+                                 {
+                                     device.FileSystem.FileCopyProgress -= fileCopyEventHandler;
+                                 }
 
                                  (resultList["pathList"] as List<object>).Add(tarPath);
 
@@ -2413,10 +2426,14 @@ namespace MacIosService
                                              (resultList["DBId"] as List<object>).Add(map.First().Key);
 
                                              device.FileSystem.FileCopyProgress += fileCopyEventHandler;
-
-                                             device.FileSystem.CopyFileFromDevice(map.First().Value.ToString(), newpath);
-
-                                             device.FileSystem.FileCopyProgress -= fileCopyEventHandler;
+                                             try
+                                             {
+                                                 device.FileSystem.CopyFileFromDevice(map.First().Value.ToString(), newpath);
+                                             }
+                                             finally
+                                             {
+                                                 device.FileSystem.FileCopyProgress -= fileCopyEventHandler;
+                                             }
                                          }
                                          catch (SystemException ex)
                                          {
@@ -2530,8 +2547,10 @@ namespace MacIosService
             {
                 list.Add("Size", Entry.Size);
             }
-
-            list.Add("Size", Entry.Sizelength);
+            else
+            {
+                list.Add("Size", Entry.Sizelength);
+            }
 
             if (!string.IsNullOrEmpty(Entry.Time))
             {
@@ -3303,7 +3322,7 @@ namespace MacIosService
         /// </summary>
         private Nodes ToNodes(string s)
         {
-            if(s == " Category_Playlist"){
+            if(s == "Category_Playlist"){
                 return Nodes.Category_Playlist;
             }else if(s == "Category_AllMedia"){
                 return Nodes.Category_AllMedia;

@@ -65,10 +65,10 @@ namespace MacIosService
         /// </summary>
         public override void RendMessge()
         {
-            // Serializes commands on this instance: AddPhoto and DeletePhotosAlbum wait on their
-            // events while inside this lock, so a second command on the same instance waits until
+            // Serializes commands on the shared manager: AddPhoto and DeletePhotosAlbum wait on their
+            // events while inside this lock, so a second command on any instance waits until
             // they finish.
-            lock (this)
+            lock (_photoManager)
             {
                 try
                 {
@@ -543,16 +543,21 @@ namespace MacIosService
                                     };
                                     // On completion the preparer's lists are cleared; if
                                     // conversions or app transfers are still pending the handler
-                                    // returns without replying, and the wait continues until
-                                    // another handler signals.
+                                    // releases the wait without replying.
                                     currProgress.FileProgressCompleteEvent += delegate(string messID, object[] parms)
                                     {
                                         prepare.PrepareTracks.Clear();
                                         prepare.PreparePlaylists.Clear();
                                         if (prepare.TransApps.Count > 0)
+                                        {
+                                            addHandl.Set();
                                             return;
+                                        }
                                         if (prepare.ConvertTracks.Count > 0)
+                                        {
+                                            addHandl.Set();
                                             return;
+                                        }
                                         
                                         Dictionary<object, object> _dict2 = new Dictionary<object, object>();
                                         _dict2.Add("Command", "AddPhoto");
@@ -565,8 +570,7 @@ namespace MacIosService
                                     // so no early event goes unreported.
                                     currProgress.startProgress();
                                     // Blocks this thread, still inside the lock, until a handler
-                                    // calls Set: sync error, zero total, file error, or completion
-                                    // with nothing pending.
+                                    // calls Set: sync error, zero total, file error, or completion.
                                     addHandl.WaitOne();
                                     break;
                                 case "DeletePhotosAlbum":
@@ -780,23 +784,29 @@ namespace MacIosService
                                             // afterwards, so progress from later items is not
                                             // reported twice by an earlier handler.
                                             device.FileSystem.FileCopyProgress += fileCopyProgressAction;
-                                            if (isTempEncrypt && !_isConvertHeicToJpg)
-                                                device.FileSystem.CopyFileFromDeviceWithEncrypt(dict10["Path"].ToString(),
-                                                    CombineFileName(exportpath, "IMG_" + dict10["Key"] + Path.GetExtension(dict10["Path"].ToString())), 0);
-                                            else
-                                                device.FileSystem.CopyFileFromDevice(dict10["Path"].ToString(),
-                                                    CombineFileName(exportpath, "IMG_" + dict10["Key"] + Path.GetExtension(dict10["Path"].ToString())));
-                                            // The companion video is copied only when it exists on
-                                            // the device and no local file with its save name is
-                                            // present yet.
-                                            if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                            try
                                             {
-                                                if (isTempEncrypt)
-                                                    device.FileSystem.CopyFileFromDeviceWithEncrypt(_getgifpath, _savegifpath, 0);
+                                                if (isTempEncrypt && !_isConvertHeicToJpg)
+                                                    device.FileSystem.CopyFileFromDeviceWithEncrypt(dict10["Path"].ToString(),
+                                                        CombineFileName(exportpath, "IMG_" + dict10["Key"] + Path.GetExtension(dict10["Path"].ToString())), 0);
                                                 else
-                                                    device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                    device.FileSystem.CopyFileFromDevice(dict10["Path"].ToString(),
+                                                        CombineFileName(exportpath, "IMG_" + dict10["Key"] + Path.GetExtension(dict10["Path"].ToString())));
+                                                // The companion video is copied only when it exists on
+                                                // the device and no local file with its save name is
+                                                // present yet.
+                                                if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                {
+                                                    if (isTempEncrypt)
+                                                        device.FileSystem.CopyFileFromDeviceWithEncrypt(_getgifpath, _savegifpath, 0);
+                                                    else
+                                                        device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                }
                                             }
-                                            device.FileSystem.FileCopyProgress -= fileCopyProgressAction;
+                                            finally
+                                            {
+                                                device.FileSystem.FileCopyProgress -= fileCopyProgressAction;
+                                            }
                                         }
                                         else
                                         {
@@ -832,18 +842,24 @@ namespace MacIosService
                                                     try
                                                     {
                                                         device.FileSystem.FileCopyProgress += fileCopyProgressAction;
-                                                        if (isTempEncrypt && !_isConvertHeicToJpg)
-                                                            device.FileSystem.CopyFileFromDeviceWithEncrypt(dict10["Path"].ToString(), _savepath, 0);
-                                                        else
-                                                            device.FileSystem.CopyFileFromDevice(dict10["Path"].ToString(), _savepath);
-                                                        if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                        try
                                                         {
-                                                            if (isTempEncrypt)
-                                                                device.FileSystem.CopyFileFromDeviceWithEncrypt(_getgifpath, _savegifpath, 0);
+                                                            if (isTempEncrypt && !_isConvertHeicToJpg)
+                                                                device.FileSystem.CopyFileFromDeviceWithEncrypt(dict10["Path"].ToString(), _savepath, 0);
                                                             else
-                                                                device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                                device.FileSystem.CopyFileFromDevice(dict10["Path"].ToString(), _savepath);
+                                                            if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                            {
+                                                                if (isTempEncrypt)
+                                                                    device.FileSystem.CopyFileFromDeviceWithEncrypt(_getgifpath, _savegifpath, 0);
+                                                                else
+                                                                    device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                            }
                                                         }
-                                                        device.FileSystem.FileCopyProgress -= fileCopyProgressAction;
+                                                        finally
+                                                        {
+                                                            device.FileSystem.FileCopyProgress -= fileCopyProgressAction;
+                                                        }
                                                     }
                                                     catch (SystemException ex)
                                                     {
@@ -910,12 +926,18 @@ namespace MacIosService
                                         else if (!File.Exists(_savepath))
                                         {
                                             device.FileSystem.FileCopyProgress += fileCopyProgressAction;
-                                            device.FileSystem.CopyFileFromDevice(item.Value.ToString(), CombineFileName(_exportpath, "IMG_" + item.Key + Path.GetExtension(item.Value.ToString())));
-                                            if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                            try
                                             {
-                                                device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                device.FileSystem.CopyFileFromDevice(item.Value.ToString(), CombineFileName(_exportpath, "IMG_" + item.Key + Path.GetExtension(item.Value.ToString())));
+                                                if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                {
+                                                    device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                }
                                             }
-                                            device.FileSystem.FileCopyProgress -= fileCopyProgressAction;
+                                            finally
+                                            {
+                                                device.FileSystem.FileCopyProgress -= fileCopyProgressAction;
+                                            }
                                         }
                                         else
                                         {
@@ -940,12 +962,18 @@ namespace MacIosService
                                                     try
                                                     {
                                                         device.FileSystem.FileCopyProgress += fileCopyProgressAction;
-                                                        device.FileSystem.CopyFileFromDevice(item.Value.ToString(), _savepath);
-                                                        if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                        try
                                                         {
-                                                            device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                            device.FileSystem.CopyFileFromDevice(item.Value.ToString(), _savepath);
+                                                            if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                            {
+                                                                device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                            }
                                                         }
-                                                        device.FileSystem.FileCopyProgress -= fileCopyProgressAction;
+                                                        finally
+                                                        {
+                                                            device.FileSystem.FileCopyProgress -= fileCopyProgressAction;
+                                                        }
                                                     }
                                                     catch (SystemException ex)
                                                     {

@@ -170,9 +170,8 @@ namespace MacIosService
                             NewListen();
                         }
                         // A host service keeps a live client. If one exists and is not offline,
-                        // the new socket is not kept and the callback returns before re-arming, so
-                        // no later accept is started. If the old client is offline, the new socket
-                        // takes over and the failure count restarts.
+                        // the new socket is closed and the accept re-armed. If the old client is
+                        // offline, the new socket takes over and the failure count restarts.
                         if (IsHost)
                         {
                             if (_client != null)
@@ -185,6 +184,8 @@ namespace MacIosService
                                 }
                                 else
                                 {
+                                    sock.Close();
+                                    Listen(flg, flg1);
                                     return;
                                 }
                             }
@@ -344,10 +345,9 @@ namespace MacIosService
                 {
                     try
                     {
-                        _client.SendTimeout = 1000;
-
                         if (_client != null)
                         {
+                            _client.SendTimeout = 1000;
 
                             string SendString = IPhoneConnector.IPhoneConnectionListener.CreatePlistString(_msg);
                             byte[] sendArray = Encoding.UTF8.GetBytes(SendString);
@@ -405,8 +405,7 @@ namespace MacIosService
         {
             try
             {
-                byte[] buffer1 = new byte[8];
-                _client.Receive(buffer1);
+                byte[] buffer1 = ReceiveBody(8);
                 string strBegin = Encoding.Default.GetString(buffer1);
                 if (strBegin != string.Empty)
                 {
@@ -498,7 +497,7 @@ namespace MacIosService
             if (o != null)
             {
                 Dictionary<object, object> dic = o as Dictionary<object, object>;
-                if (dic.ContainsKey("Command"))
+                if (dic != null && dic.ContainsKey("Command"))
                 {
                     if (dic.ContainsKey("Udid") && HastUDID(dic["Udid"].ToString()))
                     {

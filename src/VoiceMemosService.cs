@@ -128,8 +128,14 @@ namespace MacIosService
                                     // system reach the client only while this command's copy is
                                     // running.
                                     device.FileSystem.FileCopyProgress += dd;
-                                    device.FileSystem.CopyFileFromDevice(tempValue.First().Value.ToString(), srcFile);
-                                    device.FileSystem.FileCopyProgress -= dd;
+                                    try
+                                    {
+                                        device.FileSystem.CopyFileFromDevice(tempValue.First().Value.ToString(), srcFile);
+                                    }
+                                    finally
+                                    {
+                                        device.FileSystem.FileCopyProgress -= dd;
+                                    }
                                     (result["pathList"] as List<object>).Add(srcFile);
                                     (result["DBId"] as List<object>).Add(tempValue.First().Key);
                                     continue;
@@ -155,8 +161,14 @@ namespace MacIosService
                                                 (result["pathList"] as List<object>).Add(srcFile);
                                                 (result["DBId"] as List<object>).Add(tempValue.First().Key);
                                                 device.FileSystem.FileCopyProgress += dd;
-                                                device.FileSystem.CopyFileFromDevice(tempValue.First().Value.ToString(), srcFile);
-                                                device.FileSystem.FileCopyProgress -= dd;
+                                                try
+                                                {
+                                                    device.FileSystem.CopyFileFromDevice(tempValue.First().Value.ToString(), srcFile);
+                                                }
+                                                finally
+                                                {
+                                                    device.FileSystem.FileCopyProgress -= dd;
+                                                }
                                             }
                                             catch (SystemException sysErr)
                                             {
@@ -225,9 +237,8 @@ namespace MacIosService
                             Dictionary<Object, Object> objValue3 = new Dictionary<object, object>();
                             objValue3.Add("Command", "DeleteVoiceMemos");
                             objValue3.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                            // The reply carries state "ok" without reading the value returned in
-                            // res.
-                            objValue3.Add("state", "ok");
+                            // The reply carries state "ok" when a recording was removed, else "off".
+                            objValue3.Add("state", res ? "ok" : "off");
                             SendData(objValue3);
                             Close();
                         }
@@ -299,8 +310,10 @@ namespace MacIosService
             {
                 obj.Add("Size", Entry.Size);
             }
-
-            obj.Add("Size", Entry.Sizelength);
+            else
+            {
+                obj.Add("Size", Entry.Sizelength);
+            }
             if (!String.IsNullOrEmpty(Entry.Time))
             {
                 obj.Add("Time", Entry.Time);
@@ -404,7 +417,7 @@ namespace MacIosService
         /// </summary>
         private CommonEnum.Nodes ToNodes(string s)
         {
-            if (s == " Category_Playlist")
+            if (s == "Category_Playlist")
             {
                 return CommonEnum.Nodes.Playlist;
             }

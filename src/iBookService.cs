@@ -696,12 +696,14 @@ namespace MacIosService
                                 _pri1.PreparePlaylists.Clear();
                                 if (_pri1.TransApps.Count > 0)
                                 {
+                                    handl.Set();
                                 }
                                 else if (_pri1.ConvertTracks.Count > 0)
                                 {
                                     // Queued conversions hand over to ConvertMediaFiles, whose
                                     // replies carry the AddTracks command.
                                     this.ConvertMediaFiles(false, "AddTracks");
+                                    handl.Set();
                                 }
                                 else
                                 {
@@ -877,24 +879,30 @@ namespace MacIosService
                                     //要复制本地的路径
                                     string localPath = string.Empty;
                                     device.FileSystem.FileCopyProgress += iproggress;
-                                    long epubFileLength = 0;
-                                    // If the last value parses to a positive length, the first
-                                    // value is the device path and the last is the length;
-                                    // otherwise the roles are swapped. For example, first
-                                    // "/Books/a.epub" with last "2048", and first "2048" with last
-                                    // "/Books/a.epub", both copy /Books/a.epub with length 2048.
-                                    long.TryParse(media1.Last().Value.ToString(), out epubFileLength);
-                                    if (epubFileLength > 0)
+                                    try
                                     {
-                                        localPath = Path.Combine(desPath, key.Key + Path.GetExtension(media1.First().Value.ToString()));
-                                        copyEpub(media1.First().Value.ToString(), localPath, long.Parse(media1.Last().Value.ToString()));
+                                        long epubFileLength = 0;
+                                        // If the last value parses to a positive length, the first
+                                        // value is the device path and the last is the length;
+                                        // otherwise the roles are swapped. For example, first
+                                        // "/Books/a.epub" with last "2048", and first "2048" with last
+                                        // "/Books/a.epub", both copy /Books/a.epub with length 2048.
+                                        long.TryParse(media1.Last().Value.ToString(), out epubFileLength);
+                                        if (epubFileLength > 0)
+                                        {
+                                            localPath = Path.Combine(desPath, key.Key + Path.GetExtension(media1.First().Value.ToString()));
+                                            copyEpub(media1.First().Value.ToString(), localPath, long.Parse(media1.Last().Value.ToString()));
+                                        }
+                                        else
+                                        {
+                                            localPath = Path.Combine(desPath, key.Key + Path.GetExtension(media1.Last().Value.ToString()));
+                                            copyEpub(media1.Last().Value.ToString(), localPath, long.Parse(media1.First().Value.ToString()));
+                                        }
                                     }
-                                    else
+                                    finally
                                     {
-                                        localPath = Path.Combine(desPath, key.Key + Path.GetExtension(media1.Last().Value.ToString()));
-                                        copyEpub(media1.Last().Value.ToString(), localPath, long.Parse(media1.First().Value.ToString()));
+                                        device.FileSystem.FileCopyProgress -= iproggress;
                                     }
-                                    device.FileSystem.FileCopyProgress -= iproggress;
                                     (value["pathList"] as List<object>).Add(localPath);
                                     (value["DBId"] as List<object>).Add(media1.First().Key);
                                 }
@@ -929,15 +937,21 @@ namespace MacIosService
                                                 (value["pathList"] as List<object>).Add(localPath);
                                                 (value["DBId"] as List<object>).Add(media1.First().Key);
                                                 device.FileSystem.FileCopyProgress += iproggress;
-                                                if (epubFileLength > 0)
+                                                try
                                                 {
-                                                    copyEpub(media1.First().Value.ToString(), localPath, long.Parse(media1.Last().Value.ToString()));
+                                                    if (epubFileLength > 0)
+                                                    {
+                                                        copyEpub(media1.First().Value.ToString(), localPath, long.Parse(media1.Last().Value.ToString()));
+                                                    }
+                                                    else
+                                                    {
+                                                        copyEpub(media1.Last().Value.ToString(), localPath, long.Parse(media1.First().Value.ToString()));
+                                                    }
                                                 }
-                                                else
+                                                finally
                                                 {
-                                                    copyEpub(media1.Last().Value.ToString(), localPath, long.Parse(media1.First().Value.ToString()));
+                                                    device.FileSystem.FileCopyProgress -= iproggress;
                                                 }
-                                                device.FileSystem.FileCopyProgress -= iproggress;
                                             }
                                             catch (SystemException ex)
                                             {
@@ -1357,7 +1371,7 @@ namespace MacIosService
         /// </summary>
         private Nodes ToNodes(string s)
         {
-            if (s == " Category_Playlist")
+            if (s == "Category_Playlist")
             {
                 return Nodes.Category_Playlist;
             }
