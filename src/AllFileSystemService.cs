@@ -300,17 +300,19 @@ namespace MacIosService
                                 string strNewFile = objs["NewPath"].ToString();
                                 if (!_iphone.ItemExists(strNewFile))
                                 {
+                                    string state = "ok";
                                     try
                                     {
                                         fileSystem.Rename(strFile, strNewFile);
                                     }
                                     catch (Exception)
                                     {
+                                        state = "off";
                                     }
                                     Dictionary<object, object> ValueObj = new Dictionary<object, object>();
                                     ValueObj.Add("Command", "RenameFile");
                                     ValueObj.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                                    ValueObj.Add("state", "ok");
+                                    ValueObj.Add("state", state);
                                     SendData(ValueObj);
                                     Close();
                                 }

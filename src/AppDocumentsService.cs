@@ -370,17 +370,19 @@ namespace MacIosService
                             {
                                 if (!_iphone.ItemExists(newpath))
                                 {
+                                    string state = "ok";
                                     try
                                     {
                                         fileSystem.Rename(FilePath, newpath);
                                     }
                                     catch (Exception)
                                     {
+                                        state = "off";
                                     }
                                     Dictionary<object, object> objValue1 = new Dictionary<object, object>();
                                     objValue1.Add("Command", "RenameFile");
                                     objValue1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                                    objValue1.Add("state", "ok");
+                                    objValue1.Add("state", state);
                                     SendData(objValue1);
                                     Close();
                                 }
@@ -395,12 +397,22 @@ namespace MacIosService
                                 }
                                 device.iPhoneObject.CloseAppConnection();
                             }
+                            else
+                            {
+                                Dictionary<object, object> objValue1 = new Dictionary<object, object>();
+                                objValue1.Add("Command", "RenameFile");
+                                objValue1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
+                                objValue1.Add("state", "off");
+                                SendData(objValue1);
+                                Close();
+                            }
                         }
                     }
                 }
                 catch (SystemException ex)
                 {
                     LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    device.iPhoneObject.CloseAppConnection();
                     SendErr(ex.Message);
                     Close();
                 }

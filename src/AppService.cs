@@ -269,8 +269,14 @@ namespace MacIosService
                                         SendData(objValuen);
 
                                         aa.TransSingleValueEvent += cb;
-                                        aa.InstallApplication(IPhoneConnector.ArchiveTypeEnum.TypeZip, model, true);
-                                        aa.TransSingleValueEvent -= cb;
+                                        try
+                                        {
+                                            aa.InstallApplication(IPhoneConnector.ArchiveTypeEnum.TypeZip, model, true);
+                                        }
+                                        finally
+                                        {
+                                            aa.TransSingleValueEvent -= cb;
+                                        }
                                     }
                                 }
                             }
@@ -352,9 +358,10 @@ namespace MacIosService
                                             byte[] iconData = aa.GetAppIconData(dbs[i]);
                                             if (iconData != null)
                                             {
-                                                FileStream fp = File.Create(fileName);
-                                                fp.Write(iconData, 0, iconData.Length);
-                                                fp.Close();
+                                                using (FileStream fp = File.Create(fileName))
+                                                {
+                                                    fp.Write(iconData, 0, iconData.Length);
+                                                }
 
                                                 Dictionary<object, object> objValue2 = new Dictionary<object, object>();
                                                 objValue2.Add("Command", "GetTracksArtwork");

@@ -82,7 +82,7 @@ namespace MacIosService
                                     }
                                     catch (Exception)
                                     {
-                                        dicRes.Add("state", "fail");
+                                        dicRes["state"] = "fail";
                                     }
                                 }
                                 else

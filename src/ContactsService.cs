@@ -130,9 +130,10 @@ namespace MacIosService
                                                     // file of the same name, so listing twice into the
                                                     // same folder overwrites the earlier photos.
                                                     string vpath = vImgPath + "/" + AllContacts[i].Key + ".png";
-                                                    FileStream file = new FileStream(vpath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
-                                                    file.Write(AllContacts[i].Image, 0, AllContacts[i].Image.Length);
-                                                    file.Close();
+                                                    using (FileStream file = new FileStream(vpath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                                                    {
+                                                        file.Write(AllContacts[i].Image, 0, AllContacts[i].Image.Length);
+                                                    }
                                                     // The reply carries the path of the saved file, not
                                                     // the image bytes, so the manager reads the photo
                                                     // from disk.
@@ -358,7 +359,7 @@ namespace MacIosService
                                     AddProgress.FileErrorMessageEvent += delegate(string mess, object[] errParms)
                                     {
                                         Dictionary<object, object> Response = new Dictionary<object, object>();
-                                        Response.Add("Command", "AddTracks");
+                                        Response.Add("Command", "SyncSms");
                                         Response.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                         Response.Add("state", "FileError");
                                         Response.Add("msg", "err");
@@ -475,7 +476,7 @@ namespace MacIosService
                                 List<object> EList = new List<object>();
                                 if (EditContacts != null)
                                 {
-                                    List<ContactEntity> vEcts = ConversionObj(EditContacts);
+                                    List<ContactEntity> vEcts = ConversionObj(EditContacts) ?? new List<ContactEntity>();
                                     // Contacts are modified one at a time, each with a new service
                                     // object and a one-item list, so each success can be told
                                     // apart from the others.
@@ -517,7 +518,7 @@ namespace MacIosService
                                 if (DeleteContacts != null)
                                 {
                                     List<object> DeleteContactsList = new List<object>();
-                                    List<ContactEntity> vdentity = ConversionObj(DeleteContacts);
+                                    List<ContactEntity> vdentity = ConversionObj(DeleteContacts) ?? new List<ContactEntity>();
                                     IServiceContact vContact = InformationFactory.CreateServiceContact();
                                     if (vContact != null)
                                     {

@@ -125,6 +125,10 @@ namespace MacIosService
                                                     {
                                                         ServiceList.Add(serivce);
                                                     }
+                                                    else
+                                                    {
+                                                        serivce.Close();
+                                                    }
                                                 }
                                                 else { SendErr("创建服务失败"); }
                                             }

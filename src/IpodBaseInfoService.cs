@@ -279,6 +279,7 @@ namespace MacIosService
                             else {
                                 sendobj.Add("IsPwd", "false");
                                 SendData(sendobj);
+                                Close();
                             }
                         }
                         else if ("GetBatterInfo" == command)

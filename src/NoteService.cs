@@ -126,7 +126,7 @@ namespace MacIosService
                                             objValue2.Add("Command", "AllMedia");
                                             GetTracksObj(objValue2, sourceTracks);
                                             objValue2.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                                            objValue2.Add("state", "AddTracks");
+                                            objValue2.Add("state", "EditTracks");
                                             SendData(objValue2);
                                         }
                                     }

@@ -1158,9 +1158,10 @@ namespace MacIosService
                 if (System.IO.File.Exists(_thumerbfilepath))
                     System.IO.File.Delete(_thumerbfilepath);
                 //写缩略图
-                System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath);
-                _fsstream.Write(content, 0, content.Length);
-                _fsstream.Close();
+                using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath))
+                {
+                    _fsstream.Write(content, 0, content.Length);
+                }
                 // The returned path is what GetThumbnail sends to the client for this source path.
                 return _thumerbfilepath;
             }
@@ -1191,9 +1192,10 @@ namespace MacIosService
                 if (System.IO.File.Exists(_thumerbfilepath))
                     System.IO.File.Delete(_thumerbfilepath);
                 //写缩略图
-                System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath);
-                _fsstream.Write(content, 0, content.Length);
-                _fsstream.Close();
+                using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath))
+                {
+                    _fsstream.Write(content, 0, content.Length);
+                }
                 return _thumerbfilepath;
             }
             catch { }
@@ -1217,9 +1219,10 @@ namespace MacIosService
                 //获取图片的缩略图
                 byte[] content = _photoManager.GetPhotoThumbnailData(photoItemViewModel.FilePath, photoItemViewModel.ThumbnailImageDirectory, false);
                 //写缩略图
-                System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath);
-                _fsstream.Write(content, 0, content.Length);
-                _fsstream.Close();
+                using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath))
+                {
+                    _fsstream.Write(content, 0, content.Length);
+                }
                 return _thumerbfilepath;
             }
             catch { }

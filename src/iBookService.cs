@@ -134,7 +134,7 @@ namespace MacIosService
                                     // FileIsExist is true only when the new byte count is above
                                     // zero, so an entry with size zero is reported to the client
                                     // as missing.
-                                    _objValue.Add("FileIsExist", _sourceTracks[k]._NewfileSize.NewByteCount > 0);
+                                    _objValue.Add("FileIsExist", _sourceTracks[k]._NewfileSize != null && _sourceTracks[k]._NewfileSize.NewByteCount > 0);
                                     if (!string.IsNullOrEmpty(_sourceTracks[k].FilePath))
                                     {
                                         _objValue.Add("FilePath", _sourceTracks[k].FilePath);
@@ -871,8 +871,11 @@ namespace MacIosService
                             {
                                 Dictionary<object, object> media1 = key.Value as Dictionary<object, object>;
                                 // The first candidate target is the destination folder, the key,
-                                // and the extension of the first entry's value.
-                                string hd_path = Path.Combine(desPath, key.Key + Path.GetExtension(media1.First().Value.ToString()));
+                                // and the extension of the device path: the first entry's value,
+                                // or the last one's when the last is not a positive length.
+                                long lastLength;
+                                string devicePath = (long.TryParse(media1.Last().Value.ToString(), out lastLength) && lastLength > 0 ? media1.First() : media1.Last()).Value.ToString();
+                                string hd_path = Path.Combine(desPath, key.Key + Path.GetExtension(devicePath));
 
                                 if (!File.Exists(hd_path))
                                 {
@@ -1528,9 +1531,10 @@ namespace MacIosService
                 }
                 // The file is created fresh, and the whole byte array is written in one call
                 // before the stream is closed.
-                FileStream fs = File.Create(thumbnailPath);
-                fs.Write(data, 0, data.Length);
-                fs.Close();
+                using (FileStream fs = File.Create(thumbnailPath))
+                {
+                    fs.Write(data, 0, data.Length);
+                }
                 return thumbnailPath;
             }
             catch

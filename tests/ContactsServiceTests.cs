@@ -146,7 +146,7 @@ namespace MacIosService.Tests
         {
             Dictionary<object, object> reply = Run("SyncSms", "Path", Path.Combine(_host.Dir, "none.plist")).Last();
             Assert.AreEqual("FileError", reply["state"]);
-            Assert.AreEqual("AddTracks", reply["Command"]);
+            Assert.AreEqual("SyncSms", reply["Command"]);
         }
 
         [Test]
