@@ -114,6 +114,7 @@ namespace MacIosService.Tests
             Assert.IsFalse(File.Exists(Path.Combine(_dev, "Docs", "a.txt")));
             Assert.AreEqual("off", Run("RenameFile", "FilePath", "/Docs/c.txt", "NewPath", "/Docs/Sub").Single()["state"]);
             Assert.IsTrue(File.Exists(Path.Combine(_dev, "Docs", "c.txt")));
+            Assert.AreEqual("off", Run("RenameFile", "FilePath", "/Docs/gone.txt", "NewPath", "/Docs/d.txt").Single()["state"], "missing source");
         }
 
         [Test]

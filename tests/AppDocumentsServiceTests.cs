@@ -83,6 +83,8 @@ namespace MacIosService.Tests
             Assert.AreEqual("ok", Run("RenameFile", "FilePath", "/Documents/note.txt", "NewPath", "/Documents/Drafts/n.txt").Single()["state"]);
             Assert.AreEqual("notes", File.ReadAllText(Path.Combine(_docs, "Drafts", "n.txt")));
             Assert.AreEqual("off", Run("RenameFile", "FilePath", "/Documents/Drafts", "NewPath", "/Documents/Drafts/n.txt").Single()["state"]);
+            Assert.AreEqual("off", Run("RenameFile", "FilePath", "/Documents/gone.txt", "NewPath", "/Documents/g.txt").Single()["state"], "missing source");
+            Assert.AreEqual("off", Run("RenameFile", "AppKey", "com.example.none", "FilePath", "/Documents/Drafts/n.txt", "NewPath", "/Documents/m.txt").Single()["state"], "unknown app");
         }
 
         [Test]

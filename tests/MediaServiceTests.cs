@@ -128,6 +128,13 @@ namespace MacIosService.Tests
             Assert.AreEqual(5, L(record["FileSize"]));
             Assert.AreEqual(L(added["DBId"]), L(record["DBId"]));
             Assert.AreEqual("music", File.ReadAllText(Local((string)record["FilePath"])));
+
+            // A file that needs converting still ends the request.
+            string flac = Path.Combine(_host.Dir, "Live.flac");
+            File.WriteAllText(flac, "lossless");
+            Client c = _host.OpenService(Udid, "MediaService");
+            c.Send(Client.Message("AddTracks", Udid, "nodes", "Category_Music", "path", new object[] { flac }));
+            Assert.Throws<EndOfStreamException>(() => { while (true) c.Receive(); });
         }
 
         [Test]
@@ -198,14 +205,19 @@ namespace MacIosService.Tests
         {
             Dictionary<object, object> hidden = Track(12, "Hidden", "/iTunes_Control/Music/F01/B.mp3", "xy");
             hidden["IsShow"] = false;
-            Write(TracksFile, new[] { Track(11, "Song", "/iTunes_Control/Music/F00/A.mp3", "abcd"), hidden });
+            Dictionary<object, object> song = Track(11, "Song", "/iTunes_Control/Music/F00/A.mp3", "abcd");
+            song["ArtworkPath"] = "/iTunes_Control/Artwork/a.jpg";
+            song["ArtworkList"] = new object[] { new Dictionary<object, object> { { "FormatType", "320389912" }, { "FilePath", "/iTunes_Control/Artwork/a.jpg" } } };
+            Write(TracksFile, new[] { song, hidden });
             Write(PlaylistsFile, new[] { Playlist(7, "Mix", 11, 12), Playlist(8, "Empty") });
             Dictionary<object, object> reply = Run("GetPlaylist", "ArtworkPath", _host.Dir).Single();
             List<Dictionary<object, object>> lists = ((object[])reply["Playlist"]).Cast<Dictionary<object, object>>().ToList();
             CollectionAssert.AreEqual(new[] { "Mix", "Empty" }, lists.Select(p => p["Name"]));
             Assert.AreEqual(7, L(lists[0]["Id"]));
             Assert.AreEqual(true, lists[0]["IsUserDefinedPlaylist"]);
-            Assert.AreEqual("Song", ((Dictionary<object, object>)((object[])lists[0]["Trackslist"]).Single())["Title"]);
+            Dictionary<object, object> shown = (Dictionary<object, object>)((object[])lists[0]["Trackslist"]).Single();
+            Assert.AreEqual("Song", shown["Title"]);
+            Assert.AreEqual("a.jpg", shown["ArtworkPath"]);
             Assert.IsEmpty((object[])lists[1]["Trackslist"]);
         }
 
@@ -280,9 +292,12 @@ namespace MacIosService.Tests
         {
             Write("/Recordings/Recordings.plist", new[]
             {
-                new Dictionary<object, object> { { "Name", "Memo 1" }, { "Path", "/Recordings/1.m4a" }, { "Z_PK", 3 }, { "Sizelength", 10 }, { "Timelength", 4.5 } }
+                new Dictionary<object, object> { { "Name", "Memo 1" }, { "Path", "/Recordings/1.m4a" }, { "Z_PK", 3 }, { "Sizelength", 10 }, { "Timelength", 4.5 } },
+                new Dictionary<object, object> { { "Name", "Memo 2" }, { "Path", "/Recordings/2.m4a" }, { "Z_PK", 4 }, { "Size", "2 KB" } }
             });
-            Dictionary<object, object> memo = (Dictionary<object, object>)((object[])Run("GetVoiceMemos").Single()["VoiceMemos"]).Single();
+            object[] memos = (object[])Run("GetVoiceMemos").Single()["VoiceMemos"];
+            Assert.AreEqual("2 KB", ((Dictionary<object, object>)memos[1])["Size"]);
+            Dictionary<object, object> memo = (Dictionary<object, object>)memos[0];
             Assert.AreEqual("Memo 1", memo["Name"]);
             Assert.AreEqual(3, L(memo["Z_PK"]));
             Assert.AreEqual(10, L(memo["Size"]));

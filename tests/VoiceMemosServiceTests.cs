@@ -157,6 +157,8 @@ namespace MacIosService.Tests
             Assert.IsFalse(File.Exists(Local("/Recordings/1.m4a")));
             Assert.IsTrue(File.Exists(Local("/Recordings/2.m4a")));
             CollectionAssert.AreEqual(new[] { 4L }, ReadList().Select(r => L(r["Z_PK"])));
+            Assert.AreEqual("off", Run("DeleteVoiceMemos", "nodes", "Category_VoiceMemos",
+                "dbidlist", new object[] { "3" }, "pathlist", new object[] { "/Recordings/1.m4a" }).Single()["state"], "already deleted");
         }
 
         [Test]

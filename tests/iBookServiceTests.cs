@@ -259,6 +259,12 @@ namespace MacIosService.Tests
             {
                 CollectionAssert.AreEqual(new[] { "mimetype", "OEBPS/c1.xhtml" }, zip.Entries.Select(e => e.FullName));
             }
+
+            // An entry may give the size first; the existing file is still kept.
+            source = new Dictionary<object, object> { { "Paper", new Dictionary<object, object> { { "Size", "4" }, { "22", "/Books/B.pdf" } } } };
+            ok = Run("ExportTracks", "source", source, "destination", target).Last();
+            CollectionAssert.AreEqual(new[] { Path.Combine(target, "Paper(1).pdf") }, (object[])ok["pathList"]);
+            Assert.AreEqual("old", File.ReadAllText(Path.Combine(target, "Paper.pdf")));
         }
 
         [Test]
