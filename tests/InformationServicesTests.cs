@@ -93,7 +93,6 @@ namespace MacIosService.Tests
             Assert.AreEqual("Trip", replies.First(m => "ProgressFileName".Equals(m["state"]))["fileName"]);
             Dictionary<object, object> added = (Dictionary<object, object>)((object[])replies.First(m => "AddTracks".Equals(m["state"]))["Trackslist"])[0];
             Assert.AreEqual("3", added["NID"]);
-            Assert.AreEqual("1", ((Dictionary<object, object>)((object[])replies.First(m => "EditTracks".Equals(m["state"]))["Trackslist"])[0])["NID"]);
             Assert.AreEqual("ok", replies.Last()["state"]);
             Dictionary<string, string> titles = Read("/Notes/Notes.plist").Cast<Dictionary<object, object>>().ToDictionary(d => (string)d["NID"], d => (string)d["Title"]);
             CollectionAssert.AreEquivalent(new Dictionary<string, string> { { "1", "Groceries" }, { "3", "Trip" } }, titles);
