@@ -1,6 +1,6 @@
 // Stand-in for the maker's sync engine (VelraLixClass.Transfer.MediaTrans.AirSync): the device is a folder, so a
-// "sync" works on its files at once. Each service's issue adds the constructor and members it calls in its own
-// partial file beside this one; this part holds the passcode check that IpodBaseInfoService uses.
+// "sync" works on its files at once. The constructor and members each service calls lie in partial files beside
+// this one; this part holds the passcode check that IpodBaseInfoService uses.
 using System;
 using VelraLixClass.Transfer.MediaTrans.AbstractProgress;
 
@@ -51,7 +51,7 @@ namespace VelraLixClass.Transfer.MediaTrans
             }
         }
 
-        /// <summary>The transfer itself, in the issue's partial file that has it (stubs/MediaTransfer.cs for tracks).</summary>
+        /// <summary>The transfer itself, in the partial file stubs/MediaTransfer.cs.</summary>
         partial void Transfer();
     }
 }

@@ -190,7 +190,7 @@ namespace VelraLixClass.Parsers.Information.Interface
 
 namespace VelraLixClass.Parsers.Information.Factory
 {
-    /// <summary>Makes the information services; other issues add theirs in their own partial files.</summary>
+    /// <summary>Makes the information services; the other services lie in partial files beside this one.</summary>
     public static partial class InformationFactory
     {
         public static IServiceContact CreateServiceContact() { return new Service_Contact(); }

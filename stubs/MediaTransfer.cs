@@ -328,7 +328,7 @@ namespace VelraLix.Transfer.PrepareData
             PreparePlaylists.Clear();
         }
 
-        /// <summary>Takes a file of a category other issues sort (photos: stubs/AllMedia.cs).</summary>
+        /// <summary>Takes a file of a category sorted elsewhere (photos: stubs/AllMedia.cs).</summary>
         partial void SortPhoto(string path, ref bool taken);
 
         private void Sort(string path, string artwork)

@@ -1,5 +1,5 @@
-// Stand-in for the maker's device library (VelraLixClass): types that several services share. Each service's
-// issue adds the members it calls in its own partial file beside this one (e.g. Track.Media.cs).
+// Stand-in for the maker's device library (VelraLixClass): types that several services share. The members
+// that each service calls lie in partial files beside this one (e.g. Track.Media.cs).
 // Every collection is a list of records kept as an XML property list (an array of dicts) at a device path
 // in the device folder, read and written through DeviceStore.
 using System.Collections.Generic;

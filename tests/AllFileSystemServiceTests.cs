@@ -6,7 +6,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>AllFileSystemService on the device's file system, the device folder (issue 6).</summary>
+    /// <summary>AllFileSystemService on the device's file system, the device folder.</summary>
     [TestFixture]
     public class AllFileSystemServiceTests
     {

@@ -8,7 +8,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>One-request syncs of a category through AllMediaService (issue 10).</summary>
+    /// <summary>One-request syncs of a category through AllMediaService.</summary>
     [TestFixture]
     public class AllMediaServiceTests
     {

@@ -6,7 +6,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>AppDocumentsService inside one installed app's container, Applications/AppKey/ (issue 6).</summary>
+    /// <summary>AppDocumentsService inside one installed app's container, Applications/AppKey/.</summary>
     [TestFixture]
     public class AppDocumentsServiceTests
     {

@@ -8,7 +8,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>AppService: the device's apps, iTunes_Control/iTunes/Apps.plist and Applications/AppKey/ (issue 7).</summary>
+    /// <summary>AppService: the device's apps, iTunes_Control/iTunes/Apps.plist and Applications/AppKey/.</summary>
     [TestFixture]
     public class AppServiceTests
     {

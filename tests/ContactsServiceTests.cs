@@ -7,7 +7,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>Contacts and groups through ContactsService (issue 12): AddressBook/Contacts.plist.</summary>
+    /// <summary>Contacts and groups through ContactsService: AddressBook/Contacts.plist.</summary>
     [TestFixture]
     public class ContactsServiceTests
     {

@@ -5,7 +5,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>Device information, device settings and backup (issue 5).</summary>
+    /// <summary>Device information, device settings and backup.</summary>
     [TestFixture]
     public class DeviceServicesTests
     {

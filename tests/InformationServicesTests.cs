@@ -7,7 +7,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>Notes, calendar events and bookmarks through NoteService, CalendarService and BookmarkService (issue 13).</summary>
+    /// <summary>Notes, calendar events and bookmarks through NoteService, CalendarService and BookmarkService.</summary>
     [TestFixture]
     public class InformationServicesTests
     {

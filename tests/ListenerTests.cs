@@ -4,7 +4,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>The device listener and the per-device CreateService (issue 4).</summary>
+    /// <summary>The device listener and the per-device CreateService.</summary>
     [TestFixture]
     public class ListenerTests
     {

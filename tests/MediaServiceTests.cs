@@ -7,7 +7,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>Music, videos, playlists, ringtones and voice memos through MediaService (issue 8).</summary>
+    /// <summary>Music, videos, playlists, ringtones and voice memos through MediaService.</summary>
     [TestFixture]
     public class MediaServiceTests
     {

@@ -7,7 +7,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>Albums and photos through PhotoService (issue 11).</summary>
+    /// <summary>Albums and photos through PhotoService.</summary>
     [TestFixture]
     public class PhotoServiceTests
     {

@@ -7,7 +7,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>Voice memos through VoiceMemosService (issue 10): Recordings/Recordings.plist and Recordings/.</summary>
+    /// <summary>Voice memos through VoiceMemosService: Recordings/Recordings.plist and Recordings/.</summary>
     [TestFixture]
     public class VoiceMemosServiceTests
     {

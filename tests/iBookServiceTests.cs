@@ -8,7 +8,7 @@ using NUnit.Framework;
 
 namespace MacIosService.Tests
 {
-    /// <summary>Books and audiobooks through iBookService (issue 9).</summary>
+    /// <summary>Books and audiobooks through iBookService.</summary>
     [TestFixture]
     public class iBookServiceTests
     {
