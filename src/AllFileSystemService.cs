@@ -23,7 +23,7 @@ namespace MacIosService
             _iphone = fileSystem.GetProvider() as IPhone;
         }
 
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             lock (this)
             {
@@ -34,7 +34,7 @@ namespace MacIosService
                     Dictionary<object, object> objs = value as Dictionary<object, object>;
                     if (objs != null)
                     {
-                        if (HastCommand(objs))
+                        if (HasCommand(objs))
                         {
                             string command = objs["Command"].ToString();
                             
@@ -332,7 +332,7 @@ namespace MacIosService
                 }
                 catch (SystemException sysex)
                 {
-                    LogMessager.WriteDebug("RendMessge" + sysex.Message);
+                    LogMessager.WriteDebug("ReadMessage" + sysex.Message);
                     SendErr(sysex.Message);
                     Close();
                 }

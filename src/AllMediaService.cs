@@ -196,7 +196,7 @@ namespace MacIosService
             }
             return CommonEnum.Nodes.Category_Calendar;
         }
-      public  override void RendMessge()
+      public  override void ReadMessage()
         {
             lock (this)
             {
@@ -205,7 +205,7 @@ namespace MacIosService
                     Dictionary<object, object> dic = Receive() as Dictionary<object, object>;
                     if (dic != null)
                     {
-                        if (this.HastCommand(dic))
+                        if (this.HasCommand(dic))
                         {
                             string command = dic["Command"].ToString();
                             if (command == "AllMedia")
@@ -850,7 +850,7 @@ namespace MacIosService
                 }
                 catch (SystemException ec)
                 {
-                    VelraLixTools.SysLog.LogMessager.WriteDebug("RendMessge" + ec.Message);
+                    VelraLixTools.SysLog.LogMessager.WriteDebug("ReadMessage" + ec.Message);
                     SendErr(ec.Message);
                     Close();
                 }

@@ -30,13 +30,13 @@ namespace MacIosService
             }
         }
 
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             lock (this)
                 try
                 {
                     var objValue = Receive() as Dictionary<object, object>;
-                    if (objValue != null && HastCommand(objValue))
+                    if (objValue != null && HasCommand(objValue))
                     {
                         var command = objValue["Command"].ToString();
                         var appKey = objValue["AppKey"].ToString();
@@ -411,7 +411,7 @@ namespace MacIosService
                 }
                 catch (SystemException ex)
                 {
-                    LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    LogMessager.WriteDebug("ReadMessage" + ex.Message);
                     device.iPhoneObject.CloseAppConnection();
                     SendErr(ex.Message);
                     Close();

@@ -19,7 +19,7 @@ namespace MacIosService
 {
     /// <summary>
     /// Request handler built on ServiceBase. It relies on the inherited Receive, SendData, SendErr,
-    /// Close, HastCommand and device members for transport and for the connected device.
+    /// Close, HasCommand and device members for transport and for the connected device.
     /// </summary>
     public class AppService : ServiceBase
     {
@@ -37,10 +37,10 @@ namespace MacIosService
         /// <summary>
         /// Reads one message and dispatches it. Locking on the instance makes concurrent calls on
         /// the same service run one after another. A message that is not a Dictionary&lt;object,
-        /// object&gt;, that fails HastCommand, or whose command matches no branch gets no reply and
+        /// object&gt;, that fails HasCommand, or whose command matches no branch gets no reply and
         /// leaves the connection open.
         /// </summary>
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             lock (this)
             {
@@ -49,7 +49,7 @@ namespace MacIosService
                     // The "as" cast yields null for any other payload type, so such a message is
                     // ignored rather than raising an exception.
                     var value = Receive() as Dictionary<object, object>;
-                    if (value != null && HastCommand(value))
+                    if (value != null && HasCommand(value))
                     {
                         // Commands are matched by exact, case-sensitive string comparison.
                         var cm = value["Command"].ToString();
@@ -395,7 +395,7 @@ namespace MacIosService
                 {
                     // Any SystemException from any branch ends here: it is logged, sent to the
                     // client as an error and followed by Close.
-                    VelraLixTools.SysLog.LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    VelraLixTools.SysLog.LogMessager.WriteDebug("ReadMessage" + ex.Message);
                     SendErr(ex.Message);
                     Close();
                 }

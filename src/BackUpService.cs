@@ -11,7 +11,7 @@ namespace MacIosService
         public BackUpService()
         {
         }
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             lock (this)
             {
@@ -20,7 +20,7 @@ namespace MacIosService
                     Dictionary<object, object> dic = Receive() as Dictionary<object, object>;
                     if (dic != null)
                     {
-                        if (HastCommand(dic))
+                        if (HasCommand(dic))
                         {
                             string command = dic["Command"].ToString();
 
@@ -115,7 +115,7 @@ namespace MacIosService
                 }
                 catch (SystemException e)
                 {
-                    LogMessager.WriteDebug("RendMessge" + e.Message);
+                    LogMessager.WriteDebug("ReadMessage" + e.Message);
                     SendErr(e.Message);
                     Close();
                 }

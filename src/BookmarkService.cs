@@ -16,7 +16,7 @@ namespace MacIosService
 		{
 
 		}
-		public override void RendMessge()
+		public override void ReadMessage()
 		{
 			lock (this)
 			{
@@ -27,7 +27,7 @@ namespace MacIosService
 					Dictionary<object, object> jsonMsg = revInfo as Dictionary<object, object>;
 					if (jsonMsg != null)
 					{
-						if (HastCommand(jsonMsg))
+						if (HasCommand(jsonMsg))
 						{
 							string command = jsonMsg["Command"].ToString();
 							if (command == "GetBookmark")
@@ -162,7 +162,7 @@ namespace MacIosService
 				}
 				catch (SystemException sysex)
 				{
-					LogMessager.WriteDebug("RendMessge" + sysex.Message);
+					LogMessager.WriteDebug("ReadMessage" + sysex.Message);
 					SendErr(sysex.Message);
 					Close();
 				}

@@ -1,5 +1,5 @@
 /*
- * Answers one request per RendMessge call from a desktop manager about the contacts on a connected
+ * Answers one request per ReadMessage call from a desktop manager about the contacts on a connected
  * iPhone. The request is a dictionary whose Command entry selects one task: listing contacts and
  * groups; adding, updating or deleting groups; adding, editing or deleting contacts; or a two-step
  * sync from a file. ConversionObj, ConversionGrobj and the To* readers turn incoming contact and
@@ -30,7 +30,7 @@ using System.Threading;
 namespace MacIosService
 {
     /// <summary>
-    /// Handles every contact command inside RendMessge; the other members only convert between
+    /// Handles every contact command inside ReadMessage; the other members only convert between
     /// request or reply dictionaries and the contact entity types, and keep no state of their own
     /// between calls.
     /// </summary>
@@ -44,9 +44,9 @@ namespace MacIosService
         /// <summary>
         /// 响应命令
         /// </summary>
-        public override void RendMessge()
+        public override void ReadMessage()
         {
-            // Locking the instance makes a second RendMessge call on the same service wait until
+            // Locking the instance makes a second ReadMessage call on the same service wait until
             // this one is finished, and that includes the whole blocking wait of a SyncSms run.
             lock (this)
             {
@@ -57,10 +57,10 @@ namespace MacIosService
                     Dictionary<object, object> Request = Receive() as Dictionary<object, object>;//read
                     if (Request != null)//0
                     {
-                        // When HastCommand returns false nothing is sent and Close is not called,
+                        // When HasCommand returns false nothing is sent and Close is not called,
                         // and the same holds for a Command value that matches none of the branches
                         // below.
-                        if (this.HastCommand(Request))//1
+                        if (this.HasCommand(Request))//1
                         {
                             string vCmd = Request["Command"].ToString();//2
                             // Commands are matched by exact, case-sensitive string comparison, so
@@ -311,8 +311,8 @@ namespace MacIosService
                             }
                             else if ("SyncSms".Equals(vCmd))
                             {
-                                // clo is cleared before either sync step starts.
-                                clo = false;
+                                // Closable is cleared before either sync step starts.
+                                Closable = false;
                                 // The request thread waits on this event until the second sync
                                 // step reports either success or a file error.
                                 ManualResetEvent waitHandle = new ManualResetEvent(false);
@@ -558,7 +558,7 @@ namespace MacIosService
                     // SystemException covers the casts, missing keys, null references and file
                     // errors raised above; the message is logged, sent back as the error text, and
                     // the connection is closed.
-                    LogMessager.WriteDebug("RendMessge" + e.Message);
+                    LogMessager.WriteDebug("ReadMessage" + e.Message);
                     this.SendErr(e.Message);
                     this.Close();
                 }
@@ -596,7 +596,7 @@ namespace MacIosService
                 {
                     GroupInfo gobj = new GroupInfo();
                     // Each element must be a dictionary, and members, when present, an object
-                    // array; otherwise a null reference is raised, which RendMessge catches.
+                    // array; otherwise a null reference is raised, which ReadMessage catches.
                     Dictionary<object, object> gdic = list[i] as Dictionary<object, object>;
                     if (gdic.ContainsKey("GroupId"))
                         gobj.GroupId = gdic["GroupId"].ToString();
@@ -622,7 +622,7 @@ namespace MacIosService
 
         /// <summary>
         /// Turns entities into reply dictionaries with the same field rules as the listing in
-        /// RendMessge, except that the photo is the ImagePath string and CID is included. The
+        /// ReadMessage, except that the photo is the ImagePath string and CID is included. The
         /// result is a List&lt;object&gt;, empty for an empty input.
         /// </summary>
         private object ConversionContactsbj(List<ContactEntity> AllContacts)

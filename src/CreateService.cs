@@ -40,12 +40,12 @@ namespace MacIosService
                     {
                         Dictionary<object, object> sendobj = new Dictionary<object, object>();
                         sendobj.Add("Command", "ShakeHands");
-                        bool falg = SendData(sendobj);
-                        if (!falg) {
-                            Ofcount++;
-                            Isoffice = true;
+                        bool sent = SendData(sendobj);
+                        if (!sent) {
+                            OfflineCount++;
+                            IsOffline = true;
                         }
-                        if (Ofcount >= 5)
+                        if (OfflineCount >= 5)
                         {
                             if (NotClient != null) {
                                 NotClient();
@@ -68,21 +68,21 @@ namespace MacIosService
         /// <summary>
         /// 处理客户端消息
         /// </summary>
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             //与客户端握手
             StartShakeHands();
 
-            while (!Isoffice)
+            while (!IsOffline)
             {
-                lock (redobj)
+                lock (ReadObj)
                 {
                     try
                     {
                         Dictionary<object, object> receiveobj = Receive() as Dictionary<object, object>;
                         if (receiveobj != null)
                         {
-                            if (HastCommand(receiveobj))
+                            if (HasCommand(receiveobj))
                             {
                                 string command = receiveobj["Command"].ToString();
                                 if ("CreateService" == command)
@@ -95,15 +95,15 @@ namespace MacIosService
                                         {
                                             if (receiveobj.ContainsKey("ServiceName"))
                                             {
-                                                Assembly assme = Assembly.GetExecutingAssembly();
-                                                ServiceBase serivce = assme.CreateInstance("MacIosService" + "." + receiveobj["ServiceName"].ToString()) as ServiceBase;
-                                                if (serivce != null)
+                                                Assembly assembly = Assembly.GetExecutingAssembly();
+                                                ServiceBase service = assembly.CreateInstance("MacIosService" + "." + receiveobj["ServiceName"].ToString()) as ServiceBase;
+                                                if (service != null)
                                                 {
-                                                    serivce.RendYes = new Action(() =>
+                                                    service.ReadDone = new Action(() =>
                                                     {
-                                                        ServiceList.Remove(serivce);
-                                                        serivce.Close();
-                                                        serivce = null;
+                                                        ServiceList.Remove(service);
+                                                        service.Close();
+                                                        service = null;
                                                     });
                                                     long tick = DateTime.Now.Ticks;
                                                     Random ran = new Random(((int)(tick & 0xffffffffL)) | ((int)(tick >> 32)));
@@ -111,23 +111,23 @@ namespace MacIosService
                                                     do
                                                     {
                                                         port = ran.Next(200, 60000);
-                                                    } while (!serivce.CreateService(port));
+                                                    } while (!service.CreateService(port));
                                                     
-                                                    serivce.Name = receiveobj["ServiceName"].ToString();
-                                                    serivce.device = this.device;
+                                                    service.Name = receiveobj["ServiceName"].ToString();
+                                                    service.device = this.device;
                                                     Dictionary<object, object> sendobj = new Dictionary<object, object>();
                                                     sendobj.Add("Command", "CreateService");
                                                     sendobj.Add("ServiceName", receiveobj["ServiceName"].ToString());
                                                     sendobj.Add("Udid", udid);
                                                     sendobj.Add("port", port.ToString());
-                                                    serivce.Listen(true, false);
+                                                    service.Listen(true, false);
                                                     if (SendData(sendobj))
                                                     {
-                                                        ServiceList.Add(serivce);
+                                                        ServiceList.Add(service);
                                                     }
                                                     else
                                                     {
-                                                        serivce.Close();
+                                                        service.Close();
                                                     }
                                                 }
                                                 else { SendErr("创建服务失败"); }
@@ -164,7 +164,7 @@ namespace MacIosService
             }
             for (int i = 0; i < ServiceList.Count; i++)
             {
-                if (ServiceList[i] != null && ServiceList[i].clo)
+                if (ServiceList[i] != null && ServiceList[i].Closable)
                 {
                     ServiceList[i].Close(); 
                 }

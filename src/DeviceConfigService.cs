@@ -24,14 +24,14 @@ namespace MacIosService
         public DeviceConfigService()
         {
         }
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             lock (this)
             {
                 try
                 {
                     Dictionary<object, object> dic = Receive() as Dictionary<object, object>;
-                    if (dic != null && HastCommand(dic))
+                    if (dic != null && HasCommand(dic))
                     {
                         string command = dic["Command"].ToString();
                         if (command == "SetDeviceName")
@@ -166,7 +166,7 @@ namespace MacIosService
                 }
                 catch (SystemException e)
                 {
-                    LogMessager.WriteDebug("RendMessge" + e.Message);
+                    LogMessager.WriteDebug("ReadMessage" + e.Message);
                     SendErr(e.Message);
                     Close();
                 }

@@ -32,7 +32,7 @@ namespace MacIosService
         {
            
         }
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             lock (this)
             {
@@ -40,7 +40,7 @@ namespace MacIosService
                 try
                 {
                     Dictionary<object, object> receiveobj = Receive() as Dictionary<object, object>;
-                    if (receiveobj != null && HastCommand(receiveobj))
+                    if (receiveobj != null && HasCommand(receiveobj))
                     {
                         string command = receiveobj["Command"].ToString();
                         if ("GetBaseInfo" == command)//获取设备当前连接的设备信息
@@ -320,7 +320,7 @@ namespace MacIosService
                 }
                 catch (SystemException ex)
                 {
-                    LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    LogMessager.WriteDebug("ReadMessage" + ex.Message);
                     SendErr(ex.Message);
                     Close();
                 }

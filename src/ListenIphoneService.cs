@@ -2,7 +2,7 @@
  * Tracks iOS devices reported by the device-connection layer and relays their state to one desktop
  * client over this service's loopback socket. Connect, load-finished, failed-to-connect and
  * disconnect events each try to send IpodAdd, devicepwd or IpodDelete at once, and per-device
- * dictionaries record what still has to be sent. When a client is accepted, RendMessge replays the
+ * dictionaries record what still has to be sent. When a client is accepted, ReadMessage replays the
  * pending deletions, pass notices and start notices. For each loaded device it then opens a
  * CreateService on a random loopback port and reports that port. A sixty-second ShakeHands timer
  * watches the client and raises NotClient after five failed sends.
@@ -34,7 +34,7 @@ namespace MacIosService
         /// <summary>
         /// Udids of devices that need a passcode, mapped to whether the client has been told.
         /// </summary>
-        private Dictionary<string,Boolean> passLisst=new Dictionary<string,bool>();
+        private Dictionary<string,Boolean> passList=new Dictionary<string,bool>();
         /// <summary>
         /// The CreateService for each udid, closed and removed when that device disconnects.
         /// </summary>
@@ -50,10 +50,10 @@ namespace MacIosService
         /// start notice went out. Disconnect handling maps serial numbers back to udids through
         /// this list.
         /// </summary>
-        private Dictionary<string, DeviceBaseInfo> DeivceBaselist = new Dictionary<string, DeviceBaseInfo>();
+        private Dictionary<string, DeviceBaseInfo> DeviceBaseList = new Dictionary<string, DeviceBaseInfo>();
 
         //离线设备列表
-        private Dictionary<string, Boolean> DeleteDeivceList = new Dictionary<string, bool>();
+        private Dictionary<string, Boolean> DeleteDeviceList = new Dictionary<string, bool>();
         /// <summary>
         /// Installs the NewListen hook, which runs before a new socket replaces _client. It pings
         /// the current client with ShakeHands and marks the service offline if the socket fails, so
@@ -69,9 +69,9 @@ namespace MacIosService
                     {
                         Dictionary<object, object> dic = new Dictionary<object, object>();
                         dic.Add("Command", "ShakeHands");
-                        if(SendDataRenad(dic)=="sendnot")
+                        if(SendDataRead(dic)=="sendnot")
                         {
-                            Isoffice = true;
+                            IsOffline = true;
                         }
                     }
                 }
@@ -102,7 +102,7 @@ namespace MacIosService
             _conn.OnIPodCreatedFinished += new CIPodConnect.IPodCreatedFinishedEventHander(OnIpodFinished);
             IPhoneConnector.IPhoneConnectionListener.FailToConnect += new IPhoneConnector.IPhoneConnectionListener.FailToConnectHandler(OnFailToConnect);
 
-            IPhoneConnector.IPhoneConnectionListener.OpenServiceFaildEvent += new IPhoneConnector.IPhoneConnectionListener.OpenServiceFaildHandler(OnOpenServiceFaild);
+            IPhoneConnector.IPhoneConnectionListener.OpenServiceFaildEvent += new IPhoneConnector.IPhoneConnectionListener.OpenServiceFaildHandler(OnOpenServiceFailed);
            
             _conn.ListenForDeviceChanges(IntPtr.Zero);
 
@@ -122,15 +122,15 @@ namespace MacIosService
             try
             {
                 // An empty udid is ignored. Otherwise the udid is recorded as not yet told, so
-                // RendMessge sends an IpodAdd pass for it to a later client if the devicepwd
+                // ReadMessage sends an IpodAdd pass for it to a later client if the devicepwd
                 // notice below cannot be sent now.
                 if (udid != string.Empty)
                 {
                   Dictionary<object, object> dic = new Dictionary<object, object>();
-                    lock (passLisst)
-                    if (!passLisst.ContainsKey(udid))
+                    lock (passList)
+                    if (!passList.ContainsKey(udid))
                     {
-                    passLisst.Add(udid, false);
+                    passList.Add(udid, false);
                     }
                     dic.Add("Command", "devicepwd");
                     if (errMsg != null) 
@@ -144,7 +144,7 @@ namespace MacIosService
                     {
                         if (SendData(dic))
                         {
-                            lock (passLisst) passLisst[udid] = true;
+                            lock (passList) passList[udid] = true;
                         }
                     }
                 }
@@ -156,12 +156,12 @@ namespace MacIosService
                  
             }
         }
-        public void OnOpenServiceFaild()
+        public void OnOpenServiceFailed()
         {
 
         }
         //某个客户端连接完成
-        public void StartClientMessge()
+        public void StartClientMessage()
         {
 
         }
@@ -183,20 +183,20 @@ namespace MacIosService
 
                         Dictionary<object, object> dic = new Dictionary<object, object>();
                         dic.Add("Command", "ShakeHands");
-                        Boolean fg = SendData(dic);
+                        Boolean sent = SendData(dic);
 
 
-                        // Once Isoffice is set, SendData refuses without writing, so every later
-                        // tick also fails and adds to Ofcount; successful ticks do not lower the
+                        // Once IsOffline is set, SendData refuses without writing, so every later
+                        // tick also fails and adds to OfflineCount; successful ticks do not lower the
                         // count.
-                        if (!fg)
-                        { Ofcount++;
-                        Isoffice = true;
+                        if (!sent)
+                        { OfflineCount++;
+                        IsOffline = true;
 
                         }
                         // At five failures, NotClient is raised and the timer stops; the next
-                        // RendMessge call restarts it through StartShakeHands.
-                        if (Ofcount >= 5)
+                        // ReadMessage call restarts it through StartShakeHands.
+                        if (OfflineCount >= 5)
                         {
                             //发送握手超时
                             if (NotClient != null)
@@ -217,7 +217,7 @@ namespace MacIosService
         }
 
         //消息发送
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             // Runs for each accepted client and starts the heartbeat. If the client is not
             // offline, it then sends, in this order, the pending IpodDelete notices, the IpodAdd
@@ -226,19 +226,19 @@ namespace MacIosService
             // reported to the client with SendErr.
             try
             {
-                LogMessager.WriteDebug("RendMessge() ========> start");
+                LogMessager.WriteDebug("ReadMessage() ========> start");
                 StartShakeHands();
 
-                if (!this.Isoffice)
+                if (!this.IsOffline)
                 {
-                    lock (DeleteDeivceList)
+                    lock (DeleteDeviceList)
                     {
                         //发送离线的设备列表
-                        if (this.DeleteDeivceList.Count > 0)
+                        if (this.DeleteDeviceList.Count > 0)
                         {
                             // Iterates over a copy because the loop writes back into
-                            // DeleteDeivceList, which would break enumeration of the original.
-                            foreach (KeyValuePair<string, Boolean> item in DeleteDeivceList.ToList())
+                            // DeleteDeviceList, which would break enumeration of the original.
+                            foreach (KeyValuePair<string, Boolean> item in DeleteDeviceList.ToList())
                             {
                                 if (!item.Value)
                                 {
@@ -247,10 +247,10 @@ namespace MacIosService
                                     dic.Add("Udid", item.Key);
                                     if (_client != null)
                                     {
-                                        LogMessager.WriteDebug("RendMessge() ========> IpodDelete");
+                                        LogMessager.WriteDebug("ReadMessage() ========> IpodDelete");
                                         if (SendData(dic))
                                         {
-                                            this.DeleteDeivceList[item.Key] = true;
+                                            this.DeleteDeviceList[item.Key] = true;
                                         }
 
                                     }
@@ -259,35 +259,34 @@ namespace MacIosService
                         }
 
                         // Entries whose notice was written are dropped; the others wait for the next client.
-                        foreach (string key in DeleteDeivceList.Where(d => d.Value).Select(d => d.Key).ToList()) DeleteDeivceList.Remove(key);
+                        foreach (string key in DeleteDeviceList.Where(d => d.Value).Select(d => d.Key).ToList()) DeleteDeviceList.Remove(key);
 
                         //发送过滤已经发送过的设备
                         List<string> removelist = null;
-                        if (this.passLisst.Count > 0)
+                        if (this.passList.Count > 0)
                         {
                             // Successful keys are collected and flagged after the loop, because
-                            // assigning into passLisst while enumerating it throws
+                            // assigning into passList while enumerating it throws
                             // InvalidOperationException.
-                            lock (passLisst)
-                            foreach (KeyValuePair<string, Boolean> item1 in passLisst)
+                            lock (passList)
+                            foreach (KeyValuePair<string, Boolean> item in passList)
                             {
-                                if (!item1.Value)
+                                if (!item.Value)
                                 {
 
-                                    Boolean s = this.passLisst[item1.Key];
                                     //发送过滤
                                     Dictionary<object, object> dic = new Dictionary<object, object>();
-                                    dic.Add("State", "pass"); dic.Add("Command", "IpodAdd"); dic.Add("Udid", item1.Key);
+                                    dic.Add("State", "pass"); dic.Add("Command", "IpodAdd"); dic.Add("Udid", item.Key);
                                     if (_client != null)
                                     {
-                                        LogMessager.WriteDebug("RendMessge() ========> IpodAdd  pass");
+                                        LogMessager.WriteDebug("ReadMessage() ========> IpodAdd  pass");
                                         if (SendData(dic))
                                         {
                                             if (removelist == null)
                                             {
                                                 removelist = new List<string>();
                                             }
-                                            removelist.Add(item1.Key);
+                                            removelist.Add(item.Key);
                                         }
                                     }
 
@@ -298,20 +297,20 @@ namespace MacIosService
 
                         if (removelist != null && removelist.Count > 0)
                         {
-                            lock (passLisst)
+                            lock (passList)
                             for (int i = 0; i < removelist.Count; i++)
                             {
-                                this.passLisst[removelist[i]] = true;
+                                this.passList[removelist[i]] = true;
                             }
                         }
 
 
 
                         //发送开始连接状态
-                        if (this.DeivceBaselist.Count > 0)
+                        if (this.DeviceBaseList.Count > 0)
                         {
-                            lock (DeivceBaselist)
-                            foreach (KeyValuePair<string, DeviceBaseInfo> item in DeivceBaselist)
+                            lock (DeviceBaseList)
+                            foreach (KeyValuePair<string, DeviceBaseInfo> item in DeviceBaseList)
                             {
                                 DeviceBaseInfo info = item.Value;
                                 // Devices whose start notice could not be sent at connect time get
@@ -328,7 +327,7 @@ namespace MacIosService
                                     dic.Add("Connecttype", info.Connecttype.ToString());
                                     if (_client != null)
                                     {
-                                        LogMessager.WriteDebug("RendMessge() ========> IpodAdd  start");
+                                        LogMessager.WriteDebug("ReadMessage() ========> IpodAdd  start");
                                         if (SendData(dic))
                                         {
                                             info.IsSend = true;
@@ -363,7 +362,6 @@ namespace MacIosService
                                     Random ran = new Random(((int)(tick & 0xffffffffL) | (int)(tick >> 32)));
                                     do
                                     {
-                                        p = 0;
                                         p = ran.Next(200, 60000);
 
                                     } while (!service.CreateService(p));
@@ -394,7 +392,7 @@ namespace MacIosService
                                 // next client.
                                 dic.Add("State", "ok"); dic.Add("Command", "IpodAdd"); dic.Add("CreateService", p.ToString());
                                 dic.Add("Udid", item.Key);
-                                LogMessager.WriteDebug("RendMessge() ========> IpodAdd  CreateService Udid:"+item.Key);
+                                LogMessager.WriteDebug("ReadMessage() ========> IpodAdd  CreateService Udid:"+item.Key);
                                 if (SendData(dic))
                                 {
                                     item.Value.IsSend = true;
@@ -406,7 +404,7 @@ namespace MacIosService
 
                     }
                 }
-                LogMessager.WriteDebug("RendMessge() ========> end");
+                LogMessager.WriteDebug("ReadMessage() ========> end");
             }
             catch (SystemException ex)
             {
@@ -422,15 +420,15 @@ namespace MacIosService
             try
             {
                 // sender carries the DeviceBaseInfo. The device is stored before sending, so a
-                // start notice that cannot go out now is repeated by RendMessge. A second connect
+                // start notice that cannot go out now is repeated by ReadMessage. A second connect
                 // with the same udid makes Add throw, which is logged and reported through
                 // SendErr.
-                lock (DeivceBaselist)
+                lock (DeviceBaseList)
                 {
                     DeviceBaseInfo info = (DeviceBaseInfo)sender;
                     if (info != null)
                     {
-                        this.DeivceBaselist.Add(info.Udid, info);
+                        this.DeviceBaseList.Add(info.Udid, info);
                         Dictionary<object, object> dic = new Dictionary<object, object>();
                         dic.Add("Command", "IpodAdd"); dic.Add("State", "start");
                         dic.Add("Udid", info.Udid);
@@ -459,19 +457,19 @@ namespace MacIosService
         }
 
         /// <summary>
-        /// Linear search of DeivceBaselist for the serial number belonging to a udid; returns an
+        /// Linear search of DeviceBaseList for the serial number belonging to a udid; returns an
         /// empty string when none matches.
         /// </summary>
-        private string GetSerialnumber(string s)
+        private string GetSerialnumber(string udid)
         {
 
-            lock (DeivceBaselist)
-            foreach (KeyValuePair<string, DeviceBaseInfo> item in DeivceBaselist)
+            lock (DeviceBaseList)
+            foreach (KeyValuePair<string, DeviceBaseInfo> item in DeviceBaseList)
             {
-                DeviceBaseInfo info1 = item.Value;
-                if (info1.Udid == s)
+                DeviceBaseInfo info = item.Value;
+                if (info.Udid == udid)
                 {
-                    return info1.Serialnumber;
+                    return info.Serialnumber;
                 }
             }
             return string.Empty;
@@ -481,15 +479,15 @@ namespace MacIosService
         /// Reverse lookup of the udid for a serial number, or an empty string when no connected
         /// device has it.
         /// </summary>
-        private string GetUdid(string s)
+        private string GetUdid(string serialNumber)
         {
-            lock (DeivceBaselist)
-            foreach (KeyValuePair<string, DeviceBaseInfo> item in DeivceBaselist)
+            lock (DeviceBaseList)
+            foreach (KeyValuePair<string, DeviceBaseInfo> item in DeviceBaseList)
             {
-                DeviceBaseInfo info1 = item.Value;
-                if (info1.Serialnumber == s)
+                DeviceBaseInfo info = item.Value;
+                if (info.Serialnumber == serialNumber)
                 {
-                    return info1.Udid;
+                    return info.Udid;
                 }
             }
             return string.Empty;
@@ -499,7 +497,7 @@ namespace MacIosService
 
         /// <summary>
         /// Handles a disconnect whose sender is the device's serial number. Every step after the
-        /// lookup is keyed by udid, and an IpodDelete that cannot be sent is queued for RendMessge.
+        /// lookup is keyed by udid, and an IpodDelete that cannot be sent is queued for ReadMessage.
         /// The loaded IPod is then ejected and destroyed, the device is removed from every list,
         /// and its CreateService is closed.
         /// </summary>
@@ -513,7 +511,7 @@ namespace MacIosService
                 IPod value = CIPodManager.getInstence().GetCIPodByKey(sn);
 
 
-                // Must run before the DeivceBaselist removal below, after which this lookup would
+                // Must run before the DeviceBaseList removal below, after which this lookup would
                 // return an empty string.
                 string udid = GetUdid(sn);
                 Dictionary<object, object> dic = new Dictionary<object, object>();
@@ -523,7 +521,7 @@ namespace MacIosService
                 if (!SendData(dic))
                 {
                     // A udid already queued stays queued once.
-                    lock (DeleteDeivceList) DeleteDeivceList[udid] = false;
+                    lock (DeleteDeviceList) DeleteDeviceList[udid] = false;
                 }
 
                 if (value != null)
@@ -552,19 +550,19 @@ namespace MacIosService
 
                 }
 
-                lock (DeivceBaselist)
+                lock (DeviceBaseList)
                 {
-                    if (DeivceBaselist.ContainsKey(udid))
+                    if (DeviceBaseList.ContainsKey(udid))
                     {
-                        this.DeivceBaselist.Remove(udid);
+                        this.DeviceBaseList.Remove(udid);
                     }
 
                 }
-                lock (passLisst)
+                lock (passList)
                 {
-                    if(passLisst.ContainsKey(udid))
+                    if(passList.ContainsKey(udid))
                     {
-                    this.passLisst.Remove(udid);
+                    this.passList.Remove(udid);
                 }
                     }
 
@@ -641,7 +639,7 @@ namespace MacIosService
         /// <summary>
         /// Handles a device that has finished loading, identified by serial number, and stores its
         /// IPod by udid. When a client is connected and online, the service port is opened and
-        /// announced right away. Otherwise IsSend stays false and RendMessge does this for the next
+        /// announced right away. Otherwise IsSend stays false and ReadMessage does this for the next
         /// client. A repeated udid makes Add throw, which is logged and reported with SendErr.
         /// </summary>
         private void OnIpodFinished(string serialnumber)
@@ -656,7 +654,7 @@ namespace MacIosService
                         IPod item = CIPodManager.getInstence().GetCIPodByKey(serialnumber);
                         string udid = ((IPhoneConnector.IPhone)item.FileSystem.GetProvider()).DeviceId;
                         Ipodlist.Add(udid, item);
-                        if (Ipodlist.ContainsKey(udid)&&_client!=null&&!Isoffice)
+                        if (Ipodlist.ContainsKey(udid)&&_client!=null&&!IsOffline)
                         {
                             lock (this)
                             {
@@ -668,7 +666,6 @@ namespace MacIosService
                                     Random ran = new Random(((int)(tick & 0xffffffffL) | (int)(tick >> 32)));
                                     do
                                     {
-                                        p = 0;
                                         p = ran.Next(200, 60000);
 
                                     } while (!service.CreateService(p));

@@ -1,6 +1,6 @@
 /*
  * Turns each request dictionary from the front end into work on the connected device, and replies
- * with dictionaries tagged Command, Udid and state. RendMessge locks the instance, reads the
+ * with dictionaries tagged Command, Udid and state. ReadMessage locks the instance, reads the
  * Command string and runs one branch. Read branches flatten Track, Playlist or recording objects
  * into nested dictionaries, and export branches copy device files to a local folder. Edit branches
  * build a PlaylistOperate, DeleteTrack or AirSync object, subscribe anonymous handlers that
@@ -35,7 +35,7 @@ namespace MacIosService
 {
     /// <summary>
     /// Handles one device's media requests. The device field and Receive, SendData, SendErr,
-    /// HastCommand and Close are not declared here, so they come from ServiceBase; every reply goes
+    /// HasCommand and Close are not declared here, so they come from ServiceBase; every reply goes
     /// out through SendData.
     /// </summary>
     public class MediaService : ServiceBase
@@ -173,17 +173,17 @@ namespace MacIosService
         /// A SystemException from any branch is logged, reported through SendErr, and followed by
         /// Close.
         /// </summary>
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             lock (this)
             {
                 try
                 {
-                    // The request must be a Dictionary<object, object> that HastCommand accepts.
+                    // The request must be a Dictionary<object, object> that HasCommand accepts.
                     // Anything else returns with no reply and no Close.
                     Dictionary<object, object> dict = this.Receive() as Dictionary<object, object>;
 
-                    if (dict == null || !HastCommand(dict))
+                    if (dict == null || !HasCommand(dict))
                     {                        
                         return;
                     }
@@ -2506,7 +2506,7 @@ namespace MacIosService
                 }
                 catch (SystemException ex)
                 {
-                    LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    LogMessager.WriteDebug("ReadMessage" + ex.Message);
                     SendErr(ex.Message);
                     this.Close();
                 }

@@ -17,7 +17,7 @@ namespace MacIosService
         {
         }
 
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             lock (this)
                 try
@@ -25,7 +25,7 @@ namespace MacIosService
                     var objValue = Receive() as Dictionary<object, object>;
                     if (objValue != null)
                     {
-                        if (HastCommand(objValue))
+                        if (HasCommand(objValue))
                         {
                             var command = objValue["Command"].ToString();
                             if (command == "GetNote")
@@ -165,7 +165,7 @@ namespace MacIosService
                 }
                 catch (SystemException ex)
                 {
-                    LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    LogMessager.WriteDebug("ReadMessage" + ex.Message);
                     SendErr(ex.Message);
                     Close();
                 }

@@ -1,6 +1,6 @@
 /*
  * Answers photo commands from a desktop client about one connected device, each handled inside
- * RendMessge under a lock on the service instance. A command arrives as a dictionary whose
+ * ReadMessage under a lock on the service instance. A command arrives as a dictionary whose
  * "Command" entry picks a branch. GetPhoto and GetPanoramas load album and photo data through a
  * shared PhotoManager and send it back as nested dictionaries. GetThumbnail writes thumbnail files
  * and returns their paths. AddPhoto and DeletePhotosAlbum start a transfer or delete job, forward
@@ -63,7 +63,7 @@ namespace MacIosService
         /// <summary>
         /// 执行命令
         /// </summary>
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             // Serializes commands on the shared manager: AddPhoto and DeletePhotosAlbum wait on their
             // events while inside this lock, so a second command on any instance waits until
@@ -78,10 +78,10 @@ namespace MacIosService
 
                     if (dict != null)
                     {
-                        // Only requests that pass HastCommand reach the switch; "Command" is then
+                        // Only requests that pass HasCommand reach the switch; "Command" is then
                         // read as a string and compared case-sensitively against the branch names
                         // below.
-                        var hastCommand = HastCommand(dict);
+                        var hastCommand = HasCommand(dict);
                         if (hastCommand)
                         {
                             // Command names not listed in the switch fall through without any
@@ -836,7 +836,7 @@ namespace MacIosService
                                                 if (!File.Exists(_originalFileName))
                                                 {
                                                     // A failed copy here sends a "state" of "off" with
-                                                    // the exception message and returns from RendMessge
+                                                    // the exception message and returns from ReadMessage
                                                     // at once, so later items are not exported and no
                                                     // "ok" reply follows.
                                                     try
@@ -1003,7 +1003,7 @@ namespace MacIosService
                 {
                     // Only SystemException and its subclasses are caught here; the error is
                     // logged, sent to the client with its message and the connection closed.
-                    LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    LogMessager.WriteDebug("ReadMessage" + ex.Message);
                     SendErr(ex.Message);
                     Close();
                 }

@@ -2,8 +2,8 @@
  * Runs one loopback TCP listener that serves a single client at a time and exchanges messages
  * framed as eight ASCII hex digits giving the body length, followed by a property-list body.
  * CreateService binds the port, and one of the Listen overloads accepts clients and hands each to
- * the subclass's RendMessge. SendData, SendDataRenad and Receive frame the traffic over the shared
- * _client socket. A socket failure sets Isoffice, and from then on the send methods refuse to
+ * the subclass's ReadMessage. SendData, SendDataRead and Receive frame the traffic over the shared
+ * _client socket. A socket failure sets IsOffline, and from then on the send methods refuse to
  * write until a host reconnection in Listen clears it. Sends are serialized on SendObj.
  */
 using VelraLixTools.SysLog;
@@ -18,14 +18,14 @@ namespace MacIosService
 {
     public abstract class ServiceBase 
     {
-        public bool clo = true;
-        protected Socket _serivcesocket;
+        public bool Closable = true;
+        protected Socket _serviceSocket;
         /// <summary>
-        /// True once the client is treated as unreachable. SendData and SendDataRenad return
+        /// True once the client is treated as unreachable. SendData and SendDataRead return
         /// without writing while it is set; Receive, SendData and the subclass heartbeat set it on
         /// failure.
         /// </summary>
-        protected Boolean Isoffice = false;
+        protected Boolean IsOffline = false;
         /// <summary>
         /// The one connected client: each accepted socket replaces it, and every send and receive
         /// goes through it.
@@ -36,7 +36,7 @@ namespace MacIosService
         /// thread's message.
         /// </summary>
         protected object SendObj = new object();
-        protected object redobj = new object();
+        protected object ReadObj = new object();
         public string Name;
         /// <summary>
         /// Called on each accept before the new socket replaces _client, so it still works against
@@ -55,14 +55,14 @@ namespace MacIosService
         /// Count of failed heartbeat sends, raised by the subclass timer and reset to zero when a
         /// host service takes over a new client.
         /// </summary>
-        protected int Ofcount;
+        protected int OfflineCount;
         /// <summary>
         /// Invoked after an accepted client has been sent the CreateSerivce reply in Listen(true,
         /// ...).
         /// </summary>
-        public Action RendYes;
+        public Action ReadDone;
         /// <summary>
-        /// Device this service belongs to; HastUDID and the CreateSerivce reply read it, so it must
+        /// Device this service belongs to; HasUDID and the CreateSerivce reply read it, so it must
         /// be set before either runs.
         /// </summary>
         public IPod device;
@@ -77,17 +77,17 @@ namespace MacIosService
            
             try
             {
-                if (_serivcesocket != null)
+                if (_serviceSocket != null)
                 {
-                    _serivcesocket.Close();
+                    _serviceSocket.Close();
                 }
-                _serivcesocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                _serviceSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 //绑定IP地址 
                 IPAddress address = IPAddress.Parse("127.0.0.1");
                 IPEndPoint point = new IPEndPoint(address, port);
-                _serivcesocket.Bind(point);
+                _serviceSocket.Bind(point);
                 //设置监听数量 
-                _serivcesocket.Listen(10);
+                _serviceSocket.Listen(10);
                 LogMessager.WriteDebug("开启服务成功");
             }
             catch (SystemException)
@@ -100,8 +100,8 @@ namespace MacIosService
         }
 
         /// <summary>
-        /// Blocking accept loop in which each accepted socket becomes the client and RendMessge
-        /// runs on the accepting thread, so the next Accept waits until RendMessge returns. The
+        /// Blocking accept loop in which each accepted socket becomes the client and ReadMessage
+        /// runs on the accepting thread, so the next Accept waits until ReadMessage returns. The
         /// loop ends only through an exception, such as Accept failing after the listener is
         /// closed.
         /// </summary>
@@ -112,8 +112,7 @@ namespace MacIosService
             {
                 while (true)
                 {
-                    Socket sock = null;
-                    sock = this._serivcesocket.Accept();
+                    Socket sock = this._serviceSocket.Accept();
                     if (NewListen != null)
                     {
                         NewListen();
@@ -126,10 +125,10 @@ namespace MacIosService
                     {
                         if (_client != null)
                         {
-                            if (Isoffice)
+                            if (IsOffline)
                             {
-                                Isoffice = false;
-                                Ofcount = 0;
+                                IsOffline = false;
+                                OfflineCount = 0;
                                 _client = sock;
                             }
                         }
@@ -137,7 +136,7 @@ namespace MacIosService
                     }
                     this._client = sock;
                     LogMessager.WriteDebug("客户端接入 ");
-                    this.RendMessge();
+                    this.ReadMessage();
                 }
 
             }
@@ -159,11 +158,11 @@ namespace MacIosService
             {
                 // Arms one asynchronous accept. The callback re-arms it by calling Listen again at
                 // its end, so connections are taken one after another on thread-pool threads.
-                this._serivcesocket.BeginAccept(delegate(IAsyncResult o)
+                this._serviceSocket.BeginAccept(delegate(IAsyncResult o)
                 {
                     try
                     {
-                        Socket sock = this._serivcesocket.EndAccept(o);
+                        Socket sock = this._serviceSocket.EndAccept(o);
                         if (NewListen != null)
                         {
 
@@ -176,10 +175,10 @@ namespace MacIosService
                         {
                             if (_client != null)
                             {
-                                if (Isoffice)
+                                if (IsOffline)
                                 {
-                                    Isoffice = false;
-                                    Ofcount = 0;
+                                    IsOffline = false;
+                                    OfflineCount = 0;
                                     _client = sock;
                                 }
                                 else
@@ -196,7 +195,7 @@ namespace MacIosService
 
                         // With flg set, the client first gets a CreateSerivce reply carrying the
                         // device's hashing serial number, and pending messages are replayed
-                        // through RendMessge only if that reply was written.
+                        // through ReadMessage only if that reply was written.
                         if (flg)
                         {
                             //发送创建成功
@@ -206,17 +205,17 @@ namespace MacIosService
                             dic.Add("state", "ok");
                             if (SendData(dic))
                             {
-                                this.RendMessge();
+                                this.ReadMessage();
                             }
-                            if (RendYes != null)
+                            if (ReadDone != null)
                             {
 
-                                RendYes();
+                                ReadDone();
                             }
                         }
                         else
                         {
-                            this.RendMessge();
+                            this.ReadMessage();
                         }
                         // Re-arms the accept for the next client once this one has been handled.
                         Listen(flg, flg1);
@@ -228,7 +227,7 @@ namespace MacIosService
 
                         }
                     }
-                }, _serivcesocket);
+                }, _serviceSocket);
             }
             catch
             {
@@ -247,7 +246,7 @@ namespace MacIosService
         {
             lock (SendObj)
             {
-                if (!Isoffice)
+                if (!IsOffline)
                 {
                     try
                     {
@@ -314,7 +313,7 @@ namespace MacIosService
                     {
                         if (e is SocketException)
                         {
-                            Isoffice = true;
+                            IsOffline = true;
                             return false;
                         }
                     }
@@ -333,15 +332,15 @@ namespace MacIosService
         /// Request-reply exchange. It sends one framed message as UTF-8 text with a one-second send
         /// timeout, then reads an eight-hex-digit length and that many body bytes and returns them
         /// as UTF-8 text. Returns sendnot for a socket error, not for other system exceptions, and
-        /// an empty string when offline. It does not change Isoffice itself, so callers decide what
+        /// an empty string when offline. It does not change IsOffline itself, so callers decide what
         /// a failure means.
         /// </summary>
-        public string SendDataRenad(object _msg)
+        public string SendDataRead(object _msg)
         {
 
             lock (SendObj)
             {
-                if (!Isoffice)
+                if (!IsOffline)
                 {
                     try
                     {
@@ -405,18 +404,18 @@ namespace MacIosService
         {
             try
             {
-                byte[] buffer1 = ReceiveBody(8);
-                string strBegin = Encoding.Default.GetString(buffer1);
+                byte[] buffer = ReceiveBody(8);
+                string strBegin = Encoding.Default.GetString(buffer);
                 if (strBegin != string.Empty)
                 {
                     // The header holds the body length in hex, for example 00000400 for 1024
                     // bytes.
                     int length = int.Parse(strBegin, System.Globalization.NumberStyles.HexNumber);
                     int re = 0;
-                    buffer1 = ReceiveBody(length);
-                    re = buffer1.Length;
+                    buffer = ReceiveBody(length);
+                    re = buffer.Length;
 
-                    object doc = IPhoneConnector.IPhoneConnectionListener.ManagedPropertyListFromXMLData(buffer1);
+                    object doc = IPhoneConnector.IPhoneConnectionListener.ManagedPropertyListFromXMLData(buffer);
 
                     if (doc != null)
                     {
@@ -437,7 +436,7 @@ namespace MacIosService
                 LogMessager.WriteDebug("读取消息出错"+ex.Message);
                 if (ex is SocketException || ex is ObjectDisposedException)
                 {
-                    Isoffice = true;
+                    IsOffline = true;
                     return null;
                 }
             }
@@ -492,14 +491,14 @@ namespace MacIosService
         /// True only for a dictionary that has a Command key and a Udid equal to this service's
         /// device id.
         /// </summary>
-        protected bool HastCommand(object o)
+        protected bool HasCommand(object o)
         {
             if (o != null)
             {
                 Dictionary<object, object> dic = o as Dictionary<object, object>;
                 if (dic != null && dic.ContainsKey("Command"))
                 {
-                    if (dic.ContainsKey("Udid") && HastUDID(dic["Udid"].ToString()))
+                    if (dic.ContainsKey("Udid") && HasUDID(dic["Udid"].ToString()))
                     {
                         return true;
                     }
@@ -507,7 +506,7 @@ namespace MacIosService
             }
             return false;
         }
-        public abstract void RendMessge();
+        public abstract void ReadMessage();
 
         /// <summary>
         /// Closes the client and then the listener, swallowing any error. Closing the listener
@@ -520,7 +519,7 @@ namespace MacIosService
             try
             {
                 if (_client != null) _client.Close();
-                _serivcesocket.Close();
+                _serviceSocket.Close();
             }
             catch
             { }
@@ -529,7 +528,7 @@ namespace MacIosService
         /// Compares the given udid with the device id of this service's device, so device must be
         /// set before this is called.
         /// </summary>
-        public Boolean HastUDID(String udid)
+        public Boolean HasUDID(String udid)
         {
             string uuid = ((IPhoneConnector.IPhone)device.FileSystem.GetProvider()).DeviceId;
             if (udid == uuid)

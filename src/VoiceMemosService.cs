@@ -1,5 +1,5 @@
 /*
- * Handles one request from the desktop client per RendMessge call, chosen by the request's
+ * Handles one request from the desktop client per ReadMessage call, chosen by the request's
  * "Command" value: list the recordings on the connected device, copy chosen recordings into a
  * local folder, or delete chosen recordings. Each handler builds a reply dictionary holding
  * "Command", "Udid" and usually "state", sends it with SendData and then calls Close. Listing
@@ -33,9 +33,9 @@ namespace MacIosService
         /// and is then reused for every later call on this instance.
         /// </summary>
         Dictionary<String, String> msglist;
-        public override void RendMessge()
+        public override void ReadMessage()
         {
-            // Locking on the instance lets only one RendMessge call at a time read a request and
+            // Locking on the instance lets only one ReadMessage call at a time read a request and
             // work on the device through this object. A second caller waits until the first has
             // finished.
             lock (this)
@@ -43,9 +43,9 @@ namespace MacIosService
                 try
                 {
                     Dictionary<object, object> receivedValue = Receive() as Dictionary<object, object>;
-                    // A received value that is not a dictionary, or that fails HastCommand, is
+                    // A received value that is not a dictionary, or that fails HasCommand, is
                     // dropped: the method returns without sending a reply or calling Close.
-                    if (receivedValue != null && HastCommand(receivedValue))
+                    if (receivedValue != null && HasCommand(receivedValue))
                     {
                         String objCommand = receivedValue["Command"].ToString();
                         if (objCommand == "GetVoiceMemos")
@@ -250,7 +250,7 @@ namespace MacIosService
                     // request keys, parse failures, the path check in CombineInFolder and copy
                     // errors. The message is logged, sent to the client through SendErr, and Close
                     // is called.
-                    LogMessager.WriteDebug("RendMessge" + sysErr.Message);
+                    LogMessager.WriteDebug("ReadMessage" + sysErr.Message);
                     //已发送错误信息返回给CLiet
                     SendErr(sysErr.Message);
                     //退出
@@ -261,7 +261,7 @@ namespace MacIosService
         }
         /// <summary>
         /// Joins a file name onto a folder and refuses any result that resolves outside that folder
-        /// by throwing UnauthorizedAccessException, which RendMessge's catch reports to the client.
+        /// by throwing UnauthorizedAccessException, which ReadMessage's catch reports to the client.
         /// </summary>
         private static String CombineInFolder(String folder, String fileName)
         {

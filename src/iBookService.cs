@@ -1,6 +1,6 @@
 /*
  * Handles command messages from the companion app for books and audio items on a connected device.
- * Each call to RendMessge receives one dictionary, branches on its "Command" string, runs that
+ * Each call to ReadMessage receives one dictionary, branches on its "Command" string, runs that
  * operation against the device, and sends reply dictionaries that repeat the command and carry the
  * device's hashing serial under "Udid" and a "state" value. Listing reads items through a shared
  * IBookManager and writes artwork files. Edits, imports and deletes run a sync or delete procedure
@@ -39,9 +39,9 @@ using VelraLixClass.Transfer.MediaOperate;
 namespace MacIosService
 {
     /// <summary>
-    /// Request handler for one command stream. RendMessge locks the instance while it works, so a
+    /// Request handler for one command stream. ReadMessage locks the instance while it works, so a
     /// second call on the same object waits until the first has sent its last reply. The device,
-    /// Receive, HastCommand, SendData, SendErr and Close members used throughout are inherited from
+    /// Receive, HasCommand, SendData, SendErr and Close members used throughout are inherited from
     /// ServiceBase.
     /// </summary>
     public class iBookService : ServiceBase
@@ -82,12 +82,12 @@ namespace MacIosService
         
        
         /// <summary>
-        /// Handles one request per call. A message that is not a dictionary, or one HastCommand
+        /// Handles one request per call. A message that is not a dictionary, or one HasCommand
         /// rejects, is ignored with no reply. Any SystemException thrown while handling is logged,
         /// sent through SendErr, and followed by Close. This includes parse, cast, index and
         /// key-lookup failures from a malformed request.
         /// </summary>
-        public override void RendMessge()
+        public override void ReadMessage()
         {
             lock (this)
             {
@@ -95,9 +95,9 @@ namespace MacIosService
                 {
                     
                     Dictionary<object, object> _value = Receive() as Dictionary<object, object>;
-                    // Only a dictionary that passes HastCommand is handled; everything else falls
+                    // Only a dictionary that passes HasCommand is handled; everything else falls
                     // through silently.
-                    if (_value != null && HastCommand(_value))
+                    if (_value != null && HasCommand(_value))
                     {
                         // The command text is matched below with exact, case-sensitive
                         // comparisons, and a value that matches none of them gets no reply.
@@ -985,7 +985,7 @@ namespace MacIosService
                 {
                     // Exceptions that do not derive from SystemException are not caught here and
                     // leave this method.
-                    LogMessager.WriteDebug("RendMessge" + ex.Message);
+                    LogMessager.WriteDebug("ReadMessage" + ex.Message);
                     SendErr(ex.Message);
                     Close();
                 }
@@ -1190,7 +1190,7 @@ namespace MacIosService
 
         /// <summary>
         /// Serializes tracks returned by a finished sync into objValue1["Trackslist"], replacing
-        /// any list already there. Unlike the listing in RendMessge, it always sets FileIsExist to
+        /// any list already there. Unlike the listing in ReadMessage, it always sets FileIsExist to
         /// true, takes the size from FileSize, adds LocalPath and the track's own ArtworkPath, and
         /// leaves out playlist ids and the persistent, purchase, visibility and package fields. Any
         /// exception stops the loop silently and keeps the entries built so far.
