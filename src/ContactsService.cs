@@ -196,11 +196,11 @@ namespace MacIosService
                                                     // and no contact is tagged with this group.
                                                     if (((List<object>)vContact.GroupList[i].members).Count > 0)
                                                     {
-                                                        List<object> rgs = new List<object>();
-                                                        objs.Add("members", rgs);
+                                                        List<object> memberList = new List<object>();
+                                                        objs.Add("members", memberList);
                                                         for (int j = 0; j < ((List<object>)vContact.GroupList[i].members).Count; j++)
                                                         {
-                                                            rgs.Add(((List<object>)vContact.GroupList[i].members)[j]);
+                                                            memberList.Add(((List<object>)vContact.GroupList[i].members)[j]);
                                                         }
                                                     }
 
@@ -222,12 +222,12 @@ namespace MacIosService
                                                             // by their ToString text.
                                                             if (ContactObj["Key"].ToString() == ((List<object>)vContact.GroupList[i].members)[j].ToString())
                                                             {
-                                                                Dictionary<object, object> gs = new Dictionary<object, object>();
-                                                                ContactObj["GroupInfo"] = gs;
+                                                                Dictionary<object, object> groupInfo = new Dictionary<object, object>();
+                                                                ContactObj["GroupInfo"] = groupInfo;
                                                                 if (!string.IsNullOrEmpty(vContact.GroupList[i].GroupName))
-                                                                    gs.Add("GroupName", vContact.GroupList[i].GroupName);
+                                                                    groupInfo.Add("GroupName", vContact.GroupList[i].GroupName);
                                                                 if (!string.IsNullOrEmpty(vContact.GroupList[i].GroupId))
-                                                                    gs.Add("GroupId", vContact.GroupList[i].GroupId);
+                                                                    groupInfo.Add("GroupId", vContact.GroupList[i].GroupId);
                                                             }
                                                         }
                                                     }
@@ -316,10 +316,10 @@ namespace MacIosService
                                 // The request thread waits on this event until the second sync
                                 // step reports either success or a file error.
                                 ManualResetEvent waitHandle = new ManualResetEvent(false);
-                                string SoursePath = Request["Path"].ToString();
+                                string sourcePath = Request["Path"].ToString();
                                 // First step: a Sync run for the contact node that reads from the
                                 // Path given in the request.
-                                AirSync iProgress = new AirSync(device, SyncCtrType.Sync, CommonEnum.Nodes.Node_Contact, null, SoursePath);
+                                AirSync iProgress = new AirSync(device, SyncCtrType.Sync, CommonEnum.Nodes.Node_Contact, null, sourcePath);
                                 AbstractProgress.FileProgressCompleteHandle func = null;
                                 // func is declared first and assigned here so that the handler can
                                 // remove itself; the second step therefore starts at most once,
@@ -380,18 +380,18 @@ namespace MacIosService
                             }
                             else if ("DeleteGroupList".Equals(vCmd))
                             {
-                                object[] getGetGroupList = (object[])Request["GroupList"];
-                                if (getGetGroupList != null)
+                                object[] DeleteGroups = (object[])Request["GroupList"];
+                                if (DeleteGroups != null)
                                 {
                                     List<string> DeleteGroupList = new List<string>();
-                                    List<GroupInfo> GetGetGroupList = ConversionGrobj(getGetGroupList);
-                                    if (GetGetGroupList != null)
+                                    List<GroupInfo> vGroupList = ConversionGrobj(DeleteGroups);
+                                    if (vGroupList != null)
                                     {
                                         IServiceContact vContact = InformationFactory.CreateServiceContact();
                                         vContact.devicePod = device;
                                         // DeleteGroup is given the converted groups and its result
                                         // is not read; the ok reply follows once it returns.
-                                        vContact.DeleteGroup(GetGetGroupList);
+                                        vContact.DeleteGroup(vGroupList);
 
                                         Dictionary<object, object> Response = new Dictionary<object, object>();
                                         Response.Add("Command", "DeleteGroupList");
@@ -473,34 +473,34 @@ namespace MacIosService
                             else if ("EditContactsList".Equals(vCmd))
                             {
                                 object[] EditContacts = (object[])Request["Contactslist"];
-                                List<object> EList = new List<object>();
+                                List<object> EditedKeys = new List<object>();
                                 if (EditContacts != null)
                                 {
-                                    List<ContactEntity> vEcts = ConversionObj(EditContacts) ?? new List<ContactEntity>();
+                                    List<ContactEntity> vEditEntities = ConversionObj(EditContacts) ?? new List<ContactEntity>();
                                     // Contacts are modified one at a time, each with a new service
                                     // object and a one-item list, so each success can be told
                                     // apart from the others.
-                                    for (int i = 0; i < vEcts.Count; i++)
+                                    for (int i = 0; i < vEditEntities.Count; i++)
                                     {
                                         IServiceContact vContact = InformationFactory.CreateServiceContact();
                                         if (vContact != null)
                                         {
                                             vContact.devicePod = device;
                                             List<ContactEntity> eslist = new List<ContactEntity>();
-                                            eslist.Add(vEcts[i]);
+                                            eslist.Add(vEditEntities[i]);
                                             if (vContact.ModifyContacts(eslist))
                                             {
                                                 // Only the Keys of contacts whose ModifyContacts
                                                 // call returned true go back; for example, 5
                                                 // requested and 4 modified gives a Contactslist of 4
                                                 // keys.
-                                                EList.Add(vEcts[i].Key);
+                                                EditedKeys.Add(vEditEntities[i].Key);
                                             }
                                         }
                                     }
                                     Dictionary<object, object> Response = new Dictionary<object, object>();
                                     Response.Add("Command", "EditContactsList");
-                                    Response.Add("Contactslist", EList);
+                                    Response.Add("Contactslist", EditedKeys);
                                     Response.Add("state", "ok");
                                     Response.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                     if (this.SendData(Response))//send
@@ -518,7 +518,7 @@ namespace MacIosService
                                 if (DeleteContacts != null)
                                 {
                                     List<object> DeleteContactsList = new List<object>();
-                                    List<ContactEntity> vdentity = ConversionObj(DeleteContacts) ?? new List<ContactEntity>();
+                                    List<ContactEntity> vDeleteEntities = ConversionObj(DeleteContacts) ?? new List<ContactEntity>();
                                     IServiceContact vContact = InformationFactory.CreateServiceContact();
                                     if (vContact != null)
                                     {
@@ -526,9 +526,9 @@ namespace MacIosService
                                         // The reply lists the Key of every requested contact, in
                                         // request order; the outcome of DeleteContacts is not
                                         // read.
-                                        vContact.DeleteContacts(vdentity);
-                                        for (int i = 0; i < vdentity.Count; i++)
-                                            DeleteContactsList.Add(vdentity[i].Key);
+                                        vContact.DeleteContacts(vDeleteEntities);
+                                        for (int i = 0; i < vDeleteEntities.Count; i++)
+                                            DeleteContactsList.Add(vDeleteEntities[i].Key);
 
                                         Dictionary<object, object> Response = new Dictionary<object, object>();
                                         Response.Add("Command", "DeleteContactsList");
