@@ -604,12 +604,12 @@ namespace MacIosService
                         gobj.GroupName = gdic["GroupName"].ToString();
                     if (gdic.ContainsKey("members"))
                     {
-                        object[] msd = gdic["members"] as object[];
+                        object[] memberArray = gdic["members"] as object[];
                         // Members are appended to the list the new GroupInfo already holds, read
                         // as List<object> the same way GetContactsList reads it.
-                        for (int j = 0; j < msd.Length; j++)
+                        for (int j = 0; j < memberArray.Length; j++)
                         {
-                            ((List<object>)gobj.members).Add(msd[j]);
+                            ((List<object>)gobj.members).Add(memberArray[j]);
                         }
                     }
                     ReGroupList.Add(gobj);
@@ -885,9 +885,9 @@ namespace MacIosService
                     {
                         // RowID is parsed from its text, so both the number 12 and the string "12"
                         // give 12, while a value that does not parse, such as abc, leaves 0.
-                        int rint = 0;
-                        int.TryParse(objs["RowID"].ToString(), out rint);
-                        vContacts.RowID = rint;
+                        int rowId = 0;
+                        int.TryParse(objs["RowID"].ToString(), out rowId);
+                        vContacts.RowID = rowId;
                     }
                     if (objs.ContainsKey("Suffix"))
                         vContacts.Suffix = objs["Suffix"].ToString();
@@ -1092,10 +1092,10 @@ namespace MacIosService
             return vret;
         }
         /// <summary>
-        /// Reads key-value entries like the other readers; rname is handed to each new
+        /// Reads key-value entries like the other readers; recordEntityName is handed to each new
         /// ContactKeyValueEntity, and Value is taken as text.
         /// </summary>
-        private List<ContactKeyValueEntity> ToContactKeyValueEntity(Dictionary<object, object> obj, string name, string rname)
+        private List<ContactKeyValueEntity> ToContactKeyValueEntity(Dictionary<object, object> obj, string name, string recordEntityName)
         {
             List<ContactKeyValueEntity> vret = new List<ContactKeyValueEntity>();
             if (obj.ContainsKey(name))
@@ -1105,7 +1105,7 @@ namespace MacIosService
                 {
                     for (int i = 0; i < list.Count(); i++)
                     {
-                        ContactKeyValueEntity vobj = new ContactKeyValueEntity(rname);
+                        ContactKeyValueEntity vobj = new ContactKeyValueEntity(recordEntityName);
                         Dictionary<object, object> objs = list[i] as Dictionary<object, object>;
                         #region
                         if (objs.ContainsKey("ContactCategory"))
