@@ -5,7 +5,7 @@
  * sync from a file. ConversionObj, ConversionGrobj and the To* readers turn incoming contact and
  * group dictionaries into ContactEntity and GroupInfo objects, which are handed to an
  * IServiceContact from InformationFactory bound to device. Results go back through
- * ConversionContactsbj and the Add* helpers as nested dictionaries that hold only non-empty
+ * ConversionContactsObj and the Add* helpers as nested dictionaries that hold only non-empty
  * fields. Final replies carry Command, the device's SerialNumberForHashing as Udid and a state,
  * and Close follows only when SendData returns true.
  */
@@ -451,10 +451,10 @@ namespace MacIosService
 
                                         Dictionary<object, object> Response = new Dictionary<object, object>();
                                         Response.Add("Command", "AddContactsList");
-                                        // The final reply is built by ConversionContactsbj, which
+                                        // The final reply is built by ConversionContactsObj, which
                                         // sends ImagePath and CID as they stand on each entity,
                                         // unlike the listing, which writes photo files.
-                                        var sendlist = this.ConversionContactsbj(ventity);
+                                        var sendlist = this.ConversionContactsObj(ventity);
                                         Response.Add("Contactslist", sendlist);
                                         Response.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                         Response.Add("state", "ok");
@@ -625,7 +625,7 @@ namespace MacIosService
         /// ReadMessage, except that the photo is the ImagePath string and CID is included. The
         /// result is a List&lt;object&gt;, empty for an empty input.
         /// </summary>
-        private object ConversionContactsbj(List<ContactEntity> AllContacts)
+        private object ConversionContactsObj(List<ContactEntity> AllContacts)
         {
             List<object> vSendContacts = new List<object>();
             for (int i = 0; i < AllContacts.Count; i++)
@@ -862,7 +862,7 @@ namespace MacIosService
                     if (objs.ContainsKey("FirstNameYomi"))
                         vContacts.FirstNameYomi = objs["FirstNameYomi"].ToString();
                     // The Image key is read back into ImagePath, which is the field
-                    // ConversionContactsbj sends under Image.
+                    // ConversionContactsObj sends under Image.
                     if (objs.ContainsKey("Image"))
                         vContacts.ImagePath = objs["Image"].ToString();
                     if (objs.ContainsKey("JobTitle"))
