@@ -454,8 +454,7 @@ namespace MacIosService
                                         // The final reply is built by ConversionContactsObj, which
                                         // sends ImagePath and CID as they stand on each entity,
                                         // unlike the listing, which writes photo files.
-                                        var sendlist = this.ConversionContactsObj(ventity);
-                                        Response.Add("Contactslist", sendlist);
+                                        Response.Add("Contactslist", this.ConversionContactsObj(ventity));
                                         Response.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                         Response.Add("state", "ok");
                                         if (this.SendData(Response))//send
