@@ -18,8 +18,6 @@ using VelraLixClass.Parsers.Information.Interface;
 using VelraLixClass.Parsers.Information.Service;
 using Category = VelraLixClass.Transfer.MediaTrans.CommonEnum.ContactInfoCategoryEnum;
 
-namespace VelraLixClass.Common { internal static class NamespaceMarker { } }
-
 namespace VelraLixClass.Parsers.Information
 {
     /// <summary>One contact.</summary>

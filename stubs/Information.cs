@@ -9,8 +9,6 @@ using VelraLixClass.Parsers.Information.Interface;
 using VelraLixClass.Parsers.Information.Model;
 using VelraLixClass.Parsers.Information.Service;
 
-namespace VelraLixClass.Parsers.Information.Backup { internal static class InformationBackupMarker { } }
-
 namespace VelraLixClass.Parsers.Information.Model
 {
     /// <summary>One note; its record keys are the request's keys (Title holds Subject).</summary>

@@ -13,12 +13,6 @@ using System.IO;
 using System.Linq;
 using VelraLixClass.Parsers.Photo;
 
-namespace VelraLixClass.IPodIO.Query { internal static class PhotoNamespaceMarker { } }
-namespace VelraLixClass.NPlistUtil { internal static class PhotoNamespaceMarker { } }
-namespace VelraLixClass.Parsers.iTunesCDB.Sync { internal static class PhotoNamespaceMarker { } }
-namespace VelraLixClass.Parsers.Media { internal static class PhotoNamespaceMarker { } }
-namespace VelraLixTools.ProJectDecode { internal static class PhotoNamespaceMarker { } }
-
 namespace VelraLixClass.Parsers.Photo
 {
     public enum AlbumTypeEnum { Other, CameraRoll, PhotoLibrary, PhotoStream, PhotoShare, Video, Panoramas, CustomerAlbum, PhotoBursts, Bursts, ScreenShots, Slo_mo, Time_lapse, Live }

@@ -1,10 +1,5 @@
-// Stand-in for the maker's libraries as the voice memo and all-media services name them: the namespaces their
-// usings list, and WinModelHelper.CommonEnum, the category list under the name VoiceMemosService uses.
-namespace VelraLixClass.Utils { internal static class NamespaceMarker { } }
-namespace VelraLix.Transfer.MediaTransfer { internal static class NamespaceMarker { } }
-namespace VelraLixClass.Transfer.FileBackUp { internal static class NamespaceMarker { } }
-namespace VelraLixClass.Parsers.iTunesCDB { internal static class NamespaceMarker { } }
-
+// Stand-in for the maker's libraries as the voice memo service names them: WinModelHelper.CommonEnum, the category
+// list under the name VoiceMemosService uses.
 namespace WinModelHelper
 {
     /// <summary>Categories of the device's content (the same list as VelraLixClass.CommonEnum.Nodes).</summary>
