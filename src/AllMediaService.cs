@@ -324,38 +324,31 @@ namespace MacIosService
                                             srcTrack.IsUpdate = true;
                                             if (attinfoPairs.ContainsKey("Year"))
                                             {
-                                                uint year = uint.Parse(attinfoPairs["Year"].ToString());
-                                                srcTrack.Year = year;
+                                                srcTrack.Year = uint.Parse(attinfoPairs["Year"].ToString());
                                             }
                                             if (attinfoPairs.ContainsKey("Title"))
                                             {
-                                                string title = attinfoPairs["Title"].ToString();
-                                                srcTrack.Title = title;
+                                                srcTrack.Title = attinfoPairs["Title"].ToString();
                                             }
                                             if (attinfoPairs.ContainsKey("Album"))
                                             {
-                                                string album = attinfoPairs["Album"].ToString();
-                                                srcTrack.Album = album;
+                                                srcTrack.Album = attinfoPairs["Album"].ToString();
                                             }
                                             if (attinfoPairs.ContainsKey("Artist"))
                                             {
-                                                string artist = attinfoPairs["Artist"].ToString();
-                                                srcTrack.Artist = artist;
+                                                srcTrack.Artist = attinfoPairs["Artist"].ToString();
                                             }
                                             if (attinfoPairs.ContainsKey("Composer"))
                                             {
-                                                string composer = attinfoPairs["Composer"].ToString();
-                                                srcTrack.Composer = composer;
+                                                srcTrack.Composer = attinfoPairs["Composer"].ToString();
                                             }
                                             if (attinfoPairs.ContainsKey("Comment"))
                                             {
-                                                string comment = attinfoPairs["Comment"].ToString();
-                                                srcTrack.Comment = comment;
+                                                srcTrack.Comment = attinfoPairs["Comment"].ToString();
                                             }
                                             if (attinfoPairs.ContainsKey("AlbumArtist"))
                                             {
-                                                string AlbumArtist = attinfoPairs["AlbumArtist"].ToString();
-                                                srcTrack.AlbumArtist = AlbumArtist;
+                                                srcTrack.AlbumArtist = attinfoPairs["AlbumArtist"].ToString();
                                             }
                                             updatatrks.Add(srcTrack);
                                         }
