@@ -652,7 +652,7 @@ namespace MacIosService
                                                 }
                                             }
                                             _importphoto.PrepareImportTracks(lstpicatts.ToArray());
-                                            newTracks.AddRange(_importphoto.PrepareTracks as List<NewTrack>);
+                                            newTracks.AddRange(_importphoto.PrepareTracks);
                                             if (lstpicRemove.Count > 0)
                                             {
                                                 info.AddRemovePhotos(lstpicRemove, -999999);
