@@ -215,7 +215,7 @@ namespace MacIosService
                                 VelraLixClass.CommonEnum.Nodes _nodes = this.ToNodes(dic["nodes"].ToString());
                                 _import.InitPrepareData(this.device, _nodes);
                                 Dictionary<object, object> listPlaylist = null;
-                                ManualResetEvent handl = new ManualResetEvent(false);
+                                ManualResetEvent syncDone = new ManualResetEvent(false);
                                 if (dic.ContainsKey("AddUpdatePlaylist"))
                                 {
 
@@ -297,12 +297,12 @@ namespace MacIosService
                                     }
                                 }
 
-                                List<Track> updatatrks = null;
+                                List<Track> updatedTracks = null;
 
                                 if (dic.ContainsKey("UpdatePlaylist"))
                                 {
-                                    Dictionary<object, object> UpdatePlaylist = dic["UpdatePlaylist"] as Dictionary<object, object>;
-                                    foreach (KeyValuePair<object, object> playlistinfo in UpdatePlaylist)
+                                    Dictionary<object, object> playlistNames = dic["UpdatePlaylist"] as Dictionary<object, object>;
+                                    foreach (KeyValuePair<object, object> playlistinfo in playlistNames)
                                     {
                                         Playlist updatePlaylist = device.Playlists.GetPlaylistById(long.Parse(playlistinfo.Key.ToString()));
                                         if (updatePlaylist != null)
@@ -311,7 +311,7 @@ namespace MacIosService
                                         }
                                     }
                                 }
-                                updatatrks = new List<Track>();
+                                updatedTracks = new List<Track>();
                                 if (dic.ContainsKey("UpdteTracks"))
                                 {
                                     Dictionary<object, object> updateTracks = dic["UpdteTracks"] as Dictionary<object, object>;
@@ -350,7 +350,7 @@ namespace MacIosService
                                             {
                                                 srcTrack.AlbumArtist = attinfoPairs["AlbumArtist"].ToString();
                                             }
-                                            updatatrks.Add(srcTrack);
+                                            updatedTracks.Add(srcTrack);
                                         }
                                     }
                                 }
@@ -705,7 +705,7 @@ namespace MacIosService
                                    if (_msg != "MSG_COM_File_Not_Exist")
                                    {
 
-                                       handl.Set();
+                                       syncDone.Set();
                                    }
                                };
                                 _progress.FileErrorMessageEvent += fileerrmsghandler;
@@ -734,12 +734,12 @@ namespace MacIosService
                                 _progress.FileTotalProgressMessageEvent += delegate(string messID, object[] parms)
                                 {
                                     _currCount++;
-                                    uint num = (uint)((double)_currCount / (double)_totalCount * 100);
+                                    uint percent = (uint)((double)_currCount / (double)_totalCount * 100);
                                     Dictionary<object, object> sendmsg = new Dictionary<object, object>();
                                     sendmsg.Add("Command", "AllMedia");
                                     sendmsg.Add("Udid", this.device.DeviceInfo.SerialNumberForHashing);
                                     sendmsg.Add("state", "FileTotalProgress");
-                                    sendmsg.Add("num", num.ToString());
+                                    sendmsg.Add("num", percent.ToString());
                                     this.SendData(sendmsg);
                                 };
                                 _progress.FileProgressCompleteEvent += delegate(string messID, object[] parms)
@@ -750,14 +750,14 @@ namespace MacIosService
                                     _import.PreparePlaylists.Clear();
                                     if (_import.TransApps.Count > 0)
                                     {
-                                        handl.Set();
+                                        syncDone.Set();
                                         return;
                                     }
                                     sendmsg.Add("Command", "AllMedia");
                                     sendmsg.Add("Udid", this.device.DeviceInfo.SerialNumberForHashing);
                                     sendmsg.Add("state", "ok");
                                     this.SendData(sendmsg);
-                                    handl.Set();
+                                    syncDone.Set();
                                 };
                                 _progress.SyncCigErrorMsgEvent += delegate(int errorCode)
                                 {
@@ -774,7 +774,7 @@ namespace MacIosService
                                         sendmsg.Add("msg", "Import failed, please contact us for a solution.");
                                     }
                                     this.SendData(sendmsg);
-                                    handl.Set();
+                                    syncDone.Set();
                                 };
                                 _progress.PrepareData();
 
@@ -830,12 +830,12 @@ namespace MacIosService
 
 
                                 }
-                                if (updatatrks != null)
+                                if (updatedTracks != null)
                                 {
-                                    _progress.AddTracks.AddRange(updatatrks);
+                                    _progress.AddTracks.AddRange(updatedTracks);
                                 }
                                 _progress.NewstartProgress();
-                                handl.WaitOne();
+                                syncDone.WaitOne();
                                 Close();
                             }
                         }
@@ -862,11 +862,11 @@ namespace MacIosService
             }
             return null;
         }
-        public void GetTracksObj(Dictionary<object, object> objValue1, List<Track> sourceTracks)
+        public void GetTracksObj(Dictionary<object, object> reply, List<Track> sourceTracks)
         {
             try
             {
-                objValue1["Trackslist"] = new List<object>();
+                reply["Trackslist"] = new List<object>();
                 for (int i = 0; i < sourceTracks.Count; i++)
                 {
                     Dictionary<object, object> dic = new Dictionary<object, object>();
@@ -963,7 +963,7 @@ namespace MacIosService
                     dic.Add("TotalDiscCount", sourceTracks[i].TotalDiscCount.ToString());
                     dic.Add("TrackNumber", sourceTracks[i].TrackNumber);
                     dic.Add("Year", sourceTracks[i].Year);
-                    (objValue1["Trackslist"] as List<object>).Add(dic);
+                    (reply["Trackslist"] as List<object>).Add(dic);
                 }
             }
             catch
