@@ -360,8 +360,8 @@ namespace MacIosService
                                     case VelraLixClass.CommonEnum.Nodes.Category_Movies:
                                     case VelraLixClass.CommonEnum.Nodes.Category_iBooks:
                                     case VelraLixClass.CommonEnum.Nodes.Category_Audiobook:
-                                        List<MediaType> _mttypelst = new List<MediaType>();
-                                        List<string> _artlst = new List<string>();
+                                        List<MediaType> mediaTypes = new List<MediaType>();
+                                        List<string> artworkPaths = new List<string>();
                                         if (dic.ContainsKey("AddTracks"))
                                         {
                                             object[] _lstaddPaths = dic["AddTracks"] as object[];
@@ -369,13 +369,13 @@ namespace MacIosService
                                             {
 
 
-                                                Dictionary<object, object> _skdic = addpath as Dictionary<object, object>;
-                                                _addPaths.Add(_skdic["LocalPath"].ToString());
-                                                _artlst.Add(_skdic["ArtworkPath"].ToString());
-                                                _mttypelst.Add(ToMediaType(_skdic["MediaTypeName"].ToString()));
+                                                Dictionary<object, object> trackToAdd = addpath as Dictionary<object, object>;
+                                                _addPaths.Add(trackToAdd["LocalPath"].ToString());
+                                                artworkPaths.Add(trackToAdd["ArtworkPath"].ToString());
+                                                mediaTypes.Add(ToMediaType(trackToAdd["MediaTypeName"].ToString()));
 
                                             }
-                                            _import.PrepareImportTracks(_addPaths.ToArray(), _artlst.ToArray(), _mttypelst);
+                                            _import.PrepareImportTracks(_addPaths.ToArray(), artworkPaths.ToArray(), mediaTypes);
                                         }
                                         break;
 
@@ -612,14 +612,14 @@ namespace MacIosService
                                     object[] lstAlbumkeyitems = dic["Photos"] as object[];
                                     foreach (var item in lstAlbumkeyitems)
                                     {
-                                        Dictionary<object, object> albilst = item as Dictionary<object, object>;
-                                        int key = int.Parse(albilst["AlbumKey"].ToString());
+                                        Dictionary<object, object> albumInfo = item as Dictionary<object, object>;
+                                        int key = int.Parse(albumInfo["AlbumKey"].ToString());
                                         info.AlbumKey = key;
-                                        info.AlbumName = albilst["AlbumTitle"].ToString();
-                                        info.IsCreateAlbums = int.Parse(albilst["AlbumKey"].ToString()) == -1000 ? true : false;
-                                        if (bool.Parse(albilst["IsDelete"].ToString()))
+                                        info.AlbumName = albumInfo["AlbumTitle"].ToString();
+                                        info.IsCreateAlbums = int.Parse(albumInfo["AlbumKey"].ToString()) == -1000 ? true : false;
+                                        if (bool.Parse(albumInfo["IsDelete"].ToString()))
                                         {
-                                            object[] lstpicitems = albilst["Photolist"] as object[];
+                                            object[] lstpicitems = albumInfo["Photolist"] as object[];
 
                                             List<int> lstpicatts = new List<int>();
                                             foreach (var pitem in lstpicitems)
@@ -632,9 +632,9 @@ namespace MacIosService
                                         }
                                         else
                                         {
-                                            object[] lstpicitems = albilst["Photolist"] as object[];
+                                            object[] lstpicitems = albumInfo["Photolist"] as object[];
                                             _importphoto.InitPrepareData(this.device, CommonEnum.Nodes.Category_Photos);
-                                            List<string> lstpicatts = new List<string>();
+                                            List<string> addPhotoPaths = new List<string>();
                                             List<int> lstpicRemove = new List<int>();
                                             foreach (var pitem in lstpicitems)
                                             {
@@ -643,7 +643,7 @@ namespace MacIosService
                                                 int picAttkey = int.Parse(picinfo["Key"].ToString());
                                                 if (bool.Parse(picinfo["IsAdd"].ToString()) == true)
                                                 {
-                                                    lstpicatts.Add(path);
+                                                    addPhotoPaths.Add(path);
                                                 }
                                                 else
                                                 {
@@ -651,7 +651,7 @@ namespace MacIosService
 
                                                 }
                                             }
-                                            _importphoto.PrepareImportTracks(lstpicatts.ToArray());
+                                            _importphoto.PrepareImportTracks(addPhotoPaths.ToArray());
                                             newTracks.AddRange(_importphoto.PrepareTracks);
                                             if (lstpicRemove.Count > 0)
                                             {
