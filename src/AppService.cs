@@ -52,8 +52,8 @@ namespace MacIosService
                     if (value != null && HasCommand(value))
                     {
                         // Commands are matched by exact, case-sensitive string comparison.
-                        var cm = value["Command"].ToString();
-                        if (cm == "GetApp")//get applist by device
+                        var command = value["Command"].ToString();
+                        if (command == "GetApp")//get applist by device
                         {
                             var objValue1 = new Dictionary<object, object>();
                             objValue1.Add("Command", "GetApp");
@@ -74,35 +74,35 @@ namespace MacIosService
                                 Close();
                             }
                         }
-                        else if (cm == "AddApps")//import IPAs
+                        else if (command == "AddApps")//import IPAs
                         {
                             // If "path" is missing or is not an array, a KeyNotFoundException or
                             // NullReferenceException follows. Both derive from SystemException, so
                             // the outer catch reports the error.
                             object[] pathlist = value["path"] as object[];
-                            string[] pp = new string[pathlist.Length];
+                            string[] packagePaths = new string[pathlist.Length];
                             Dictionary<object, object> objValue1 = new Dictionary<object, object>();
                             objValue1["Trackslist"] = new List<object>();
                             VelraLixClass.Applications.AppManager aa = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
                             aa.initDevice(device);
                             for (int ii = 0; ii < pathlist.Length; ii++)
                             {
-                                pp[ii] = pathlist[ii].ToString();
+                                packagePaths[ii] = pathlist[ii].ToString();
                             }
-                            for (int i = 0; i < pp.Length; i++)
+                            for (int i = 0; i < packagePaths.Length; i++)
                             {
-                                var s = pp[i];
+                                var s = packagePaths[i];
                                 // The package's file name without its extension becomes the app
                                 // name; for example, a path ending in Game.ipa gives "Game".
-                                string n = Path.GetFileNameWithoutExtension(s);
-                                VelraLixClass.Parsers.Application.AppModel model = new VelraLixClass.Parsers.Application.AppModel() { AppName = n, LocationPath = s };
+                                string appName = Path.GetFileNameWithoutExtension(s);
+                                VelraLixClass.Parsers.Application.AppModel model = new VelraLixClass.Parsers.Application.AppModel() { AppName = appName, LocationPath = s };
                                 // Packages are installed one after another in request order, and
                                 // each install finishes before its progress message is sent.
                                 aa.InstallApplication(IPhoneConnector.ArchiveTypeEnum.TypeZip, model, true);
 
                                 Dictionary<object, object> objValuen = new Dictionary<object, object>();
                                 objValuen.Add("Command", "AddApps");
-                                objValuen.Add("fileName", n);
+                                objValuen.Add("fileName", appName);
                                 objValuen.Add("state", "ProgressFileName");
                                 // Sends one "ProgressFileName" message per package, after that
                                 // package's install call has returned.
@@ -118,7 +118,7 @@ namespace MacIosService
                             objValue1.Add("state", "ok");
                             SendData(objValue1);
                         }
-                        else if (cm == "ExportApp")//export data
+                        else if (command == "ExportApp")//export data
                         {
                             var objValue1 = new Dictionary<object, object>();
                             objValue1.Add("Command", "ExportApp");
@@ -128,7 +128,7 @@ namespace MacIosService
                             aa.initDevice(device);
                             // Local folder that receives the exported archives. Each archive path
                             // is checked against it through CombineInFolder.
-                            string dtionPath = value["destination"].ToString();
+                            string destinationPath = value["destination"].ToString();
                             // Forwards copy progress as strings. The handler is attached only
                             // around each CopyFileFromDevice call, so it reports only the file
                             // currently being exported.
@@ -171,7 +171,7 @@ namespace MacIosService
                                         // Returns null when the key would place the file outside
                                         // the destination; for example, a key starting with "..\"
                                         // is skipped.
-                                        string local = CombineInFolder(dtionPath, source[i] + ".zip");
+                                        string local = CombineInFolder(destinationPath, source[i] + ".zip");
                                         // If the path was rejected or the archive is missing on
                                         // the device, the app is left out of the reply without any
                                         // error message.
@@ -200,7 +200,7 @@ namespace MacIosService
                             SendData(objValue1);
                             Close();
                         }
-                        else if (cm == "DeleteApp")
+                        else if (command == "DeleteApp")
                         {
                             Thread.Sleep(300);
                             ManualResetEvent m = new ManualResetEvent(false);
@@ -230,7 +230,7 @@ namespace MacIosService
                             SendData(objValue1);
                             Close();
                         }
-                        else if (cm == "AllMedia")
+                        else if (command == "AllMedia")
                         {
                             VelraLixClass.Applications.AppManager aa = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
                             aa.initDevice(device);
@@ -238,7 +238,7 @@ namespace MacIosService
                             // present, all installs finish before any removal starts.
                             if (value.ContainsKey("AddTracks"))
                             {
-                                object[] configkey = value["AddTracks"] as object[];
+                                object[] addTracks = value["AddTracks"] as object[];
                                 // Forwards each TransSingleValueEvent value as "num" with state
                                 // "FileTotalProgress". It is attached only for the length of each
                                 // InstallApplication call.
@@ -251,7 +251,7 @@ namespace MacIosService
                                     objValues.Add("num", transValue);
                                     SendData(objValues);
                                 };
-                                foreach (var item in configkey)
+                                foreach (var item in addTracks)
                                 {
                                     var citem = item as Dictionary<object, object>;
                                     if (citem.ContainsKey("LocalPath") && citem.ContainsKey("Title"))
@@ -303,7 +303,7 @@ namespace MacIosService
                             SendData(objValue1);
                             Close();
                         }
-                        else if (cm == "GetTracksArtwork")
+                        else if (command == "GetTracksArtwork")
                         {
                             var objValue1 = new Dictionary<object, object>();
                             objValue1.Add("Command", "GetTracksArtwork");
@@ -319,21 +319,21 @@ namespace MacIosService
                             objValue1["ArtworkList"] = ArtworkList;
 
                             object[] DBId = value["dbid"] as object[];
-                            string[] dbs = new string[DBId.Length];
+                            string[] appKeys = new string[DBId.Length];
                             for (int ii = 0; ii < DBId.Length; ii++)
                             {
-                                dbs[ii] = DBId[ii].ToString();
+                                appKeys[ii] = DBId[ii].ToString();
                             }
 
                             // Folder that receives the icon files. Each file is named after the
                             // bare AppKey, with no extension.
                             string pathFolder = value["ArtworkPath"].ToString();
 
-                            for (int i = 0; i < dbs.Length; i++)
+                            for (int i = 0; i < appKeys.Length; i++)
                             {
                                 for (int ii = 0; ii < aa.DeviceApplist.Count; ii++)
                                 {
-                                    if (aa.DeviceApplist[ii].AppKey == dbs[i])
+                                    if (aa.DeviceApplist[ii].AppKey == appKeys[i])
                                     {
                                         try
                                         {
@@ -355,7 +355,7 @@ namespace MacIosService
                                             // When no icon data comes back, no file is written.
                                             // The key is still added to ArtworkList with the
                                             // computed path.
-                                            byte[] iconData = aa.GetAppIconData(dbs[i]);
+                                            byte[] iconData = aa.GetAppIconData(appKeys[i]);
                                             if (iconData != null)
                                             {
                                                 using (FileStream fp = File.Create(fileName))
@@ -372,7 +372,7 @@ namespace MacIosService
                                             // A key requested twice makes Add throw a
                                             // duplicate-key exception here. The empty catch
                                             // swallows it, so the key is listed only once.
-                                            ArtworkList.Add(dbs[i].ToString(), fileName);
+                                            ArtworkList.Add(appKeys[i].ToString(), fileName);
                                         }
                                         catch
                                         {
