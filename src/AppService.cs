@@ -534,15 +534,15 @@ namespace MacIosService
         /// </summary>
         private object ToIPodTrackSize(string size)
         {
-            long ls = 0;
-            long.TryParse(size, out ls);
-            VelraLixClass.DataTypes.IPodTrackSize f = new VelraLixClass.DataTypes.IPodTrackSize(ls);
+            long byteCount = 0;
+            long.TryParse(size, out byteCount);
+            VelraLixClass.DataTypes.IPodTrackSize trackSize = new VelraLixClass.DataTypes.IPodTrackSize(byteCount);
             if (size != null)
             {
                 return new Dictionary<object, object> { 
-                                { "ByteCount",f.NewByteCount},
-                                { "ReviseSize", f.ReviseSize },
-                                { "TrackSizeMB",f.TrackSizeMB }
+                                { "ByteCount",trackSize.NewByteCount},
+                                { "ReviseSize", trackSize.ReviseSize },
+                                { "TrackSizeMB",trackSize.TrackSizeMB }
                             };
             }
             return null;
