@@ -372,7 +372,7 @@ namespace MacIosService
                                             // A key requested twice makes Add throw a
                                             // duplicate-key exception here. The empty catch
                                             // swallows it, so the key is listed only once.
-                                            ArtworkList.Add(appKeys[i].ToString(), fileName);
+                                            ArtworkList.Add(appKeys[i], fileName);
                                         }
                                         catch
                                         {
