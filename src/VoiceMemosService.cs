@@ -95,12 +95,12 @@ namespace MacIosService
                             // the device, whose extension is reused. An empty inner dictionary
                             // makes First throw, and a missing or non-dictionary "source" fails at
                             // the foreach; both land in the outer catch.
-                            Dictionary<Object, Object> objValue2 = receivedValue["source"] as Dictionary<object, object>;
+                            Dictionary<Object, Object> sources = receivedValue["source"] as Dictionary<object, object>;
                             String destValue = receivedValue["destination"].ToString();
                             // One handler serves every copy in this request. Each callback sends a
                             // separate "FileCopy" message carrying the byte counts as strings, so
                             // the client receives progress messages before the final result.
-                            FileCopyProgressHandler dd = new FileCopyProgressHandler((long fileLength, long bytesTransferred, int byteCopy) =>
+                            FileCopyProgressHandler progressHandler = new FileCopyProgressHandler((long fileLength, long bytesTransferred, int byteCopy) =>
                             {
                                 Dictionary<Object, Object> dicProgress = new Dictionary<object, object>();
                                 dicProgress.Add("Command", "ExportVoiceMemos");
@@ -111,7 +111,7 @@ namespace MacIosService
                                 dicProgress.Add("state", "FileCopy");
                                 SendData(dicProgress);
                             });
-                            foreach (KeyValuePair<Object, Object> item in objValue2)
+                            foreach (KeyValuePair<Object, Object> item in sources)
                             {
                                 Dictionary<Object, Object> tempValue = item.Value as Dictionary<Object, Object>;
 
@@ -122,21 +122,21 @@ namespace MacIosService
                                 String destFileToSave = CombineInFolder(destValue, item.Key + Path.GetExtension(tempValue.First().Value.ToString()));
                                 if (!File.Exists(destFileToSave))
                                 {
-                                    String srcFile = CombineInFolder(destValue, item.Key + Path.GetExtension(tempValue.First().Value.ToString()));
+                                    String localFile = CombineInFolder(destValue, item.Key + Path.GetExtension(tempValue.First().Value.ToString()));
                                     // The handler is attached just before the copy and removed
                                     // just after it, so progress events from the device file
                                     // system reach the client only while this command's copy is
                                     // running.
-                                    device.FileSystem.FileCopyProgress += dd;
+                                    device.FileSystem.FileCopyProgress += progressHandler;
                                     try
                                     {
-                                        device.FileSystem.CopyFileFromDevice(tempValue.First().Value.ToString(), srcFile);
+                                        device.FileSystem.CopyFileFromDevice(tempValue.First().Value.ToString(), localFile);
                                     }
                                     finally
                                     {
-                                        device.FileSystem.FileCopyProgress -= dd;
+                                        device.FileSystem.FileCopyProgress -= progressHandler;
                                     }
-                                    (result["pathList"] as List<object>).Add(srcFile);
+                                    (result["pathList"] as List<object>).Add(localFile);
                                     (result["DBId"] as List<object>).Add(tempValue.First().Key);
                                     continue;
                                 }
@@ -149,8 +149,8 @@ namespace MacIosService
                                     int j = 0;
                                     while (true)
                                     {
-                                        String srcFile = CombineInFolder(destValue, item.Key + "(" + j + ")" + Path.GetExtension(tempValue.First().Value.ToString()));
-                                        if (!File.Exists(srcFile))
+                                        String localFile = CombineInFolder(destValue, item.Key + "(" + j + ")" + Path.GetExtension(tempValue.First().Value.ToString()));
+                                        if (!File.Exists(localFile))
                                         {
                                             // On this path the path and key are recorded before
                                             // the copy starts, so if the copy throws, the failure
@@ -158,16 +158,16 @@ namespace MacIosService
                                             // already copied.
                                             try
                                             {
-                                                (result["pathList"] as List<object>).Add(srcFile);
+                                                (result["pathList"] as List<object>).Add(localFile);
                                                 (result["DBId"] as List<object>).Add(tempValue.First().Key);
-                                                device.FileSystem.FileCopyProgress += dd;
+                                                device.FileSystem.FileCopyProgress += progressHandler;
                                                 try
                                                 {
-                                                    device.FileSystem.CopyFileFromDevice(tempValue.First().Value.ToString(), srcFile);
+                                                    device.FileSystem.CopyFileFromDevice(tempValue.First().Value.ToString(), localFile);
                                                 }
                                                 finally
                                                 {
-                                                    device.FileSystem.FileCopyProgress -= dd;
+                                                    device.FileSystem.FileCopyProgress -= progressHandler;
                                                 }
                                             }
                                             catch (SystemException sysErr)
@@ -206,19 +206,19 @@ namespace MacIosService
                             // "dbidlist" and "pathlist" must arrive as object arrays. Anything
                             // else leaves null here, and the Length read throws, which the outer
                             // catch reports.
-                            Object[] valueInfo1 = receivedValue["dbidlist"] as Object[];
-                            string[] DBIDList = new string[valueInfo1.Length];
-                            for (int i = 0; i < valueInfo1.Length; i++)
+                            Object[] dbidValues = receivedValue["dbidlist"] as Object[];
+                            string[] DBIDList = new string[dbidValues.Length];
+                            for (int i = 0; i < dbidValues.Length; i++)
                             {
-                                DBIDList[i] = valueInfo1[i].ToString();
+                                DBIDList[i] = dbidValues[i].ToString();
                             }
-                            Object[] valueInfo2 = receivedValue["pathlist"] as Object[];
-                            string[] PathList = new string[valueInfo2.Length];
-                            for (int i = 0; i < valueInfo2.Length; i++)
+                            Object[] pathValues = receivedValue["pathlist"] as Object[];
+                            string[] PathList = new string[pathValues.Length];
+                            for (int i = 0; i < pathValues.Length; i++)
                             {
-                                PathList[i] = valueInfo2[i].ToString();
+                                PathList[i] = pathValues[i].ToString();
                             }
-                            Dictionary<Int32, String> RecorDinglist = new Dictionary<int, string>();
+                            Dictionary<Int32, String> recordingPaths = new Dictionary<int, string>();
                             // Identifiers and paths are paired by position, e.g. dbidlist
                             // ["12","15"] and pathlist ["a.m4a","b.m4a"] give {12: "a.m4a", 15:
                             // "b.m4a"}. A non-numeric identifier, a repeated identifier or a
@@ -226,14 +226,14 @@ namespace MacIosService
                             // Paths beyond dbidlist's length are ignored.
                             for (int i = 0; i < DBIDList.Length; i++)
                             {
-                                RecorDinglist.Add(int.Parse(DBIDList[i]), PathList[i]);
+                                recordingPaths.Add(int.Parse(DBIDList[i]), PathList[i]);
                             }
 
                             RecordingFile recordFileHandle1 = RecordingFile.GetRecordingFile(device);
                             recordFileHandle1.initDevice(device);
                             // DeleteRecording receives the device's iPhoneObject together with the
                             // identifier-to-path map built above.
-                            bool res = recordFileHandle1.DeleteRecording(device.iPhoneObject, RecorDinglist);
+                            bool res = recordFileHandle1.DeleteRecording(device.iPhoneObject, recordingPaths);
                             Dictionary<Object, Object> objValue3 = new Dictionary<object, object>();
                             objValue3.Add("Command", "DeleteVoiceMemos");
                             objValue3.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
