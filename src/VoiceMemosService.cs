@@ -393,18 +393,18 @@ namespace MacIosService
         /// </summary>
         private Object ToIPodTrackSize(String size)
         {
-            long intsize = 0;
-            long.TryParse(size, out intsize);
-            IPodTrackSize TrackSize = new IPodTrackSize(intsize);
+            long byteCount = 0;
+            long.TryParse(size, out byteCount);
+            IPodTrackSize trackSize = new IPodTrackSize(byteCount);
             // A null size returns null, even though TryParse has already treated it as 0 and an
             // IPodTrackSize was built.
             if (size != null)
             {
                 Dictionary<object, object> IPodTrackSize = new Dictionary<object, object>()
                 {
-                    { "ByteCount",TrackSize.NewByteCount},
-                    { "ReviseSize",TrackSize.ReviseSize},
-                    { "TrackSizeMB",TrackSize.TrackSizeMB}
+                    { "ByteCount",trackSize.NewByteCount},
+                    { "ReviseSize",trackSize.ReviseSize},
+                    { "TrackSizeMB",trackSize.TrackSizeMB}
                 };
                 return IPodTrackSize;
             }
