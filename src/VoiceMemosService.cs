@@ -400,13 +400,12 @@ namespace MacIosService
             // IPodTrackSize was built.
             if (size != null)
             {
-                Dictionary<object, object> IPodTrackSize = new Dictionary<object, object>()
+                return new Dictionary<object, object>()
                 {
                     { "ByteCount",trackSize.NewByteCount},
                     { "ReviseSize",trackSize.ReviseSize},
                     { "TrackSizeMB",trackSize.TrackSizeMB}
                 };
-                return IPodTrackSize;
             }
             return null;
         }
