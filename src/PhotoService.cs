@@ -389,7 +389,7 @@ namespace MacIosService
                                     // Released by the transfer event handlers; the command thread
                                     // blocks on it after starting the transfer so the reply order
                                     // and the lock stay with this request.
-                                    ManualResetEvent addHandl = new ManualResetEvent(false);
+                                    ManualResetEvent addHandle = new ManualResetEvent(false);
                                     var array = dict["path"] as object[];
                                     // The import preparer is a shared singleton, so its track list
                                     // is cleared and reinitialized for the photo library node
@@ -443,7 +443,7 @@ namespace MacIosService
                                         else if (errorCode == -1)
                                             _dict2.Add("msg", "Import failed, please contact us for a solution.");
                                         SendData(_dict2);
-                                        addHandl.Set();
+                                        addHandle.Set();
                                     };
                                     int _totalCount = 0;
                                     // Reports the expected number of items and stores it for the
@@ -462,7 +462,7 @@ namespace MacIosService
                                         _dict2.Add("TransCount", _totalCount);
                                         SendData(_dict2);
                                         if (_totalCount == 0)
-                                            addHandl.Set();
+                                            addHandle.Set();
                                     };
                                     currProgress.CurrentTransferTypeEvent += (string typeName) =>
                                     {
@@ -501,7 +501,7 @@ namespace MacIosService
                                         _dict2.Add("state", "FileError");
                                         _dict2.Add("msg", message);
                                         SendData(_dict2);
-                                        addHandl.Set();
+                                        addHandle.Set();
                                     };
                                     int _currCount = 0;
                                     // Counts finished items in _currCount, which starts at zero
@@ -550,12 +550,12 @@ namespace MacIosService
                                         prepare.PreparePlaylists.Clear();
                                         if (prepare.TransApps.Count > 0)
                                         {
-                                            addHandl.Set();
+                                            addHandle.Set();
                                             return;
                                         }
                                         if (prepare.ConvertTracks.Count > 0)
                                         {
-                                            addHandl.Set();
+                                            addHandle.Set();
                                             return;
                                         }
                                         
@@ -564,21 +564,21 @@ namespace MacIosService
                                         _dict2.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                         _dict2.Add("state", "ok");
                                         SendData(_dict2);
-                                        addHandl.Set();
+                                        addHandle.Set();
                                     };
                                     // Event handlers are all attached before the transfer starts,
                                     // so no early event goes unreported.
                                     currProgress.startProgress();
                                     // Blocks this thread, still inside the lock, until a handler
                                     // calls Set: sync error, zero total, file error, or completion.
-                                    addHandl.WaitOne();
+                                    addHandle.WaitOne();
                                     break;
                                 case "DeletePhotosAlbum":
                                     // Released by the delete job's error or completion handler;
                                     // the command thread waits on it after starting the job.
-                                    ManualResetEvent delHandl = new ManualResetEvent(false);
+                                    ManualResetEvent deleteHandle = new ManualResetEvent(false);
                                     
-                                    var delteype = dict["DelteType"].ToString();
+                                    var deleteType = dict["DelteType"].ToString();
                                     Dictionary<int, List<int>> albumDictInfo = new Dictionary<int, List<int>>();
                                     // dbidlist maps an album key string to an array of photo ids;
                                     // albums with an empty array are skipped, and a non-numeric
@@ -619,7 +619,7 @@ namespace MacIosService
                                         _dict2.Add("state", "Error");
                                         _dict2.Add("msg", message);
                                         SendData(_dict2);
-                                        delHandl.Set();
+                                        deleteHandle.Set();
                                     };
                                     _deletePhotos.ProcedureMessageEvent += delegate(string messID, object[] parms)
                                     {
@@ -654,13 +654,13 @@ namespace MacIosService
                                         _dict2.Add("state", "OK");
                                         _dict2.Add("msg", message);
                                         SendData(_dict2);
-                                        delHandl.Set();
+                                        deleteHandle.Set();
                                     };
                                     // Replies for this command carry the name "DeletePhotos"; the
                                     // thread then waits until error or completion releases the
                                     // handle.
                                     _deletePhotos.StartProcedure();
-                                    delHandl.WaitOne();
+                                    deleteHandle.WaitOne();
                                     break;
                                 case "AllPhoto":
                                     break;
