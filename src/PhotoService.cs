@@ -1111,21 +1111,21 @@ namespace MacIosService
             {
                 // 8 is the fallback major version, so a version string that fails to parse still
                 // counts as a sync device.
-                int isioVersion = 8;
+                int iosVersion = 8;
                 try
                 {
-                    string Version = device.DeviceInfo.Version;
-                    var result = Version.Split('.');
-                    var vresionstring = result[0].ToString();
-                    isioVersion = Convert.ToInt32(vresionstring);
+                    string version = device.DeviceInfo.Version;
+                    var result = version.Split('.');
+                    var versionString = result[0].ToString();
+                    iosVersion = Convert.ToInt32(versionString);
                 }
                 catch (Exception)
                 {
 
-                    isioVersion = 8;
+                    iosVersion = 8;
                 }
                 // E.g. "4.3.5" gives 4 and returns false; "10.2" gives 10 and returns true.
-                if (isioVersion >= 5)
+                if (iosVersion >= 5)
                 {
                     return true;
                 }
