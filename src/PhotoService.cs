@@ -171,7 +171,7 @@ namespace MacIosService
                                             if (screenShotPhotolist.Count > 0)
                                             {
                                                 screenShotPhotolist.ForEach(c => c.PhotoType = PhotoTypeEnum.ScreenShots);
-                                                NewPhotoAlbum burstsAlbum = new NewPhotoAlbum()
+                                                NewPhotoAlbum screenShotAlbum = new NewPhotoAlbum()
                                                 {
                                                     Key = -999,
                                                     AlbumKind = -999,
@@ -179,14 +179,14 @@ namespace MacIosService
                                                     IsDeviceAlbum = true,
                                                     isRead = true
                                                 };
-                                                burstsAlbum.PhotoList = screenShotPhotolist;
-                                                albumList.Add(burstsAlbum);
+                                                screenShotAlbum.PhotoList = screenShotPhotolist;
+                                                albumList.Add(screenShotAlbum);
                                             }
                                             List<NewPhoto> slo_mo_Photolist = _photoManager.GetPhotoInfoByAlbumType(AlbumTypeEnum.Slo_mo);
                                             if (slo_mo_Photolist.Count > 0)
                                             {
                                                 slo_mo_Photolist.ForEach(c => c.PhotoType = PhotoTypeEnum.slo_mo);
-                                                NewPhotoAlbum burstsAlbum = new NewPhotoAlbum()
+                                                NewPhotoAlbum sloMoAlbum = new NewPhotoAlbum()
                                                 {
                                                     Key = -999,
                                                     AlbumKind = -999,
@@ -194,14 +194,14 @@ namespace MacIosService
                                                     IsDeviceAlbum = true,
                                                     isRead = true
                                                 };
-                                                burstsAlbum.PhotoList = slo_mo_Photolist;
-                                                albumList.Add(burstsAlbum);
+                                                sloMoAlbum.PhotoList = slo_mo_Photolist;
+                                                albumList.Add(sloMoAlbum);
                                             }
                                             List<NewPhoto> Time_lapsePhotolist = _photoManager.GetPhotoInfoByAlbumType(AlbumTypeEnum.Time_lapse);
                                             if (Time_lapsePhotolist.Count > 0)
                                             {
                                                 Time_lapsePhotolist.ForEach(c => c.PhotoType = PhotoTypeEnum.Time_lapse);
-                                                NewPhotoAlbum burstsAlbum = new NewPhotoAlbum()
+                                                NewPhotoAlbum timeLapseAlbum = new NewPhotoAlbum()
                                                 {
                                                     Key = -999,
                                                     AlbumKind = -999,
@@ -209,14 +209,14 @@ namespace MacIosService
                                                     IsDeviceAlbum = true,
                                                     isRead = true
                                                 };
-                                                burstsAlbum.PhotoList = Time_lapsePhotolist;
-                                                albumList.Add(burstsAlbum);
+                                                timeLapseAlbum.PhotoList = Time_lapsePhotolist;
+                                                albumList.Add(timeLapseAlbum);
                                             }
                                             List<NewPhoto> LivePhotolist = _photoManager.GetPhotoInfoByAlbumType(AlbumTypeEnum.Live);
                                             if (LivePhotolist.Count > 0)
                                             {
                                                 LivePhotolist.ForEach(c => c.PhotoType = PhotoTypeEnum.Live);
-                                                NewPhotoAlbum burstsAlbum = new NewPhotoAlbum()
+                                                NewPhotoAlbum liveAlbum = new NewPhotoAlbum()
                                                 {
                                                     Key = -999,
                                                     AlbumKind = -999,
@@ -224,8 +224,8 @@ namespace MacIosService
                                                     IsDeviceAlbum = true,
                                                     isRead = true
                                                 };
-                                                burstsAlbum.PhotoList = LivePhotolist;
-                                                albumList.Add(burstsAlbum);
+                                                liveAlbum.PhotoList = LivePhotolist;
+                                                albumList.Add(liveAlbum);
                                             }
                                         }
                                         // Turns each album into a reply dictionary; all the album
