@@ -722,10 +722,10 @@ namespace MacIosService
                                         string _getgifpath = Path.Combine(Path.GetDirectoryName(dict10["Path"].ToString()), Path.GetFileNameWithoutExtension(dict10["Path"].ToString()) + ".MOV");//要取出的路径
                                         string _originalFileName = _savepath;
                                         bool _isConvertHeicToJpg = false;
-                                        string originalfilepath = string.Empty;
+                                        string renderFilePath = string.Empty;
                                         string _savejpgpath = string.Empty;
                                         string _savevideopath = string.Empty;
-                                        string originalvideopath = string.Empty;
+                                        string renderVideoPath = string.Empty;
                                         // For edited items the rendered image and video are taken
                                         // from the Adjustments folder under \PhotoData\Mutations
                                         // plus the device directory and base name, e.g.
@@ -734,9 +734,9 @@ namespace MacIosService
                                         if ((bool)dict10["IsEdit"])
                                         {
                                             //编辑获取图片路径
-                                            string _thumberpath = string.Format(@"\PhotoData\Mutations{0}\{1}\Adjustments", Path.GetDirectoryName(dict10["Path"].ToString()), Path.GetFileNameWithoutExtension(dict10["Path"].ToString()));
-                                            originalfilepath = Path.Combine(_thumberpath, "FullSizeRender.jpg");
-                                            originalvideopath = Path.Combine(_thumberpath, "FullSizeRender.mov");
+                                            string adjustmentsPath = string.Format(@"\PhotoData\Mutations{0}\{1}\Adjustments", Path.GetDirectoryName(dict10["Path"].ToString()), Path.GetFileNameWithoutExtension(dict10["Path"].ToString()));
+                                            renderFilePath = Path.Combine(adjustmentsPath, "FullSizeRender.jpg");
+                                            renderVideoPath = Path.Combine(adjustmentsPath, "FullSizeRender.mov");
                                             //保存编辑图片路径
                                             _savejpgpath = CombineFileName(exportpath, "IMG_" + dict10["Key"] + "E.JPG");
                                             _savevideopath = CombineFileName(exportpath, "IMG_" + dict10["Key"] + "E.MOV");
@@ -760,19 +760,19 @@ namespace MacIosService
                                         // on the device.
                                         if ((bool)dict10["IsEdit"])
                                         {
-                                            if (device.FileSystem.FileExists(originalfilepath))
+                                            if (device.FileSystem.FileExists(renderFilePath))
                                             {
                                                 if (isTempEncrypt)
-                                                    device.FileSystem.CopyFileFromDeviceWithEncrypt(originalfilepath, _savejpgpath, 0);
+                                                    device.FileSystem.CopyFileFromDeviceWithEncrypt(renderFilePath, _savejpgpath, 0);
                                                 else
-                                                    device.FileSystem.CopyFileFromDevice(originalfilepath, _savejpgpath);
+                                                    device.FileSystem.CopyFileFromDevice(renderFilePath, _savejpgpath);
                                             }
-                                            if (device.FileSystem.FileExists(originalvideopath))
+                                            if (device.FileSystem.FileExists(renderVideoPath))
                                             {
                                                 if (isTempEncrypt)
-                                                    device.FileSystem.CopyFileFromDeviceWithEncrypt(originalvideopath, _savevideopath, 0);
+                                                    device.FileSystem.CopyFileFromDeviceWithEncrypt(renderVideoPath, _savevideopath, 0);
                                                 else
-                                                    device.FileSystem.CopyFileFromDevice(originalvideopath, _savevideopath);
+                                                    device.FileSystem.CopyFileFromDevice(renderVideoPath, _savevideopath);
                                             }
                                         }
                                         // The first-choice name is used only when no such local
@@ -912,16 +912,16 @@ namespace MacIosService
                                         string _savegifpath = CombineFileName(_exportpath, "IMG_" + item.Key + ".MOV");//存储的路径
                                         string _getgifpath = Path.Combine(Path.GetDirectoryName(item.Value.ToString()), Path.GetFileNameWithoutExtension(item.Value.ToString()) + ".MOV");//要取出的路径
                                         //编辑获取图片路径
-                                        string _thumberpath = string.Format(@"\PhotoData\Mutations{0}\{1}\Adjustments", Path.GetDirectoryName(item.Value.ToString()), Path.GetFileNameWithoutExtension(item.Value.ToString()));
-                                        string originalfilepath = Path.Combine(_thumberpath, "FullSizeRender.jpg");
+                                        string adjustmentsPath = string.Format(@"\PhotoData\Mutations{0}\{1}\Adjustments", Path.GetDirectoryName(item.Value.ToString()), Path.GetFileNameWithoutExtension(item.Value.ToString()));
+                                        string renderFilePath = Path.Combine(adjustmentsPath, "FullSizeRender.jpg");
 
                                         // When an edited render exists on the device it is
                                         // exported as IMG_key.JPG instead of the original, and the
                                         // original and its companion video are not copied.
-                                        if (device.FileSystem.FileExists(originalfilepath))
+                                        if (device.FileSystem.FileExists(renderFilePath))
                                         {
                                             string _savejpgpath = CombineFileName(_exportpath, "IMG_" + item.Key + ".JPG");
-                                            device.FileSystem.CopyFileFromDevice(originalfilepath, _savejpgpath);
+                                            device.FileSystem.CopyFileFromDevice(renderFilePath, _savejpgpath);
                                         }
                                         else if (!File.Exists(_savepath))
                                         {
