@@ -590,12 +590,12 @@ namespace MacIosService
                                         var idArray = item.Value as object[];
                                         if (idArray.Length == 0)
                                             continue;
-                                        List<int> staList = new List<int>();
+                                        List<int> idList = new List<int>();
                                         for (int i = 0; i < idArray.Length; i++)
                                         {
-                                            staList.Add(int.Parse(idArray[i].ToString()));
+                                            idList.Add(int.Parse(idArray[i].ToString()));
                                         }
-                                        albumDictInfo.Add(albumKey, staList);
+                                        albumDictInfo.Add(albumKey, idList);
                                         
                                     }
                                     // The delete job receives the device, the shared manager and
@@ -689,12 +689,12 @@ namespace MacIosService
                                     }
                                     Dictionary<object, object> dict9 = new Dictionary<object, object>();
                                     dict9.Add("Command", "ExportPhoto");
-                                    var smalllist = dict["source"] as object[];
+                                    var sourceItems = dict["source"] as object[];
                                     var exportpath = dict["destination"].ToString();
                                     // Each source entry carries Key, Path and IsEdit; IsEdit must
                                     // be a boolean, and a missing entry throws into the outer
                                     // catch.
-                                    foreach (object item in smalllist)
+                                    foreach (object item in sourceItems)
                                     {
                                         Dictionary<object, object> dict10 = item as Dictionary<object, object>;
                                         // Created per item and attached to the device file system
@@ -891,9 +891,9 @@ namespace MacIosService
                                     dict12.Add("Command", "ExportPhoto1");
                                     // Each entry's key becomes part of the local name, e.g. key 7
                                     // with path /DCIM/100APPLE/IMG_0002.MOV gives IMG_7.MOV.
-                                    var bigvideolist = dict["source"] as Dictionary<object, object>;
+                                    var sourcePaths = dict["source"] as Dictionary<object, object>;
                                     var _exportpath = dict["destination"].ToString();
-                                    foreach (KeyValuePair<object, object> item in bigvideolist)
+                                    foreach (KeyValuePair<object, object> item in sourcePaths)
                                     {
                                         FileCopyProgressHandler fileCopyProgressAction = delegate(long fileLength, long bytesTransferred, int byteCopy)
                                         {
@@ -1207,17 +1207,17 @@ namespace MacIosService
         /// the manager without the fourth argument and deletes an existing file only once, before
         /// fetching.
         /// </summary>
-        internal string GetPhotoThumbnail(NewPhoto photoItemViewModel, string drpath)
+        internal string GetPhotoThumbnail(NewPhoto photo, string drpath)
         {
             try
             {
                 //先新增文件路径
 
-                string _thumerbfilepath = System.IO.Path.Combine(drpath, System.IO.Path.GetFileName(photoItemViewModel.FilePath));//存储的路径
+                string _thumerbfilepath = System.IO.Path.Combine(drpath, System.IO.Path.GetFileName(photo.FilePath));//存储的路径
                 if (System.IO.File.Exists(_thumerbfilepath))
                     System.IO.File.Delete(_thumerbfilepath);
                 //获取图片的缩略图
-                byte[] content = _photoManager.GetPhotoThumbnailData(photoItemViewModel.FilePath, photoItemViewModel.ThumbnailImageDirectory, false);
+                byte[] content = _photoManager.GetPhotoThumbnailData(photo.FilePath, photo.ThumbnailImageDirectory, false);
                 //写缩略图
                 using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath))
                 {
