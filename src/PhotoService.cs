@@ -512,7 +512,7 @@ namespace MacIosService
                                         _currCount++;
                                         // Rounded to four decimals, e.g. 3 of 8 items gives 37.5
                                         // and 1 of 3 gives 33.3333.
-                                        double per =Math.Round((double)_currCount / (double)_totalCount * 100,4);
+                                        double per =Math.Round((double)_currCount / _totalCount * 100,4);
                                         Dictionary<object, object> _dict2 = new Dictionary<object, object>();
                                         _dict2.Add("Command", "AddPhoto");
                                         _dict2.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
