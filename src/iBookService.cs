@@ -103,9 +103,9 @@ namespace MacIosService
                         // comparisons, and a value that matches none of them gets no reply.
                         // Replies repeat the same spellings, including UpdteTracks, so the client
                         // must send and expect these strings exactly as written.
-                        string commad = _value["Command"].ToString();
+                        string command = _value["Command"].ToString();
 
-                        if (commad == "GetTracks")
+                        if (command == "GetTracks")
                         {
                             // Directory where one PNG per listed item is written. The reply's
                             // ArtworkPath carries only the file name, so the client has to join it
@@ -251,7 +251,7 @@ namespace MacIosService
                                 Close();
                             }
                         }
-                        else if (commad == "UpdteTracks")
+                        else if (command == "UpdteTracks")
                         {
                             // Brief pause before the device work starts; the add and delete
                             // branches begin with the same 300 ms delay.
@@ -507,7 +507,7 @@ namespace MacIosService
                                 Close();
                             }
                         }
-                        else if (commad == "AddTracks")
+                        else if (command == "AddTracks")
                         {
                             Thread.Sleep(300);
                             // As in the update branch, this event keeps the request thread, and
@@ -722,7 +722,7 @@ namespace MacIosService
                             handl.WaitOne();
                             Close();
                         }
-                        else if (commad == "DeleteTracks")
+                        else if (command == "DeleteTracks")
                         {
                             Thread.Sleep(300);
                             ManualResetEvent handl = new ManualResetEvent(false);
@@ -839,7 +839,7 @@ namespace MacIosService
                             handl.WaitOne();
                             Close();
                         }
-                        else if (commad == "ExportTracks")
+                        else if (command == "ExportTracks")
                         {
                             // The export reply gathers two parallel lists. pathList holds each
                             // written local path, and DBId holds the key of that item's first
@@ -856,7 +856,7 @@ namespace MacIosService
                             // Progress handler for plain file copies. It is attached to the device
                             // file system only around each copy and removed afterwards, so it does
                             // not fire for other copies or stack up across items.
-                            FileCopyProgressHandler iproggress = delegate(long fileLength, long bytesTransferred, int byteCopy)
+                            FileCopyProgressHandler copyProgress = delegate(long fileLength, long bytesTransferred, int byteCopy)
                             {
                                 Dictionary<object, object> filevalue = new Dictionary<object, object>();
 
@@ -881,7 +881,7 @@ namespace MacIosService
                                 {
                                     //要复制本地的路径
                                     string localPath = string.Empty;
-                                    device.FileSystem.FileCopyProgress += iproggress;
+                                    device.FileSystem.FileCopyProgress += copyProgress;
                                     try
                                     {
                                         long epubFileLength = 0;
@@ -904,7 +904,7 @@ namespace MacIosService
                                     }
                                     finally
                                     {
-                                        device.FileSystem.FileCopyProgress -= iproggress;
+                                        device.FileSystem.FileCopyProgress -= copyProgress;
                                     }
                                     (value["pathList"] as List<object>).Add(localPath);
                                     (value["DBId"] as List<object>).Add(media1.First().Key);
@@ -939,7 +939,7 @@ namespace MacIosService
                                             {
                                                 (value["pathList"] as List<object>).Add(localPath);
                                                 (value["DBId"] as List<object>).Add(media1.First().Key);
-                                                device.FileSystem.FileCopyProgress += iproggress;
+                                                device.FileSystem.FileCopyProgress += copyProgress;
                                                 try
                                                 {
                                                     if (epubFileLength > 0)
@@ -953,7 +953,7 @@ namespace MacIosService
                                                 }
                                                 finally
                                                 {
-                                                    device.FileSystem.FileCopyProgress -= iproggress;
+                                                    device.FileSystem.FileCopyProgress -= copyProgress;
                                                 }
                                             }
                                             catch (SystemException ex)
@@ -1560,11 +1560,11 @@ namespace MacIosService
                 // every event sends "300".
                 copyEpub.FileProcessValueEvent += delegate(double byteCopy)
                 {
-                    long epubFilCount = copyEpub.EpubFileCount;
+                    long epubFileCount = copyEpub.EpubFileCount;
                     Dictionary<object, object> filevalue = new Dictionary<object, object>();
                     filevalue.Add("Command", "ExportTracks");
                     filevalue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                    filevalue.Add("byteCopy", ((1.0 / epubFilCount) * fileLength).ToString());
+                    filevalue.Add("byteCopy", ((1.0 / epubFileCount) * fileLength).ToString());
                     filevalue.Add("fileLength", fileLength.ToString());
                     filevalue.Add("state", "FileCopy");
                     SendData(filevalue);
