@@ -1554,13 +1554,13 @@ namespace MacIosService
             string suffix = System.IO.Path.GetExtension(epubPath).ToLower();
             if (suffix == ".epub")
             {
-                DeviceZipClass copyEpub = new DeviceZipClass(device);
+                DeviceZipClass deviceZip = new DeviceZipClass(device);
                 // Each epub progress event reports one equal share, fileLength / EpubFileCount,
                 // and ignores its own byteCopy argument. With a length of 3000 and a count of 10,
                 // every event sends "300".
-                copyEpub.FileProcessValueEvent += delegate(double byteCopy)
+                deviceZip.FileProcessValueEvent += delegate(double byteCopy)
                 {
-                    long epubFileCount = copyEpub.EpubFileCount;
+                    long epubFileCount = deviceZip.EpubFileCount;
                     Dictionary<object, object> filevalue = new Dictionary<object, object>();
                     filevalue.Add("Command", "ExportTracks");
                     filevalue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
@@ -1569,7 +1569,7 @@ namespace MacIosService
                     filevalue.Add("state", "FileCopy");
                     SendData(filevalue);
                 };
-                copyEpub.CompressDeviceFolderFiles(epubPath, localPath);
+                deviceZip.CompressDeviceFolderFiles(epubPath, localPath);
             }
             else
             {
