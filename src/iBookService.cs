@@ -110,19 +110,19 @@ namespace MacIosService
                             // Directory where one PNG per listed item is written. The reply's
                             // ArtworkPath carries only the file name, so the client has to join it
                             // with this same directory.
-                            string _savePhotoPath = _value["ArtworkPath"].ToString();
+                            string artworkFolder = _value["ArtworkPath"].ToString();
                             // Listing reply; its Trackslist entry is the list filled in the loop
                             // below.
-                            Dictionary<object, object> _getvalue = new Dictionary<object, object>();
-                            _getvalue.Add("Command", "GetTracks");
-                            _getvalue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
+                            Dictionary<object, object> reply = new Dictionary<object, object>();
+                            reply.Add("Command", "GetTracks");
+                            reply.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                             // The shared manager is bound to the current device and reloaded on
                             // every listing, so the reply reflects the device at the time of this
                             // request rather than an earlier load.
                             _iBookManager.initIBookManager(device);
                             _iBookManager.RefreshBooksData();
-                            List<object> _objlist = new List<object>();
-                            _getvalue["Trackslist"] = _objlist;
+                            List<object> trackList = new List<object>();
+                            reply["Trackslist"] = trackList;
                             _sourceTracks = _iBookManager.BookTracks;
                             for (int k = 0; k < _sourceTracks.Count; k++)
                             {
@@ -235,18 +235,18 @@ namespace MacIosService
                                     _objValue.Add("TotalDiscCount", _sourceTracks[k].TotalDiscCount.ToString());
                                     _objValue.Add("TrackNumber", _sourceTracks[k].TrackNumber);
                                     _objValue.Add("Year", _sourceTracks[k].Year);
-                                    _objlist.Add(_objValue);
+                                    trackList.Add(_objValue);
                                     // The index k is passed rather than the track, so the
                                     // thumbnail is read from _sourceTracks at the same position as
                                     // the entry just added.
-                                    this.GetPhotoThumbnail(_savePhotoPath, k);
+                                    this.GetPhotoThumbnail(artworkFolder, k);
                                 }
                             }
                             // The reply is sent once, after every item has been processed. Close
                             // is called only when SendData returns true; otherwise this branch
                             // ends without closing.
-                            bool funEnd = SendData(_getvalue);
-                            if (funEnd)
+                            bool sent = SendData(reply);
+                            if (sent)
                             {
                                 Close();
                             }
