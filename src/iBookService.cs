@@ -851,7 +851,7 @@ namespace MacIosService
                             // source maps an output base name to a dictionary whose first and last
                             // entries matter. One holds the device path and the other the file
                             // length, and their order is detected per item below.
-                            Dictionary<object, object> media = _value["source"] as Dictionary<object, object>;
+                            Dictionary<object, object> sources = _value["source"] as Dictionary<object, object>;
                             string desPath = _value["destination"].ToString();
                             // Progress handler for plain file copies. It is attached to the device
                             // file system only around each copy and removed afterwards, so it does
@@ -867,17 +867,17 @@ namespace MacIosService
                                 filevalue.Add("state", "FileCopy");
                                 SendData(filevalue);
                             };
-                            foreach (KeyValuePair<object, object> key in media)
+                            foreach (KeyValuePair<object, object> item in sources)
                             {
-                                Dictionary<object, object> media1 = key.Value as Dictionary<object, object>;
+                                Dictionary<object, object> itemInfo = item.Value as Dictionary<object, object>;
                                 // The first candidate target is the destination folder, the key,
                                 // and the extension of the device path: the first entry's value,
                                 // or the last one's when the last is not a positive length.
                                 long lastLength;
-                                string devicePath = (long.TryParse(media1.Last().Value.ToString(), out lastLength) && lastLength > 0 ? media1.First() : media1.Last()).Value.ToString();
-                                string hd_path = Path.Combine(desPath, key.Key + Path.GetExtension(devicePath));
+                                string devicePath = (long.TryParse(itemInfo.Last().Value.ToString(), out lastLength) && lastLength > 0 ? itemInfo.First() : itemInfo.Last()).Value.ToString();
+                                string targetPath = Path.Combine(desPath, item.Key + Path.GetExtension(devicePath));
 
-                                if (!File.Exists(hd_path))
+                                if (!File.Exists(targetPath))
                                 {
                                     //要复制本地的路径
                                     string localPath = string.Empty;
@@ -890,16 +890,16 @@ namespace MacIosService
                                         // otherwise the roles are swapped. For example, first
                                         // "/Books/a.epub" with last "2048", and first "2048" with last
                                         // "/Books/a.epub", both copy /Books/a.epub with length 2048.
-                                        long.TryParse(media1.Last().Value.ToString(), out epubFileLength);
+                                        long.TryParse(itemInfo.Last().Value.ToString(), out epubFileLength);
                                         if (epubFileLength > 0)
                                         {
-                                            localPath = Path.Combine(desPath, key.Key + Path.GetExtension(media1.First().Value.ToString()));
-                                            copyEpub(media1.First().Value.ToString(), localPath, long.Parse(media1.Last().Value.ToString()));
+                                            localPath = Path.Combine(desPath, item.Key + Path.GetExtension(itemInfo.First().Value.ToString()));
+                                            copyEpub(itemInfo.First().Value.ToString(), localPath, long.Parse(itemInfo.Last().Value.ToString()));
                                         }
                                         else
                                         {
-                                            localPath = Path.Combine(desPath, key.Key + Path.GetExtension(media1.Last().Value.ToString()));
-                                            copyEpub(media1.Last().Value.ToString(), localPath, long.Parse(media1.First().Value.ToString()));
+                                            localPath = Path.Combine(desPath, item.Key + Path.GetExtension(itemInfo.Last().Value.ToString()));
+                                            copyEpub(itemInfo.Last().Value.ToString(), localPath, long.Parse(itemInfo.First().Value.ToString()));
                                         }
                                     }
                                     finally
@@ -907,7 +907,7 @@ namespace MacIosService
                                         device.FileSystem.FileCopyProgress -= copyProgress;
                                     }
                                     (value["pathList"] as List<object>).Add(localPath);
-                                    (value["DBId"] as List<object>).Add(media1.First().Key);
+                                    (value["DBId"] as List<object>).Add(itemInfo.First().Key);
                                 }
                                 else
                                 {
@@ -920,14 +920,14 @@ namespace MacIosService
                                     {
                                         string localPath = string.Empty;
                                         long epubFileLength = 0;
-                                        long.TryParse(media1.Last().Value.ToString(), out epubFileLength);
+                                        long.TryParse(itemInfo.Last().Value.ToString(), out epubFileLength);
                                         if (epubFileLength > 0)
                                         {
-                                            localPath = Path.Combine(desPath, key.Key + "(" + count + ")" + Path.GetExtension(media1.First().Value.ToString()));
+                                            localPath = Path.Combine(desPath, item.Key + "(" + count + ")" + Path.GetExtension(itemInfo.First().Value.ToString()));
                                         }
                                         else
                                         {
-                                            localPath = Path.Combine(desPath, key.Key + "(" + count + ")" + Path.GetExtension(media1.Last().Value.ToString()));
+                                            localPath = Path.Combine(desPath, item.Key + "(" + count + ")" + Path.GetExtension(itemInfo.Last().Value.ToString()));
                                         }
                                         if (!File.Exists(localPath))
                                         {
@@ -938,17 +938,17 @@ namespace MacIosService
                                             try
                                             {
                                                 (value["pathList"] as List<object>).Add(localPath);
-                                                (value["DBId"] as List<object>).Add(media1.First().Key);
+                                                (value["DBId"] as List<object>).Add(itemInfo.First().Key);
                                                 device.FileSystem.FileCopyProgress += copyProgress;
                                                 try
                                                 {
                                                     if (epubFileLength > 0)
                                                     {
-                                                        copyEpub(media1.First().Value.ToString(), localPath, long.Parse(media1.Last().Value.ToString()));
+                                                        copyEpub(itemInfo.First().Value.ToString(), localPath, long.Parse(itemInfo.Last().Value.ToString()));
                                                     }
                                                     else
                                                     {
-                                                        copyEpub(media1.Last().Value.ToString(), localPath, long.Parse(media1.First().Value.ToString()));
+                                                        copyEpub(itemInfo.Last().Value.ToString(), localPath, long.Parse(itemInfo.First().Value.ToString()));
                                                     }
                                                 }
                                                 finally
