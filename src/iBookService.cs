@@ -454,12 +454,12 @@ namespace MacIosService
                                     // decimals. For example, the 3rd event of 4 gives 75, and the
                                     // 1st of 3 gives 33.3333. _totalCount is whatever the last
                                     // TransferFileCount event set.
-                                    double messageInfo = Math.Round((double)_currCount / (double)_totalCount * 100, 4);
+                                    double percent = Math.Round((double)_currCount / (double)_totalCount * 100, 4);
                                     Dictionary<object, object> ReturnValue = new Dictionary<object, object>();
                                     ReturnValue.Add("Command", "UpdteTracks");
                                     ReturnValue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                     ReturnValue.Add("state", "FileTotalProgress");
-                                    ReturnValue.Add("num", messageInfo);
+                                    ReturnValue.Add("num", percent);
                                     SendData(ReturnValue);
                                 };
                                 _airsync.ProgressFileNameEvent += delegate(string fileName)
@@ -660,12 +660,12 @@ namespace MacIosService
                             {
                                 _currCount++;
 
-                                double messageInfo = Math.Round((double)_currCount / (double)_totalCount * 100, 4);
+                                double percent = Math.Round((double)_currCount / (double)_totalCount * 100, 4);
                                 Dictionary<object, object> ReturnValue = new Dictionary<object, object>();
                                 ReturnValue.Add("Command", "AddTracks");
                                 ReturnValue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                 ReturnValue.Add("state", "FileTotalProgress");
-                                ReturnValue.Add("num", messageInfo);
+                                ReturnValue.Add("num", percent);
                                 SendData(ReturnValue);
                             };
                             iProgress.ProgressFileNameEvent += delegate(string fileName)
