@@ -454,7 +454,7 @@ namespace MacIosService
                                     // decimals. For example, the 3rd event of 4 gives 75, and the
                                     // 1st of 3 gives 33.3333. _totalCount is whatever the last
                                     // TransferFileCount event set.
-                                    double percent = Math.Round((double)_currCount / (double)_totalCount * 100, 4);
+                                    double percent = Math.Round((double)_currCount / _totalCount * 100, 4);
                                     Dictionary<object, object> ReturnValue = new Dictionary<object, object>();
                                     ReturnValue.Add("Command", "UpdteTracks");
                                     ReturnValue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
@@ -660,7 +660,7 @@ namespace MacIosService
                             {
                                 _currCount++;
 
-                                double percent = Math.Round((double)_currCount / (double)_totalCount * 100, 4);
+                                double percent = Math.Round((double)_currCount / _totalCount * 100, 4);
                                 Dictionary<object, object> ReturnValue = new Dictionary<object, object>();
                                 ReturnValue.Add("Command", "AddTracks");
                                 ReturnValue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
