@@ -1140,8 +1140,8 @@ namespace MacIosService
                         };
                         // The temp folder is keyed by the device's SerialNumber, not the hashing
                         // serial used in replies, and is created when missing.
-                        string selectDevice = device.DeviceInfo.SerialNumber;
-                        string pathtemp = CommonTools.GetProgramTempPath(selectDevice);
+                        string serialNumber = device.DeviceInfo.SerialNumber;
+                        string pathtemp = CommonTools.GetProgramTempPath(serialNumber);
                         pathtemp = Path.Combine(pathtemp, "Convert");
                         if (!Directory.Exists(pathtemp))
                         {
@@ -1189,17 +1189,17 @@ namespace MacIosService
         }
 
         /// <summary>
-        /// Serializes tracks returned by a finished sync into objValue1["Trackslist"], replacing
+        /// Serializes tracks returned by a finished sync into reply["Trackslist"], replacing
         /// any list already there. Unlike the listing in ReadMessage, it always sets FileIsExist to
         /// true, takes the size from FileSize, adds LocalPath and the track's own ArtworkPath, and
         /// leaves out playlist ids and the persistent, purchase, visibility and package fields. Any
         /// exception stops the loop silently and keeps the entries built so far.
         /// </summary>
-        public void GetTracksObj(Dictionary<object, object> objValue1, List<Track> sourceTracks)
+        public void GetTracksObj(Dictionary<object, object> reply, List<Track> sourceTracks)
         {
             try
             {
-                objValue1["Trackslist"] = new List<object>();
+                reply["Trackslist"] = new List<object>();
                 for (int i = 0; i < sourceTracks.Count; i++)
                 {
                     Dictionary<object, object> _objValue = new Dictionary<object, object>();//歌曲信息
@@ -1286,7 +1286,7 @@ namespace MacIosService
                     _objValue.Add("TotalDiscCount", sourceTracks[i].TotalDiscCount.ToString());
                     _objValue.Add("TrackNumber", sourceTracks[i].TrackNumber);
                     _objValue.Add("Year", sourceTracks[i].Year);
-                    (objValue1["Trackslist"] as List<object>).Add(_objValue);
+                    (reply["Trackslist"] as List<object>).Add(_objValue);
                 }
             }
             catch
