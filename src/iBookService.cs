@@ -258,7 +258,7 @@ namespace MacIosService
                             Thread.Sleep(300);
                             // Keeps this thread, and with it the instance lock, blocked after the
                             // sync starts until one of the finishing handlers below calls Set.
-                            ManualResetEvent handl = new ManualResetEvent(false);
+                            ManualResetEvent finished = new ManualResetEvent(false);
                             // dbidlist is an array of dictionaries. Each entry must carry DBId and
                             // may carry any of the editable fields handled below; only fields
                             // present in an entry are changed.
@@ -364,7 +364,7 @@ namespace MacIosService
                                         ReturnValue.Add("msg", "Import failed, please contact us for a solution.");
                                     }
                                     SendData(ReturnValue);
-                                    handl.Set();
+                                    finished.Set();
                                 };
                                 // Import-preparation state is read here only to add its queued
                                 // conversion and app counts to the file total.
@@ -386,7 +386,7 @@ namespace MacIosService
                                     SendData(ReturnValue);
                                     if (_totalCount == 0)
                                     {
-                                        handl.Set();
+                                        finished.Set();
                                     }
                                 };
 
@@ -441,7 +441,7 @@ namespace MacIosService
                                     ReturnValue.Add("msg", messageInfo);
                                     ReturnValue.Add("state", "off");
                                     SendData(ReturnValue);
-                                    handl.Set();
+                                    finished.Set();
                                 };
                                 // Counter captured by the total-progress handler; it starts at
                                 // zero for each request.
@@ -494,7 +494,7 @@ namespace MacIosService
                                     ReturnValue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                     ReturnValue.Add("state", "ok");
                                     SendData(ReturnValue);
-                                    handl.Set();
+                                    finished.Set();
                                 };
                                 // StartTransfer runs only when PrepareData returns true. The
                                 // thread then waits for a handler to call Set, and Close follows
@@ -503,7 +503,7 @@ namespace MacIosService
                                 {
                                     _airsync.StartTransfer();
                                 }
-                                handl.WaitOne();
+                                finished.WaitOne();
                                 Close();
                             }
                         }
@@ -512,7 +512,7 @@ namespace MacIosService
                             Thread.Sleep(300);
                             // As in the update branch, this event keeps the request thread, and
                             // the instance lock, blocked until a finishing handler sets it.
-                            ManualResetEvent handl = new ManualResetEvent(false);
+                            ManualResetEvent finished = new ManualResetEvent(false);
 
                             Nodes _nodes = ToNodes(_value["nodes"].ToString());
                             long _playListid = 0;
@@ -588,7 +588,7 @@ namespace MacIosService
                                     ReturnValue.Add("msg", "Import failed, please contact us for a solution.");
                                 }
                                 SendData(ReturnValue);
-                                handl.Set();
+                                finished.Set();
                             };
 
 
@@ -610,7 +610,7 @@ namespace MacIosService
                                 SendData(ReturnValue);
                                 if (_totalCount == 0)
                                 {
-                                    handl.Set();
+                                    finished.Set();
                                 }
                             };
 
@@ -651,7 +651,7 @@ namespace MacIosService
                                 ReturnValue.Add("msg", messageInfo);
                                 ReturnValue.Add("state", "off");
                                 SendData(ReturnValue);
-                                handl.Set();
+                                finished.Set();
                             };
                             int _currCount = 0;
                             // Same four-decimal percentage as the update branch, counted from this
@@ -696,14 +696,14 @@ namespace MacIosService
                                 _pri1.PreparePlaylists.Clear();
                                 if (_pri1.TransApps.Count > 0)
                                 {
-                                    handl.Set();
+                                    finished.Set();
                                 }
                                 else if (_pri1.ConvertTracks.Count > 0)
                                 {
                                     // Queued conversions hand over to ConvertMediaFiles, whose
                                     // replies carry the AddTracks command.
                                     this.ConvertMediaFiles(false, "AddTracks");
-                                    handl.Set();
+                                    finished.Set();
                                 }
                                 else
                                 {
@@ -713,19 +713,19 @@ namespace MacIosService
                                     ReturnValue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                     ReturnValue.Add("state", "ok");
                                     SendData(ReturnValue);
-                                    handl.Set();
+                                    finished.Set();
                                 }
                             };
                             // This sync starts through startProgress, unlike the update branch,
                             // which calls PrepareData and StartTransfer itself.
                             iProgress.startProgress();
-                            handl.WaitOne();
+                            finished.WaitOne();
                             Close();
                         }
                         else if (command == "DeleteTracks")
                         {
                             Thread.Sleep(300);
-                            ManualResetEvent handl = new ManualResetEvent(false);
+                            ManualResetEvent finished = new ManualResetEvent(false);
 
                             // dbidlist is one comma-separated string here; for example, "12,40"
                             // gives two ids. Pathlist, when present, is split the same way.
@@ -797,7 +797,7 @@ namespace MacIosService
                                 ReturnValue.Add("state", "off");
                                 ReturnValue.Add("msg", messageInfo);
                                 SendData(ReturnValue);
-                                handl.Set();
+                                finished.Set();
                             };
 
                             // Intermediate messages are forwarded without ending the wait.
@@ -821,7 +821,7 @@ namespace MacIosService
                                 ReturnValue.Add("state", "off");
                                 ReturnValue.Add("msg", "Delete Track Error.");
                                 SendData(ReturnValue);
-                                handl.Set();
+                                finished.Set();
                             };
                             
                             // Completion sends state ok and releases the wait; Close follows after
@@ -833,10 +833,10 @@ namespace MacIosService
                                 ReturnValue.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                 ReturnValue.Add("state", "ok");
                                 SendData(ReturnValue);
-                                handl.Set();
+                                finished.Set();
                             };
                             _deltrack.StartProcedure();
-                            handl.WaitOne();
+                            finished.WaitOne();
                             Close();
                         }
                         else if (command == "ExportTracks")
