@@ -50,14 +50,14 @@ namespace MacIosService
         /// Starts true. The background copy worker in SevaFile sets it to false when it finds
         /// _thread cleared and stops before copying every file.
         /// </summary>
-        private bool issevafile = true;
+        private bool isSaveFile = true;
 
         /// <summary>
         /// Created on the first ConvertRingtoneDictionaryToTrack call and kept afterwards.
         /// InitDeviceMediaData runs on it only at creation, and later ringtone requests reuse the
         /// same repository.
         /// </summary>
-        private TrackRepository trackRepositroy;
+        private TrackRepository trackRepository;
         /// <summary>
         /// Map from message ids to display text. GetMessageText fills it on its first call.
         /// </summary>
@@ -2599,7 +2599,7 @@ namespace MacIosService
                                     }
                                     else
                                     {
-                                        issevafile = false;
+                                        isSaveFile = false;
 
                                         break;  
                                     }                                                           
@@ -2622,19 +2622,19 @@ namespace MacIosService
         {
             // Builds the track repository on first use, so ringtone files can later be matched to
             // existing device tracks for their DBId.
-            if (trackRepositroy == null)
+            if (trackRepository == null)
             {
-                trackRepositroy = new TrackRepository();
-                trackRepositroy.InitDeviceMediaData(device);
+                trackRepository = new TrackRepository();
+                trackRepository.InitDeviceMediaData(device);
             }
 
             List<Track> tracks = null;
             
-            if (trackRepositroy.SourceTracks != null)
+            if (trackRepository.SourceTracks != null)
             {
                // Only existing device ringtone tracks whose file exists are kept as candidates for
                // the DBId match below.
-               tracks = trackRepositroy.SourceTracks.FindAll(p => p.MediaType == MediaType.Ringtone && p.FileIsExist).ToList();
+               tracks = trackRepository.SourceTracks.FindAll(p => p.MediaType == MediaType.Ringtone && p.FileIsExist).ToList();
             }
 
             List<Track> returnTracks = new List<Track>();
