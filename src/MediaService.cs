@@ -47,7 +47,7 @@ namespace MacIosService
         /// </summary>
         private List<Track> _sourceTracks = new List<Track>();
         /// <summary>
-        /// Starts true. The background copy worker in SevaFile sets it to false when it finds
+        /// Starts true. The background copy worker in SaveFiles sets it to false when it finds
         /// _thread cleared and stops before copying every file.
         /// </summary>
         private bool isSaveFile = true;
@@ -69,7 +69,7 @@ namespace MacIosService
         /// </summary>
         public static object o = new object();
         /// <summary>
-        /// The one background artwork-copy thread started by SevaFile, or null. GetPlaylist nulls
+        /// The one background artwork-copy thread started by SaveFiles, or null. GetPlaylist nulls
         /// it under lock o, and the worker checks it between files to decide whether to keep going.
         /// </summary>
         public static Thread _thread;
@@ -657,8 +657,8 @@ namespace MacIosService
                             Plist.Add(objValue);
                         }                
 
-                        // Clears _thread under the shared lock. A running SevaFile worker sees
-                        // null before its next file and stops, and a later SevaFile call may start
+                        // Clears _thread under the shared lock. A running SaveFiles worker sees
+                        // null before its next file and stops, and a later SaveFiles call may start
                         // a new worker.
                         lock (o)
                         {
@@ -2174,7 +2174,7 @@ namespace MacIosService
 
                         // The category number is used both for the encryption state check and for
                         // the encrypting copy call.
-                        int modeltype = this.GetModleType(node);
+                        int modeltype = this.GetModelType(node);
                         
                         DMEncryDataInitializer en = DMEncryDataInitializer.getInstence();
 
@@ -2572,7 +2572,7 @@ namespace MacIosService
         /// already running, the call does nothing and this list is not copied. Any exception ends
         /// the worker silently.
         /// </summary>
-        private void SevaFile(List<string> list,string ArtworkPath)
+        private void SaveFiles(List<string> list,string ArtworkPath)
         {
             lock (o)
             {             
@@ -3429,7 +3429,7 @@ namespace MacIosService
         /// <summary>
         /// Returns the category number for export encryption. Categories not listed here give 0.
         /// </summary>
-        private int GetModleType(Nodes node)
+        private int GetModelType(Nodes node)
         {
             int modeltype = 0;
 
