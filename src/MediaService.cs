@@ -1190,31 +1190,31 @@ namespace MacIosService
                         // leaving the list empty for this plist.
                         if (File.Exists(ringtonePlistPcPath))
                         {
-                            object obj1 = null;
+                            object plistRoot = null;
 
                             try
                             {
                                 // An IOException while reading is logged and treated as no data.
                                 // Other exceptions reach the outer catch and end the request with
                                 // SendErr.
-                                obj1 = VelraLixTools.Plist.PListReadWrite.readPlist(ringtonePlistPcPath);
+                                plistRoot = VelraLixTools.Plist.PListReadWrite.readPlist(ringtonePlistPcPath);
                             }
                             catch(System.IO.IOException ioex)
                             {
-                                obj1 = null;
+                                plistRoot = null;
 
                                 LogMessager.WriteInfo("ringtone plist corrupted! or IOex:" + ioex.ToString());
                             }
 
                             // The plist root must be a string-keyed dictionary. A root of any
                             // other type is logged and contributes no tracks.
-                            if (obj1 != null && obj1 is Dictionary<string, object>)
+                            if (plistRoot != null && plistRoot is Dictionary<string, object>)
                             {
-                                Dictionary<string, object> dict2 = obj1 as Dictionary<string, object>;
+                                Dictionary<string, object> plistDict = plistRoot as Dictionary<string, object>;
                                 // The first plist replaces the empty list, and the purchased plist
                                 // below appends to it. Ordinary ringtones therefore come before
                                 // purchased ones in the reply.
-                                tracks = ConvertRingtoneDictionaryToTrack(dict2);
+                                tracks = ConvertRingtoneDictionaryToTrack(plistDict);
                             }
                             else
                             {
@@ -1228,28 +1228,28 @@ namespace MacIosService
 
                         if (File.Exists(purchasedRingtonePlistPcPath))
                         {
-                            object obj1 = null;
+                            object plistRoot = null;
 
                             try
                             {
-                                obj1 = VelraLixTools.Plist.PListReadWrite.readPlist(purchasedRingtonePlistPcPath);
+                                plistRoot = VelraLixTools.Plist.PListReadWrite.readPlist(purchasedRingtonePlistPcPath);
                             }
                             catch (System.IO.IOException ioex)
                             {
-                                obj1 = null;
+                                plistRoot = null;
 
                                 LogMessager.WriteInfo("ringtone plist corrupted! or IOex:" + ioex.ToString());
                             }
 
-                            if (obj1 != null && obj1 is Dictionary<string, object>)
+                            if (plistRoot != null && plistRoot is Dictionary<string, object>)
                             {
-                                Dictionary<string, object> dict2 = obj1 as Dictionary<string, object>;
+                                Dictionary<string, object> plistDict = plistRoot as Dictionary<string, object>;
 
                                 // This null check cannot fail after the type test above; the
                                 // append happens for any dictionary root.
-                                if (dict2 != null)
+                                if (plistDict != null)
                                 {
-                                    tracks.AddRange(this.ConvertRingtoneDictionaryToTrack(dict2));
+                                    tracks.AddRange(this.ConvertRingtoneDictionaryToTrack(plistDict));
                                 }
                             }
                             else
