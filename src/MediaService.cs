@@ -1395,7 +1395,7 @@ namespace MacIosService
                         // to Category_Calendar.
                         Nodes node = ToNodes(dict["nodes"].ToString());
 
-                        List<Track> UpdsteTracks = new List<Track>();
+                        List<Track> updateTracks = new List<Track>();
 
                         for (int i = 0; i < dbidlist.Length; i++)
                         {
@@ -1411,7 +1411,7 @@ namespace MacIosService
                                     // copy, so the new values are on the device's Track before the
                                     // transfer starts.
                                     device.Tracks[j].IsUpdate = true;
-                                    UpdsteTracks.Add(device.Tracks[j]);
+                                    updateTracks.Add(device.Tracks[j]);
 
                                     // Only keys present in the request change a field, and each
                                     // value is converted with ToString. Year is parsed as uint, so
@@ -1449,8 +1449,8 @@ namespace MacIosService
 
                                     if (map.ContainsKey("Comment"))
                                     {
-                                        string commit = map["Comment"].ToString();
-                                        device.Tracks[j].Comment = commit;
+                                        string comment = map["Comment"].ToString();
+                                        device.Tracks[j].Comment = comment;
                                     }
 
                                     if (map.ContainsKey("Genre"))
@@ -1480,11 +1480,11 @@ namespace MacIosService
 
                         // The transfer, the handlers and Close happen only when at least one
                         // requested id matched a device track.
-                        if (UpdsteTracks.Count > 0)
+                        if (updateTracks.Count > 0)
                         {
                             // AirSync is built with the edited tracks, the UpdateTrack mode, the
                             // category name and true.
-                            VelraLixClass.Transfer.MediaTrans.AirSync _airsync = new VelraLixClass.Transfer.MediaTrans.AirSync(device, UpdsteTracks, SyncCtrType.UpdateTrack, node.ToString(), true);
+                            VelraLixClass.Transfer.MediaTrans.AirSync _airsync = new VelraLixClass.Transfer.MediaTrans.AirSync(device, updateTracks, SyncCtrType.UpdateTrack, node.ToString(), true);
 
                             // Error code -2 and -1 each get a fixed message; any other code sends
                             // state SyncCigError with no msg. Either way the wait is released.
