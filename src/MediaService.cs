@@ -1984,13 +1984,13 @@ namespace MacIosService
 
                         string[] dbidlist = dict["dbidlist"].ToString().Split(',');
 
-                        string [] Patchlist = null;
+                        string [] pathList = null;
 
                         // Pathlist is optional and split on commas like dbidlist. Its entries pair
                         // by position with the ids, and only the voice memo path below reads them.
                         if (dict.ContainsKey("Pathlist"))
                         {
-                            Patchlist = dict["Pathlist"].ToString().Split(',');
+                            pathList = dict["Pathlist"].ToString().Split(',');
                         }
 
                         Nodes node = ToNodes(dict["nodes"].ToString());
@@ -2016,7 +2016,7 @@ namespace MacIosService
                                 // The recording map is keyed by int, so an id above Int32.MaxValue
                                 // throws OverflowException here, even though long.Parse accepted
                                 // it just above.
-                                map.Add(int.Parse(dbidlist[k]), Patchlist[k]);
+                                map.Add(int.Parse(dbidlist[k]), pathList[k]);
                             }
 
                             RecordingFile rfile = RecordingFile.GetRecordingFile(device);
@@ -2142,7 +2142,7 @@ namespace MacIosService
                         // first entry maps a DBId to a device path. For example, key "Song" with
                         // {123: "/Music/a.mp3"} targets Song.mp3 in the destination folder.
                         Dictionary<object, object> expList = dict["source"] as Dictionary<object, object>;
-                        string Patch = dict["destination"].ToString();
+                        string destination = dict["destination"].ToString();
 
                         bool isTempEncrypt = false;
 
@@ -2176,12 +2176,12 @@ namespace MacIosService
                         // the encrypting copy call.
                         int modeltype = this.GetModelType(node);
                         
-                        DMEncryDataInitializer en = DMEncryDataInitializer.getInstence();
+                        DMEncryDataInitializer encryptInitializer = DMEncryDataInitializer.getInstence();
 
                         // The suffixed name is checked only when encryption is on in the
                         // initializer, enabled for this category, and requested.
                         bool isEncryptOP = false;
-                        if (en.isEncrypt && en.GetStateWithModel(modeltype) && isTempEncrypt)
+                        if (encryptInitializer.isEncrypt && encryptInitializer.GetStateWithModel(modeltype) && isTempEncrypt)
                         {
                             isEncryptOP = true;
                         }
@@ -2193,16 +2193,16 @@ namespace MacIosService
 
                             // Lower-cased device path, used only for the "purchases" prefix test
                             // below.
-                            string exp = map.First().Value.ToString().ToLower();
+                            string lowerDevicePath = map.First().Value.ToString().ToLower();
 
                             // Target name is the source key plus the extension of the device path.
                             // For example, "Song" and "/Music/a.mp3" give Song.mp3.
-                            string basepath = Path.Combine(Patch, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
+                            string basepath = Path.Combine(destination, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
 
                             // A key that resolves outside the destination folder, such as one
                             // containing "..", is logged and skipped. It adds nothing to any of
                             // the reply lists.
-                            if (!IsPathInsideFolder(Patch, basepath))
+                            if (!IsPathInsideFolder(destination, basepath))
                             {
                                 LogMessager.WriteInfo("export target outside destination folder: " + d.Key);
 
@@ -2218,7 +2218,7 @@ namespace MacIosService
 
                              if (!File.Exists(fullpath))
                              {
-                                 string tarPath = Path.Combine(Patch, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
+                                 string tarPath = Path.Combine(destination, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
 
                                  device.FileSystem.FileCopyProgress += fileCopyEventHandler;
                                  try
@@ -2243,7 +2243,7 @@ namespace MacIosService
 
                                  // Device paths that start with "purchases" after lower-casing are
                                  // also listed in drmList, so drmList is a subset of pathList.
-                                 if (exp.StartsWith("purchases"))
+                                 if (lowerDevicePath.StartsWith("purchases"))
                                  {                                
                                      (resultList["drmList"] as List<object>).Add(tarPath);
                                  }
@@ -2259,7 +2259,7 @@ namespace MacIosService
 
                                  while (true)
                                  {
-                                     string newpath = Path.Combine(Patch, d.Key + "(" + num + ")" + System.IO.Path.GetExtension(map.First().Value.ToString()));
+                                     string newpath = Path.Combine(destination, d.Key + "(" + num + ")" + System.IO.Path.GetExtension(map.First().Value.ToString()));
 
                                      string newfullpath = newpath;
 
@@ -2276,7 +2276,7 @@ namespace MacIosService
                                          {
                                              (resultList["pathList"] as List<object>).Add(newpath);
 
-                                             if (exp.StartsWith("purchases"))
+                                             if (lowerDevicePath.StartsWith("purchases"))
                                              {
                                                  (resultList["drmList"] as List<object>).Add(newpath);
                                              }
@@ -2344,7 +2344,7 @@ namespace MacIosService
                         resultList["DBId"] = new List<object>();
 
                         Dictionary<object, object> expList = dict["source"] as Dictionary<object, object>;
-                        string Patch = dict["destination"].ToString();
+                        string destination = dict["destination"].ToString();
 
                         VelraLixClass.IPodDevice.FileSystems.FileCopyProgressHandler fileCopyEventHandler = delegate(long fileLength, long bytesTransferred, int byteCopy)
                         {
@@ -2365,14 +2365,14 @@ namespace MacIosService
                         {
                             Dictionary<object, object> map = d.Value as Dictionary<object, object>;
 
-                            string exp = map.First().Value.ToString().ToLower();
+                            string lowerDevicePath = map.First().Value.ToString().ToLower();
                                 
                              // Target is the destination folder, the source key and the device
                              // file's extension, checked against the folder below as in
                              // ExportTracks.
-                             string fullpath = Path.Combine(Patch, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
+                             string fullpath = Path.Combine(destination, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
 
-                             if (!IsPathInsideFolder(Patch, fullpath))
+                             if (!IsPathInsideFolder(destination, fullpath))
                              {
                                  LogMessager.WriteInfo("export target outside destination folder: " + d.Key);
 
@@ -2381,7 +2381,7 @@ namespace MacIosService
 
                              if (!File.Exists(fullpath))
                              {
-                                 string tarPath = Path.Combine(Patch, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
+                                 string tarPath = Path.Combine(destination, d.Key + System.IO.Path.GetExtension(map.First().Value.ToString()));
 
                                  device.FileSystem.FileCopyProgress += fileCopyEventHandler;
                                  try
@@ -2395,7 +2395,7 @@ namespace MacIosService
 
                                  (resultList["pathList"] as List<object>).Add(tarPath);
 
-                                 if (exp.StartsWith("purchases"))
+                                 if (lowerDevicePath.StartsWith("purchases"))
                                  {                                
                                      (resultList["drmList"] as List<object>).Add(tarPath);
                                  }
@@ -2410,7 +2410,7 @@ namespace MacIosService
 
                                  while (true)
                                  {
-                                     string newpath = Path.Combine(Patch, d.Key + "(" + num + ")" + System.IO.Path.GetExtension(map.First().Value.ToString()));
+                                     string newpath = Path.Combine(destination, d.Key + "(" + num + ")" + System.IO.Path.GetExtension(map.First().Value.ToString()));
 
                                      if (!File.Exists(newpath))
                                      {
@@ -2418,7 +2418,7 @@ namespace MacIosService
                                          {
                                              (resultList["pathList"] as List<object>).Add(newpath);
 
-                                             if (exp.StartsWith("purchases"))
+                                             if (lowerDevicePath.StartsWith("purchases"))
                                              {
                                                  (resultList["drmList"] as List<object>).Add(newpath);
                                              }
