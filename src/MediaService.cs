@@ -2473,9 +2473,9 @@ namespace MacIosService
                         resultList.Add("Command", "GetVoiceMemos");
                         resultList.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 
-                        VelraLixClass.Parsers.Recordings.RecordingFile d = VelraLixClass.Parsers.Recordings.RecordingFile.GetRecordingFile(device);
+                        VelraLixClass.Parsers.Recordings.RecordingFile recordingFile = VelraLixClass.Parsers.Recordings.RecordingFile.GetRecordingFile(device);
 
-                        if (!d.CheckRecordingDB())
+                        if (!recordingFile.CheckRecordingDB())
                         {
                             resultList.Add("state", "off");
 
@@ -2489,7 +2489,7 @@ namespace MacIosService
 
                             // The true argument is passed through to RecordingFile. A null result
                             // still sends an empty VoiceMemos list.
-                            List<RecordingEntry> recordingList = d.GetRecordingFile(true);
+                            List<RecordingEntry> recordingList = recordingFile.GetRecordingFile(true);
 
                             if (recordingList != null)
                             {
@@ -2792,19 +2792,19 @@ namespace MacIosService
         /// </summary>
         private string GetTempFilePath()
         {
-            string node;
+            string folderName;
 
             if (device == null)
             {
-                node = Guid.NewGuid().ToString();
-                node = node.Replace("-", string.Empty);
+                folderName = Guid.NewGuid().ToString();
+                folderName = folderName.Replace("-", string.Empty);
             }
             else
             {
-                node = device.DeviceInfo.SerialNumber;
+                folderName = device.DeviceInfo.SerialNumber;
             }
                       
-            string programTemp = CommonTools.GetProgramTempPath(node);
+            string programTemp = CommonTools.GetProgramTempPath(folderName);
 
             programTemp = Path.Combine(programTemp, "RingtoneTemp");
 
@@ -2922,7 +2922,7 @@ namespace MacIosService
             {
                 if (CheckNeedConvert())
                 {
-                    VelraLixClass.Converter.ConvertTools.MediaConverter d = VelraLixClass.Converter.ConvertTools.MediaConverter.getInstence();
+                    VelraLixClass.Converter.ConvertTools.MediaConverter converter = VelraLixClass.Converter.ConvertTools.MediaConverter.getInstence();
 
                     for (int i = 0; i < prepareimport.ConvertTracks.Count; i++)
                     {
@@ -2930,7 +2930,7 @@ namespace MacIosService
 
                         // The result of CreateConvertInfo is ignored, so a file that cannot be
                         // queued is simply skipped.
-                        if (!d.CreateConvertInfo(nt.FilePath, prepareimport.SupportVideoConvert,
+                        if (!converter.CreateConvertInfo(nt.FilePath, prepareimport.SupportVideoConvert,
                             prepareimport.SupportAudioConvert, prepareimport.SupportVideo,
                             prepareimport.SupportAudio))
                         {
@@ -2940,9 +2940,9 @@ namespace MacIosService
 
                     // Handlers are attached only when at least one conversion was queued. An empty
                     // queue goes straight to TransferComplete.
-                    if (d.ConvertDescrQueue.Length > 0)
+                    if (converter.ConvertDescrQueue.Length > 0)
                     {
-                        d.EncodeProgressEvent += delegate(string FileName,
+                        converter.EncodeProgressEvent += delegate(string FileName,
                                                        long currItemDateTime,
                                                        long currItemTotalDateTime,
                                                        long currDateTime,
@@ -2953,7 +2953,7 @@ namespace MacIosService
                             // Builds the progress text. For example, file a.avi at 42.5 gives
                             // "Converting a.avi 42.5%".
                             string filename = FileName + " " + singleProgressValue + "%";
-                            string apereance = "Converting {0}";
+                            string messageFormat = "Converting {0}";
 
                             Dictionary<object, object> resultList = new Dictionary<object, object>();
 
@@ -2961,12 +2961,12 @@ namespace MacIosService
                             resultList.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 
                             resultList.Add("state", "EncodeProgress");
-                            resultList.Add("msg", string.Format(apereance, filename));
+                            resultList.Add("msg", string.Format(messageFormat, filename));
 
                             SendData(resultList);
                         };
 
-                        d.EncodeProgressMessageEvent += delegate(string fileName)
+                        converter.EncodeProgressMessageEvent += delegate(string fileName)
                         {                            
                             Dictionary<object, object> resultList = new Dictionary<object, object>();
 
@@ -2979,7 +2979,7 @@ namespace MacIosService
                             SendData(resultList);
                         };
 
-                        d.EncodePopupEvent += delegate(string messID, ErrorLevelEnum errLevel, object[] parms)
+                        converter.EncodePopupEvent += delegate(string messID, ErrorLevelEnum errLevel, object[] parms)
                         {
                             string message = this.GetMessageText(messID, parms);
 
@@ -2999,22 +2999,22 @@ namespace MacIosService
                         // captured above; no TransferComplete is sent on that path. With no
                         // outputs it resets the same way and sends TransferComplete tagged
                         // AddTracks, whatever cmdname was.
-                        d.AllEncodeFinishedEvent += delegate(string messID, object[] parms)
+                        converter.AllEncodeFinishedEvent += delegate(string messID, object[] parms)
                         {
                             VelraLixClass.Converter.ConvertTools.MediaConverter mediaConverter = VelraLixClass.Converter.ConvertTools.MediaConverter.getInstence();
 
                             if (mediaConverter.OutputPathList != null && mediaConverter.OutputPathList.Count > 0)
                             {                                
-                                VelraLix.Transfer.PrepareData.PrepareImport prepareImport = VelraLix.Transfer.PrepareData.PrepareImport.getInstence();
-                                prepareImport.OnDispose();
+                                VelraLix.Transfer.PrepareData.PrepareImport currentImport = VelraLix.Transfer.PrepareData.PrepareImport.getInstence();
+                                currentImport.OnDispose();
                                 mediaConverter.ReInit();                                       
-                                prepareImport.ConvertArtwork = prepareimport.ConvertArtwork;                               
+                                currentImport.ConvertArtwork = prepareimport.ConvertArtwork;                               
                             }   
                             else
                             {
-                                PrepareImport prepareImport = PrepareImport.getInstence();
+                                PrepareImport currentImport = PrepareImport.getInstence();
 
-                                prepareImport.OnDispose();
+                                currentImport.OnDispose();
                                 mediaConverter.ReInit();
 
                                 this.TransferComplete(messID, parms,"AddTracks");                                
@@ -3023,9 +3023,9 @@ namespace MacIosService
 
                         // Converted files go to a Convert folder under the program temp path for
                         // this device's serial number.
-                        string node = device.DeviceInfo.SerialNumber;
+                        string serialNumber = device.DeviceInfo.SerialNumber;
 
-                        string programTemp = VelraLixTools.Tool.CommonTools.GetProgramTempPath(node);
+                        string programTemp = VelraLixTools.Tool.CommonTools.GetProgramTempPath(serialNumber);
                         programTemp = Path.Combine(programTemp, "Convert");
 
                         if (!Directory.Exists(programTemp))
@@ -3036,8 +3036,8 @@ namespace MacIosService
                         // Exceptions from cleanup or conversion are only logged; no reply is sent.
                         try
                         {
-                            d.CleanConvertThumbnail();
-                            d.ConvertMedia(programTemp, isRingtone);
+                            converter.CleanConvertThumbnail();
+                            converter.ConvertMedia(programTemp, isRingtone);
                         }
                         catch (Exception ex)
                         {
