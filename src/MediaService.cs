@@ -486,47 +486,47 @@ namespace MacIosService
 
                         // The repository is initialised from the device on every GetPlaylist
                         // request, so the playlist data reflects the device at request time.
-                        PlaylistRepository play = PlaylistRepository.CreateInstence();
-                        play.InitPlaylistRepository(device);
+                        PlaylistRepository playlistRepository = PlaylistRepository.CreateInstence();
+                        playlistRepository.InitPlaylistRepository(device);
                          
-                        DataBoundList<Playlist> _datalist = play.PlaylistData;
+                        DataBoundList<Playlist> playlists = playlistRepository.PlaylistData;
 
                         Dictionary<object, object> resultList = new Dictionary<object, object>();
 
                         resultList.Add("Command", "GetPlaylist");
                         resultList.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 
-                        List<object> Plist = new List<object>();
+                        List<object> playlistList = new List<object>();
                         List<string> pidList = new List<string>();
 
-                        resultList["Playlist"] = Plist;
+                        resultList["Playlist"] = playlistList;
 
                         // Each playlist becomes a dictionary holding its type flags, Id, an
                         // optional Name and its own Trackslist.
-                        for (int i = 0; i < _datalist.Count; i++)
+                        for (int i = 0; i < playlists.Count; i++)
                         {
                             Dictionary<object, object> objValue = new Dictionary<object, object>();
 
-                            if (!string.IsNullOrEmpty(_datalist[i].Name))
+                            if (!string.IsNullOrEmpty(playlists[i].Name))
                             {                             
-                                objValue.Add("Name", _datalist[i].Name);
+                                objValue.Add("Name", playlists[i].Name);
                             }
 
-                            objValue.Add("IsShow", _datalist[i].IsShow);
-                            objValue.Add("IsUserDefinedPlaylist", _datalist[i].IsUserDefinedPlaylist);
-                            objValue.Add("IsAudiobookPlaylist", _datalist[i].IsAudiobookPlaylist);
-                            objValue.Add("IsiTunesUPlaylist", _datalist[i].IsiTunesUPlaylist);
-                            objValue.Add("IsPodcastPlaylist", _datalist[i].IsPodcastPlaylist);
-                            objValue.Add("IsSmartPlaylist", _datalist[i].IsSmartPlaylist);
-                            objValue.Add("IsVoiceMemoPlaylist", _datalist[i].IsVoiceMemoPlaylist);
-                            objValue.Add("IsMaster", _datalist[i].IsMaster);                                                    
+                            objValue.Add("IsShow", playlists[i].IsShow);
+                            objValue.Add("IsUserDefinedPlaylist", playlists[i].IsUserDefinedPlaylist);
+                            objValue.Add("IsAudiobookPlaylist", playlists[i].IsAudiobookPlaylist);
+                            objValue.Add("IsiTunesUPlaylist", playlists[i].IsiTunesUPlaylist);
+                            objValue.Add("IsPodcastPlaylist", playlists[i].IsPodcastPlaylist);
+                            objValue.Add("IsSmartPlaylist", playlists[i].IsSmartPlaylist);
+                            objValue.Add("IsVoiceMemoPlaylist", playlists[i].IsVoiceMemoPlaylist);
+                            objValue.Add("IsMaster", playlists[i].IsMaster);                                                    
                             
-                            objValue.Add("Id", _datalist[i].Id);
+                            objValue.Add("Id", playlists[i].Id);
 
-                            List<object> IUlist = new List<object>();
-                            objValue["Trackslist"] = IUlist;
+                            List<object> trackList = new List<object>();
+                            objValue["Trackslist"] = trackList;
 
-                            foreach (Track track in _datalist[i].Tracks)
+                            foreach (Track track in playlists[i].Tracks)
                             {
                                 // Inside playlists, voice memos and tracks whose IsShow is false
                                 // are both skipped.
@@ -649,12 +649,12 @@ namespace MacIosService
                                             valList["ArtworkPath"] = artName;
                                         }
 
-                                        IUlist.Add(valList);
+                                        trackList.Add(valList);
                                     }
                                 }
                             }
 
-                            Plist.Add(objValue);
+                            playlistList.Add(objValue);
                         }                
 
                         // Clears _thread under the shared lock. A running SaveFiles worker sees
