@@ -209,11 +209,11 @@ namespace MacIosService
                         // replies built in this class.
                         resultList.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 
-                        List<object> Ilist = new List<object>();
+                        List<object> trackList = new List<object>();
                         // The list is stored in the reply before it is filled. It is the same
                         // reference, so tracks added in the loop below are in the dictionary
                         // SendData sends.
-                        resultList["Trackslist"] = Ilist;
+                        resultList["Trackslist"] = trackList;
 
                         for (int i = 0; i < _sourceTracks.Count; i++)
                         {
@@ -350,7 +350,7 @@ namespace MacIosService
                                 objValue.Add("TrackNumber", _sourceTracks[i].TrackNumber);
                                 objValue.Add("Year", _sourceTracks[i].Year);
 
-                                Ilist.Add(objValue);
+                                trackList.Add(objValue);
                             }
                         }
 
@@ -368,8 +368,8 @@ namespace MacIosService
                         resultList.Add("Command", "GetTracksArtwork");
                         resultList.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 
-                        Dictionary<object, object> artiworkDic = new Dictionary<object, object>();
-                        resultList["ArtworkList"] = artiworkDic;
+                        Dictionary<object, object> artworkDic = new Dictionary<object, object>();
+                        resultList["ArtworkList"] = artworkDic;
 
                         // dbid must arrive as an object array. Each element is converted with
                         // ToString and parsed as long; a non-numeric entry throws FormatException,
@@ -459,7 +459,7 @@ namespace MacIosService
                                             // empty catch, so a failed track simply has no key.
                                             // For example, id 123 copied as a.jpg adds "123" →
                                             // "a.jpg".
-                                            artiworkDic.Add(ids[j].ToString(), artName);                                            
+                                            artworkDic.Add(ids[j].ToString(), artName);                                            
                                         }
                                         catch { }
                                     }
@@ -1267,8 +1267,8 @@ namespace MacIosService
                         resultList.Add("Command", "GetRingtone");
                         resultList.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 
-                        List<object> Ilist = new List<object>();
-                        resultList["Trackslist"] = Ilist;
+                        List<object> trackList = new List<object>();
+                        resultList["Trackslist"] = trackList;
 
                         for (int i = 0; i < tracks.Count; i++)
                         {                            
