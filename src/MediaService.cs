@@ -2701,8 +2701,8 @@ namespace MacIosService
                                 // convert is logged and leaves Length unset.
                                 try
                                 {
-                                    uint size = System.Convert.ToUInt32(s.Value);
-                                    newTrack.Length = new VelraLixClass.DataTypes.IPodTrackLength(size);
+                                    uint totalTime = System.Convert.ToUInt32(s.Value);
+                                    newTrack.Length = new VelraLixClass.DataTypes.IPodTrackLength(totalTime);
                                 }
                                 catch(Exception e)
                                 {
@@ -2721,14 +2721,14 @@ namespace MacIosService
                         // An existing device track matches when its FilePath appears inside the
                         // new path. For example, "/iTunes_Control/Ringtones/A.m4r" matches a track
                         // with that same path.
-                        Track t = tracks != null ? tracks.Find(p =>
+                        Track matchedTrack = tracks != null ? tracks.Find(p =>
                             {
                                 return newTrack.FilePath.Contains(p.FilePath);
                             }) : null;
 
-                        if (t != null)
+                        if (matchedTrack != null)
                         {
-                            newTrack.DBId = t.DBId;                          
+                            newTrack.DBId = matchedTrack.DBId;                          
                         }
                         
                         // With no matching track, the persistent id is parsed as long. A value
@@ -2757,14 +2757,14 @@ namespace MacIosService
                         if (device.FileSystem.FileExists(_filelocalpath))
                         {
                             newTrack.FileIsExist = true;
-                            long size = device.FileSystem.GetFileLength(_filelocalpath);
+                            long fileLength = device.FileSystem.GetFileLength(_filelocalpath);
                            
                             try
                             {
                                 // The file length must fit in uint, so a file of 4 GiB or more
                                 // throws. That ringtone is logged and left out of the result.
-                                uint size1 = System.Convert.ToUInt32(size);
-                                newTrack.FileSize = new VelraLixClass.DataTypes.IPodTrackSize(size1);
+                                uint fileSize = System.Convert.ToUInt32(fileLength);
+                                newTrack.FileSize = new VelraLixClass.DataTypes.IPodTrackSize(fileSize);
                                 returnTracks.Add(newTrack);
                             }
                             catch (Exception e)
