@@ -2869,22 +2869,22 @@ namespace MacIosService
         /// </summary>
         public string GetStartupPath()
         {
-            string s = string.Empty;
+            string startupPath = string.Empty;
 
             try
             {
-                s = System.Windows.Forms.Application.StartupPath;
+                startupPath = System.Windows.Forms.Application.StartupPath;
             }
             catch (Exception)
             {
                 LogMessager.WriteInfo("Application.StartupPath Error!");
             }
 
-            if (string.IsNullOrEmpty(s))
+            if (string.IsNullOrEmpty(startupPath))
             {
                 try
                 {
-                    s = AppDomain.CurrentDomain.BaseDirectory;
+                    startupPath = AppDomain.CurrentDomain.BaseDirectory;
                 }
                 catch (Exception)
                 {
@@ -2892,7 +2892,7 @@ namespace MacIosService
                 }
             }
 
-            return s;
+            return startupPath;
         }
 
         /// <summary>
@@ -3154,15 +3154,15 @@ namespace MacIosService
         }
 
         /// <summary>
-        /// Replaces the Trackslist entry of objValue1 with one dictionary per track. FileIsExist is
+        /// Replaces the Trackslist entry of resultList with one dictionary per track. FileIsExist is
         /// always true, and the local source path is added as LocalPath. Any exception is
         /// swallowed, leaving the list filled up to the failing track.
         /// </summary>
-        public void GetTracksObj(Dictionary<object, object> objValue1, List<Track> sourceTracks)
+        public void GetTracksObj(Dictionary<object, object> resultList, List<Track> sourceTracks)
         {
             try
             {
-                objValue1["Trackslist"] = new List<object>();
+                resultList["Trackslist"] = new List<object>();
 
                 for (int i = 0; i < sourceTracks.Count; i++)
                 {
@@ -3269,7 +3269,7 @@ namespace MacIosService
                     objValue.Add("TrackNumber", sourceTracks[i].TrackNumber);
                     objValue.Add("Year", sourceTracks[i].Year);
 
-                    (objValue1["Trackslist"] as List<object>).Add(objValue);
+                    (resultList["Trackslist"] as List<object>).Add(objValue);
                 }
             }
             catch { }
