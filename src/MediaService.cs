@@ -1419,56 +1419,47 @@ namespace MacIosService
                                     // ends the request through the outer catch.
                                     if (map.ContainsKey("Year"))
                                     {
-                                        uint year = uint.Parse(map["Year"].ToString());
-                                        device.Tracks[j].Year = year;
+                                        device.Tracks[j].Year = uint.Parse(map["Year"].ToString());
                                     }
 
                                     if (map.ContainsKey("Title"))
                                     {
-                                        string title = map["Title"].ToString();
-                                        device.Tracks[j].Title = title;
+                                        device.Tracks[j].Title = map["Title"].ToString();
                                     }
 
                                     if (map.ContainsKey("Album"))
                                     {
-                                        string album = map["Album"].ToString();
-                                        device.Tracks[j].Album = album;
+                                        device.Tracks[j].Album = map["Album"].ToString();
                                     }
 
                                     if (map.ContainsKey("Artist"))
                                     {
-                                        string artist = map["Artist"].ToString();
-                                        device.Tracks[j].Artist = artist;
+                                        device.Tracks[j].Artist = map["Artist"].ToString();
                                     }
 
                                     if (map.ContainsKey("AlbumArtist"))
                                     {
-                                        string albumartist = map["AlbumArtist"].ToString();
-                                        device.Tracks[j].AlbumArtist = albumartist;
+                                        device.Tracks[j].AlbumArtist = map["AlbumArtist"].ToString();
                                     }
 
                                     if (map.ContainsKey("Comment"))
                                     {
-                                        string comment = map["Comment"].ToString();
-                                        device.Tracks[j].Comment = comment;
+                                        device.Tracks[j].Comment = map["Comment"].ToString();
                                     }
 
                                     if (map.ContainsKey("Genre"))
                                     {
-                                        string genre = map["Genre"].ToString();
-                                        device.Tracks[j].Genre = genre;
+                                        device.Tracks[j].Genre = map["Genre"].ToString();
                                     }
 
                                     if (map.ContainsKey("Composer"))
                                     {
-                                        string composer = map["Composer"].ToString();
-                                        device.Tracks[j].Composer = composer;
+                                        device.Tracks[j].Composer = map["Composer"].ToString();
                                     }
 
                                     if (map.ContainsKey("ArtworkPath"))
                                     {
-                                        string artworkPath = map["ArtworkPath"].ToString();
-                                        device.Tracks[j].ArtworkPath = artworkPath;
+                                        device.Tracks[j].ArtworkPath = map["ArtworkPath"].ToString();
                                     }
 
                                     // Each requested id edits at most its first matching device
