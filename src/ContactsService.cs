@@ -2,7 +2,7 @@
  * Answers one request per ReadMessage call from a desktop manager about the contacts on a connected
  * iPhone. The request is a dictionary whose Command entry selects one task: listing contacts and
  * groups; adding, updating or deleting groups; adding, editing or deleting contacts; or a two-step
- * sync from a file. ConversionObj, ConversionGrobj and the To* readers turn incoming contact and
+ * sync from a file. ConversionObj, ConversionGroupObj and the To* readers turn incoming contact and
  * group dictionaries into ContactEntity and GroupInfo objects, which are handed to an
  * IServiceContact from InformationFactory bound to device. Results go back through
  * ConversionContactsObj and the Add* helpers as nested dictionaries that hold only non-empty
@@ -259,9 +259,9 @@ namespace MacIosService
                                 object[] AddGroupList = (object[])Request["GroupList"];
                                 if (AddGroupList != null)
                                 {
-                                    // ConversionGrobj returns null for an empty array; in that
+                                    // ConversionGroupObj returns null for an empty array; in that
                                     // case no reply is sent and the connection is not closed.
-                                    List<GroupInfo> ventity = ConversionGrobj(AddGroupList);
+                                    List<GroupInfo> ventity = ConversionGroupObj(AddGroupList);
                                     if (ventity != null)
                                     {
                                         IServiceContact vContact = InformationFactory.CreateServiceContact();
@@ -289,7 +289,7 @@ namespace MacIosService
                                 object[] EditGroupList = (object[])Request["GroupList"];
                                 if (EditGroupList != null)
                                 {
-                                    List<GroupInfo> vGroupList = ConversionGrobj(EditGroupList);
+                                    List<GroupInfo> vGroupList = ConversionGroupObj(EditGroupList);
                                     if (vGroupList != null)
                                     {
                                         IServiceContact vContact = InformationFactory.CreateServiceContact();
@@ -384,7 +384,7 @@ namespace MacIosService
                                 if (DeleteGroups != null)
                                 {
                                     List<string> DeleteGroupList = new List<string>();
-                                    List<GroupInfo> vGroupList = ConversionGrobj(DeleteGroups);
+                                    List<GroupInfo> vGroupList = ConversionGroupObj(DeleteGroups);
                                     if (vGroupList != null)
                                     {
                                         IServiceContact vContact = InformationFactory.CreateServiceContact();
@@ -584,7 +584,7 @@ namespace MacIosService
         /// members where present. An empty array gives null rather than an empty list, and callers
         /// treat null as nothing to do.
         /// </summary>
-        public List<GroupInfo> ConversionGrobj(object[] list)
+        public List<GroupInfo> ConversionGroupObj(object[] list)
         {
             List<GroupInfo> ReGroupList = null;
             if (list.Length > 0)

@@ -6,7 +6,7 @@
  * build a PlaylistOperate, DeleteTrack or AirSync object, subscribe anonymous handlers that
  * forward its progress, then block on a ManualResetEvent until a completion or error handler sets
  * it. GetTracks needs Verify to refill _sourceTracks first, and GetRingtone needs
- * CopyRingtonePlistToTempleFolder to set the two plist paths first; AddTracks, ConvertMediaFiles
+ * CopyRingtonePlistToTempFolder to set the two plist paths first; AddTracks, ConvertMediaFiles
  * and the UpdteTracks counters all read the object returned by PrepareImport.getInstence.
  */
 using System;
@@ -67,10 +67,10 @@ namespace MacIosService
         /// Static lock object guarding _thread. Because it is static, it is shared by every
         /// MediaService instance in the process, not only this one.
         /// </summary>
-        public static object o = new object();
+        public static object threadLock = new object();
         /// <summary>
         /// The one background artwork-copy thread started by SaveFiles, or null. GetPlaylist nulls
-        /// it under lock o, and the worker checks it between files to decide whether to keep going.
+        /// it under lock threadLock, and the worker checks it between files to decide whether to keep going.
         /// </summary>
         public static Thread _thread;
 
@@ -78,7 +78,7 @@ namespace MacIosService
         private string ringtonePlistPcPath = string.Empty;
         /// <summary>
         /// Local copies of the device's ringtone plist and purchased ringtone plist.
-        /// CopyRingtonePlistToTempleFolder points both into the per-device RingtoneTemp folder, and
+        /// CopyRingtonePlistToTempFolder points both into the per-device RingtoneTemp folder, and
         /// GetRingtone then reads them back.
         /// </summary>
         private string purchasedRingtonePlistPcPath = string.Empty;
@@ -660,7 +660,7 @@ namespace MacIosService
                         // Clears _thread under the shared lock. A running SaveFiles worker sees
                         // null before its next file and stops, and a later SaveFiles call may start
                         // a new worker.
-                        lock (o)
+                        lock (threadLock)
                         {
                             _thread = null;
                         }
@@ -1182,7 +1182,7 @@ namespace MacIosService
                     {
                         // Copies both ringtone plists off the device first. This also sets the two
                         // local paths checked right below.
-                        CopyRingtonePlistToTempleFolder();
+                        CopyRingtonePlistToTempFolder();
                         
                         List<Track> tracks = new List<Track>();
 
@@ -2565,7 +2565,7 @@ namespace MacIosService
         /// </summary>
         private void SaveFiles(List<string> list,string ArtworkPath)
         {
-            lock (o)
+            lock (threadLock)
             {             
                 if (_thread == null)
                 {
@@ -2575,7 +2575,7 @@ namespace MacIosService
                             {                               
                                 for (int i = 0; i < list.Count; i++)                               
                                 {                                                                       
-                                    // Reads _thread without taking lock o. Once GetPlaylist has
+                                    // Reads _thread without taking lock threadLock. Once GetPlaylist has
                                     // set it to null, the worker stops before the next file.
                                     if(_thread != null)
                                     {                                                                                                           
@@ -2812,7 +2812,7 @@ namespace MacIosService
         /// an older local copy first. An IOException is logged, so GetRingtone goes on with
         /// whatever files are present.
         /// </summary>
-        public void CopyRingtonePlistToTempleFolder()
+        public void CopyRingtonePlistToTempFolder()
         {
             string tempPath = GetTempFilePath();
             ringtonePlistPcPath = Path.Combine(tempPath, "Ringtones.plist");

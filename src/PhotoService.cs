@@ -39,7 +39,7 @@ namespace MacIosService
     public class PhotoService : ServiceBase
     {
         /// <summary>
-        /// Holds the one lazily created PhotoManager; GetPhotoService fills it on first use, so
+        /// Holds the one lazily created PhotoManager; GetPhotoManager fills it on first use, so
         /// every PhotoService instance works on the same manager and its loaded data.
         /// </summary>
         public static PhotoManager _PhotoManager = null;
@@ -47,13 +47,13 @@ namespace MacIosService
         /// Set from the shared static manager when the instance is built, so album lists loaded by
         /// one instance are visible to every other instance.
         /// </summary>
-        private PhotoManager _photoManager = GetPhotoService();
+        private PhotoManager _photoManager = GetPhotoManager();
 
         /// <summary>
         /// Static list shared by all instances; each GetPhoto run empties and refills it with the
         /// albums found for the requested types, before the synthetic special albums are added.
         /// </summary>
-        public static List<NewPhotoAlbum> _albumListCount;
+        public static List<NewPhotoAlbum> _albumList;
         /// <summary>
         /// Lookup from message ids to English text, built lazily on the first GetMessageText call
         /// and kept for the life of the instance.
@@ -94,10 +94,10 @@ namespace MacIosService
                                     // Reset of the static album list happens before loading, so a
                                     // failure later in this branch leaves it empty instead of
                                     // holding the previous device's albums.
-                                    if (_albumListCount == null)
-                                        _albumListCount = new List<NewPhotoAlbum>();
+                                    if (_albumList == null)
+                                        _albumList = new List<NewPhotoAlbum>();
                                     else
-                                        _albumListCount.Clear();
+                                        _albumList.Clear();
                                     // The manager is released and reloaded from the device on
                                     // every GetPhoto, so the listing always reflects the device
                                     // state at request time rather than a cached earlier load.
@@ -136,9 +136,9 @@ namespace MacIosService
                                             albumList = _photoManager.PhotoAlbumList.FindAll(p => p.AlbumType == _AlbumType);
                                         }
                                         // Added before the synthetic special albums are appended,
-                                        // so _albumListCount holds only albums that came from the
+                                        // so _albumList holds only albums that came from the
                                         // device data.
-                                        _albumListCount.AddRange(albumList);
+                                        _albumList.AddRange(albumList);
                                         List<object> alist = new List<object>();
                                         // Runs once per request, on the first type; each special
                                         // collection becomes an album only when it has at least
@@ -1021,7 +1021,7 @@ namespace MacIosService
         /// <summary>
         /// Creates the manager on first call and returns the same object on every later call.
         /// </summary>
-        public static PhotoManager GetPhotoService()
+        public static PhotoManager GetPhotoManager()
         {
             if (_PhotoManager == null)
             {

@@ -51,9 +51,9 @@ namespace MacIosService
         /// the one manager object it returns, and book data loaded by one request is what the next
         /// request starts from.
         /// </summary>
-        private IBookManager _iBookManager = GetPhotoService();
+        private IBookManager _iBookManager = GetBookManager();
         /// <summary>
-        /// Backing field for GetPhotoService. It is null until the first call and afterwards holds
+        /// Backing field for GetBookManager. It is null until the first call and afterwards holds
         /// the manager that later calls return. Because it is public, outside code can also replace
         /// it.
         /// </summary>
@@ -61,7 +61,7 @@ namespace MacIosService
         /// <summary>
         /// Creates the manager on the first call and returns that same object on every later call.
         /// </summary>
-        public static IBookManager GetPhotoService()
+        public static IBookManager GetBookManager()
         {
             if (_IBookManager == null)
             {
