@@ -51,8 +51,8 @@ namespace MacIosService
                             }
                             else if (command == "RecoveryApp")
                             {
-                                string topp = "/iTunesRestore";
-                                string toppp = "/iTunesRestore/RestoreApplications.plist";
+                                string restoreFolder = "/iTunesRestore";
+                                string restorePlistPath = "/iTunesRestore/RestoreApplications.plist";
                                 
                                 bool isRecoverApp = (bool)dic["isRecoverApp"];
                                 string backup = dic["BackupPath"].ToString();
@@ -69,16 +69,16 @@ namespace MacIosService
                                         string appPlistPath = creator.CreateApplicationPlist(device,backup,backupAppString);
                                         dicRes.Add("state", "ok");
 
-                                        if (!device.FileSystem.DirectoryExists(topp))
+                                        if (!device.FileSystem.DirectoryExists(restoreFolder))
                                         {
-                                            device.FileSystem.CreateDirectory(topp);
+                                            device.FileSystem.CreateDirectory(restoreFolder);
                                         }
 
-                                        if (device.FileSystem.FileExists(toppp))
+                                        if (device.FileSystem.FileExists(restorePlistPath))
                                         {
-                                            device.FileSystem.DeleteFile(toppp);
+                                            device.FileSystem.DeleteFile(restorePlistPath);
                                         }
-                                        device.FileSystem.CopyFileToDevice(appPlistPath, toppp);
+                                        device.FileSystem.CopyFileToDevice(appPlistPath, restorePlistPath);
                                     }
                                     catch (Exception)
                                     {
@@ -89,9 +89,9 @@ namespace MacIosService
                                 {
 
                                     dicRes.Add("state", "ok");
-                                    if (device.FileSystem.FileExists(toppp))
+                                    if (device.FileSystem.FileExists(restorePlistPath))
                                     {
-                                        device.FileSystem.DeleteFile(toppp);
+                                        device.FileSystem.DeleteFile(restorePlistPath);
                                     }
                                 }
 
