@@ -41,15 +41,15 @@ namespace MacIosService
                             dicRes.Add("Command", "SetDeviceName");
                             dicRes.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 
-                            String ExceptName = dic["Name"].ToString();
+                            String newName = dic["Name"].ToString();
                             string result = "off";
-                            if (String.IsNullOrEmpty(ExceptName))
+                            if (String.IsNullOrEmpty(newName))
                             {
                                 result = "off";
                             }
                             else
                             {
-                                bool b =device.iPhoneObject.SetDeviceNameMethod(ExceptName);
+                                bool b =device.iPhoneObject.SetDeviceNameMethod(newName);
                                 if (b)
                                 {
                                     result = "ok";
@@ -73,55 +73,55 @@ namespace MacIosService
                             dicRes.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                             string result ="off";
 
-                            byte[] data1 = null;
+                            byte[] protectPrePem = null;
                             if (dic.ContainsKey("ProtectPrePem"))
                             {
-                                data1  = dic["ProtectPrePem"] as byte[];
+                                protectPrePem  = dic["ProtectPrePem"] as byte[];
                             }
 
-                            byte[] data2 = null;
+                            byte[] keybagData = null;
                             if(dic.ContainsKey("KeybagData"))
                             {
-                                 data2  = dic["KeybagData"] as byte[];
+                                 keybagData  = dic["KeybagData"] as byte[];
                             }
 
-                            byte[] data3 = null;
+                            byte[] persistentKey = null;
                             if (dic.ContainsKey("PersistentKey"))
                             {
-                                 data3   = dic["PersistentKey"] as byte[];
+                                 persistentKey   = dic["PersistentKey"] as byte[];
                             }
 
-                            byte[] data4 = null;
-                            string data4s = null;
+                            byte[] pubBytes = null;
+                            string pubString = null;
                             if (dic.ContainsKey("PubString"))
                             {
                                 
-                                data4  = dic["PubString"] as byte[];
-                                data4s = System.Text.UTF8Encoding.ASCII.GetString(data4); 
+                                pubBytes  = dic["PubString"] as byte[];
+                                pubString = System.Text.UTF8Encoding.ASCII.GetString(pubBytes); 
                             }
 
-                            bool data5 = false;
+                            bool isEncrypt = false;
                             if (dic.ContainsKey("isEncrypt"))
                             {
-                                 data5  = (bool)dic["isEncrypt"];
+                                 isEncrypt  = (bool)dic["isEncrypt"];
                             }
 
-                            long data6 = 0;
+                            long subState = 0;
                             if (dic.ContainsKey("SubState"))
                             {
-                                Int64.TryParse(dic["SubState"].ToString(),out data6);
+                                Int64.TryParse(dic["SubState"].ToString(),out subState);
                             }
 
-                            PEConfigState configsate =((PEConfigState)dic["ConfigState"]) ;
+                            PEConfigState configState =((PEConfigState)dic["ConfigState"]) ;
 
                             DMEncryDataInitializer filetool = DMEncryDataInitializer.getInstence();
-                            switch (configsate) 
+                            switch (configState) 
                             { 
                                 case PEConfigState.PECS_State_Normal:
                                 case PEConfigState.PECS_State_EnableEncrypt:       
                                 case PEConfigState.PECS_State_InitEncrypt:
                                     {
-                                        if (data1 == null || data2 == null || data3 == null || string.IsNullOrEmpty(data4s))
+                                        if (protectPrePem == null || keybagData == null || persistentKey == null || string.IsNullOrEmpty(pubString))
                                         {
                                             result = "off";
                                             filetool.isEncrypt = false;
@@ -129,12 +129,12 @@ namespace MacIosService
                                         }
                                         else
                                         {
-                                            filetool.ProtectPrePem = data1;
-                                            filetool.KeybagData = data2;
-                                            filetool.PersistentKey = data3;
-                                            filetool.PubString = data4s;
-                                            filetool.isEncrypt = data5;
-                                            filetool.stateL = (long)data6;
+                                            filetool.ProtectPrePem = protectPrePem;
+                                            filetool.KeybagData = keybagData;
+                                            filetool.PersistentKey = persistentKey;
+                                            filetool.PubString = pubString;
+                                            filetool.isEncrypt = isEncrypt;
+                                            filetool.stateL = (long)subState;
                                             result = "ok";
                                         }
                                     } break;
@@ -146,7 +146,7 @@ namespace MacIosService
                                     } break;
                                 case PEConfigState.PECS_State_SubStatePost:
                                     {
-                                        filetool.stateL = data6;
+                                        filetool.stateL = subState;
                                         result = "ok";
                                     } break;
                                 default:
