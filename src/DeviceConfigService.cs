@@ -134,7 +134,7 @@ namespace MacIosService
                                             filetool.PersistentKey = persistentKey;
                                             filetool.PubString = pubString;
                                             filetool.isEncrypt = isEncrypt;
-                                            filetool.stateL = (long)subState;
+                                            filetool.stateL = subState;
                                             result = "ok";
                                         }
                                     } break;
