@@ -77,7 +77,7 @@ namespace MacIosService
                                     if (objValue.ContainsKey("AddTracks") && serviceNote is Service_Note)
                                     {
                                         object serviceNoteObj = serviceNote.getNoteObject();
-                                        Service_Note service_SMS =
+                                        Service_Note noteService =
                                             serviceNoteObj as Service_Note;
                                         Service_Note.AddNoteHandler addHandler =
                                             new Service_Note.AddNoteHandler((msg) =>
@@ -96,9 +96,9 @@ namespace MacIosService
                                         GetNotesFromDicts(dics, sourceTracks);
                                         if (sourceTracks.Count > 0)
                                         {
-                                            service_SMS.AddNoteEvent += addHandler;
+                                            noteService.AddNoteEvent += addHandler;
                                             serviceNote.InsertNotes(sourceTracks);
-                                            service_SMS.AddNoteEvent -= addHandler;
+                                            noteService.AddNoteEvent -= addHandler;
 
                                             Dictionary<object, object> objValue2 =
                                                 new Dictionary<object, object>();
@@ -188,13 +188,13 @@ namespace MacIosService
                     note.ContentType = objValue1["ContentType"].ToString();
                 if (objValue1.ContainsKey("DateAdded"))
                 {
-                    object datecxz = objValue1["DateAdded"];
-                    note.DateCreated = (DateTime)datecxz;
+                    object dateValue = objValue1["DateAdded"];
+                    note.DateCreated = (DateTime)dateValue;
                 }
                 if (objValue1.ContainsKey("DateLastModified"))
                 {
-                    object datecxz = objValue1["DateLastModified"];
-                    note.DateModified = (DateTime)datecxz;
+                    object dateValue = objValue1["DateLastModified"];
+                    note.DateModified = (DateTime)dateValue;
                 }
                 if (objValue1.ContainsKey("Title"))
                     note.Subject = objValue1["Title"].ToString();
