@@ -236,7 +236,6 @@ namespace MacIosService
                     if (sourceTracks[i].ContentType != null)
                         dic.Add("ContentType", sourceTracks[i].ContentType);
                     dic.Add("DateCreated", sourceTracks[i].DateCreated);
-                    DateTime dt = sourceTracks[i].DateModified;
                     dic.Add("DateModified", sourceTracks[i].DateModified);
                     if (!string.IsNullOrEmpty(sourceTracks[i].Subject))
                         dic.Add("Title", sourceTracks[i].Subject);
