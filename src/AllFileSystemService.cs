@@ -145,41 +145,41 @@ namespace MacIosService
 
                                 object[] Filelist = (object[])objs["File"];
                                 object[] Folderlist = (object[])objs["Folder"];
-                                string tertiary = objs["destination"].ToString();
+                                string destination = objs["destination"].ToString();
                                 //计算所有文件的大小
-                                long ankfileLength = 0;
+                                long totalLength = 0;
                                 foreach (object item in Folderlist)
                                 {
-                                    ankfileLength += CalculateFolderSize(fileSystem, item.ToString(), null);
+                                    totalLength += CalculateFolderSize(fileSystem, item.ToString(), null);
                                 }
                                 foreach (object item in Filelist)
                                 {
-                                    ankfileLength += fileSystem.GetFileLength(item.ToString());
+                                    totalLength += fileSystem.GetFileLength(item.ToString());
                                 }
                                 Dictionary<object, object> value1 = new Dictionary<object, object>();
                                 value1.Add("Command", "ExportFolder");
                                 value1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                                value1.Add("FileSize", ankfileLength.ToString());
+                                value1.Add("FileSize", totalLength.ToString());
                                 value1.Add("state", "FileSize");
                                 SendData(value1);
 
                                 foreach (object item in Filelist)
                                 {
-                                    string filePath = Path.Combine(tertiary, Path.GetFileName(item.ToString()));
+                                    string filePath = Path.Combine(destination, Path.GetFileName(item.ToString()));
                                     if (Directory.Exists(filePath))
                                     {
                                         Directory.Delete(filePath, true);
                                     }
-                                    ExportFile(fileSystem, _iphone, item.ToString(), tertiary, false);
+                                    ExportFile(fileSystem, _iphone, item.ToString(), destination, false);
                                 }
                                 foreach (object item in Folderlist)
                                 {
-                                    string filePath = Path.Combine(tertiary, Path.GetFileName(item.ToString()));
+                                    string filePath = Path.Combine(destination, Path.GetFileName(item.ToString()));
                                     if (Directory.Exists(filePath))
                                     {
                                         Directory.Delete(filePath, true);
                                     }
-                                    ExportFile(fileSystem, _iphone, item.ToString(), tertiary, true);
+                                    ExportFile(fileSystem, _iphone, item.ToString(), destination, true);
                                 }
                                 ValueObj.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                                 ValueObj.Add("state", "ok");
@@ -205,15 +205,15 @@ namespace MacIosService
                                     SendData(ValueObj1);
                                 };
                                 //计算所有文件的大小
-                                long ankfileLength = 0;
+                                long totalLength = 0;
                                 foreach (object item in pathList)
                                 {
-                                    ankfileLength += fileSystem.GetFileLength(item.ToString());
+                                    totalLength += fileSystem.GetFileLength(item.ToString());
                                 }
                                 Dictionary<object, object> value1 = new Dictionary<object, object>();
                                 value1.Add("Command", "ExportFile");
                                 value1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                                value1.Add("FileSize", ankfileLength.ToString());
+                                value1.Add("FileSize", totalLength.ToString());
                                 value1.Add("state", "FileSize");
                                 SendData(value1);
 
