@@ -50,8 +50,8 @@ namespace MacIosService
                                 Dictionary<object, object> valueObjs = new Dictionary<object, object>();
                                 valueObjs.Add("Command", "GetUFilelist");
                                 valueObjs.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                                List<object> Flielist = new List<object>();
-                                valueObjs["FlieList"] = Flielist;
+                                List<object> entries = new List<object>();
+                                valueObjs["FlieList"] = entries;
                                 List<FileInfoEntity> FolderList = fileSystem.GetAllFolders(path);
                                 if (FolderList != null && FolderList.Count > 0)
                                 {
@@ -67,7 +67,7 @@ namespace MacIosService
                                         value1.Add("Parent", path);
                                         value1.Add("FilePath", item.FilePath);
                                         value1.Add("IsFolder", true);
-                                        Flielist.Add(value1);
+                                        entries.Add(value1);
                                     }
                                 }
                                 List<FileInfoEntity> fileList = fileSystem.GetAllFiles(path);
@@ -86,7 +86,7 @@ namespace MacIosService
                                         value1.Add("FilePath", item.FilePath);
                                         value1.Add("bytecount", item.bytecount);
                                         value1.Add("IsFolder", false);
-                                        Flielist.Add(value1);
+                                        entries.Add(value1);
                                     }
                                 }
                                 if (SendData(valueObjs))
@@ -219,21 +219,21 @@ namespace MacIosService
 
                                 foreach (object item in pathList)
                                 {  
-                                    string toLocalFolderPath = Path.Combine(destination, Path.GetFileName(item.ToString()));
-                                    if (File.Exists(toLocalFolderPath))
+                                    string localFilePath = Path.Combine(destination, Path.GetFileName(item.ToString()));
+                                    if (File.Exists(localFilePath))
                                     {
-                                        File.Delete(toLocalFolderPath);
+                                        File.Delete(localFilePath);
                                     }
                                     device.FileSystem.FileCopyProgress += fileProgress;
                                     try
                                     {
-                                        device.FileSystem.CopyFileFromDevice(item.ToString(), toLocalFolderPath);
+                                        device.FileSystem.CopyFileFromDevice(item.ToString(), localFilePath);
                                     }
                                     finally
                                     {
                                         device.FileSystem.FileCopyProgress -= fileProgress;
                                     }
-                                    if (File.Exists(toLocalFolderPath))
+                                    if (File.Exists(localFilePath))
                                     {
                                         Dictionary<object, object> ValueObj2 = new Dictionary<object, object>();
                                         ValueObj2.Add("Command", "ExportFile");
