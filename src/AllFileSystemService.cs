@@ -16,7 +16,7 @@ namespace MacIosService
         {
 
         }
-        private void IniFile()
+        private void InitFileSystem()
         {
             fileSystem = device.FileSystem;
             _userStoragePath = "/";
@@ -38,7 +38,7 @@ namespace MacIosService
                         {
                             string command = objs["Command"].ToString();
                             
-                            IniFile();
+                            InitFileSystem();
                             if (command == "GetUFilelist")
                             {
                                 //得到用户下载的所有文件

@@ -19,7 +19,7 @@ namespace MacIosService
         {
         }
         
-        private void IniFile()
+        private void InitFileSystem()
         {
             fileSystem = device.FileSystem;
             _userStoragePath = device.FileSystem.DriveLetter + "Documents";
@@ -40,7 +40,7 @@ namespace MacIosService
                     {
                         var command = objValue["Command"].ToString();
                         var appKey = objValue["AppKey"].ToString();
-                        IniFile();
+                        InitFileSystem();
                         if (command == "GetFilelist")
                         {
                             var path = _userStoragePath;
