@@ -156,7 +156,7 @@ namespace MacIosService
                         }
                         else if (command == "CopyFilesToIPhone")
                         {
-                            object[] PathLists = objValue["PathList"] as object[];
+                            object[] localPaths = objValue["PathList"] as object[];
                             List<object> returnPathlist = new List<object>();
                             if (device.iPhoneObject.AppConnection(appKey))
                             {
@@ -166,9 +166,9 @@ namespace MacIosService
 
                                 long FileSize = 0;
 
-                                foreach (var PathList in PathLists)
+                                foreach (var localPath in localPaths)
                                 {
-                                    FileSize += CalculateLocalFolderSize(PathList.ToString());
+                                    FileSize += CalculateLocalFolderSize(localPath.ToString());
                                 }
 
                                 Dictionary<object, object> objValue1 = new Dictionary<object, object>();
@@ -178,9 +178,9 @@ namespace MacIosService
                                 objValue1.Add("state", "FileSize");
                                 SendData(objValue1);
 
-                                foreach (var PathList in PathLists)
+                                foreach (var localPath in localPaths)
                                 {
-                                    string pPath = CopyItemToDevice(_iphone, PathList.ToString(), path);
+                                    string pPath = CopyItemToDevice(_iphone, localPath.ToString(), path);
                                     Dictionary<object, object> objValue2 = new Dictionary<object, object>();
                                     objValue2.Add("Command", "CopyFilesToIPhone");
                                     objValue2.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
