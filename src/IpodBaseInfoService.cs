@@ -228,14 +228,14 @@ namespace MacIosService
                         }
                         else if ("GetDeviceDetailedDatas" == command)
                         {
-                            Dictionary<string, object> val = device.iPhoneObject.GetDeviceDetailedDatas();
+                            Dictionary<string, object> details = device.iPhoneObject.GetDeviceDetailedDatas();
 
                             Dictionary<string, object> sendobj = new Dictionary<string, object>();
                            
                             sendobj.Add("Command", "GetDeviceDetailedDatas");
                             sendobj.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                             sendobj.Add("SerialNumber", device.iPhoneObject.SerialNumber);
-                            foreach (KeyValuePair<string, object> kv in val)
+                            foreach (KeyValuePair<string, object> kv in details)
                             {
                                 sendobj.Add(kv.Key.ToString(), kv.Value.ToString());
                             }
@@ -289,16 +289,16 @@ namespace MacIosService
                             sendobj.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
                             sendobj.Add("Serialnumber", device.iPhoneObject.SerialNumber);
                             MobileGestaltService gestaltService = new MobileGestaltService(device.iPhoneObject);
-                            Dictionary<string, object> gassGassDt = gestaltService.getGasGaugeInfo();
+                            Dictionary<string, object> gasGaugeInfo = gestaltService.getGasGaugeInfo();
                             Dictionary<string, object> batterDt = gestaltService.getBatterInfo();
                             gestaltService.StopGestaltService();
-                            if (gassGassDt != null && gassGassDt.ContainsKey("Diagnostics")) {
-                                Dictionary<string, object> diagnosticsDt = gassGassDt["Diagnostics"] as Dictionary<string, object>;
+                            if (gasGaugeInfo != null && gasGaugeInfo.ContainsKey("Diagnostics")) {
+                                Dictionary<string, object> diagnosticsDt = gasGaugeInfo["Diagnostics"] as Dictionary<string, object>;
                                 if (diagnosticsDt.ContainsKey("GasGauge")) {
-                                    Dictionary<string, object> gaspGaugeDt = diagnosticsDt["GasGauge"] as Dictionary<string, object>;
-                                    sendobj.Add("CycleCount", gaspGaugeDt["CycleCount"].ToString());
-                                    sendobj.Add("DesignCapacity", gaspGaugeDt["DesignCapacity"].ToString());
-                                    sendobj.Add("FullChargeCapacity", gaspGaugeDt["FullChargeCapacity"].ToString());
+                                    Dictionary<string, object> gasGaugeDt = diagnosticsDt["GasGauge"] as Dictionary<string, object>;
+                                    sendobj.Add("CycleCount", gasGaugeDt["CycleCount"].ToString());
+                                    sendobj.Add("DesignCapacity", gasGaugeDt["DesignCapacity"].ToString());
+                                    sendobj.Add("FullChargeCapacity", gasGaugeDt["FullChargeCapacity"].ToString());
                                 }
                             }
                             if (batterDt != null && batterDt.ContainsKey("Diagnostics")) {
