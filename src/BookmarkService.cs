@@ -85,7 +85,7 @@ namespace MacIosService
 									if (jsonMsg.ContainsKey("AddTracks") && _datahandle is Service_Bookmark)
 									{
 										//添加书签
-                                        Service_Bookmark.AddBookmarksHandler addprogess = delegate(string msg)
+                                        Service_Bookmark.AddBookmarksHandler addProgress = delegate(string msg)
 										{
 											Dictionary<object, object> valueObj1 = new Dictionary<object, object>();
 											valueObj1.Add("Command", "AllMedia");
@@ -99,9 +99,9 @@ namespace MacIosService
 										List<Bookmark> events = _notehandle.ConvertDictionaryToBookmarks(objDict);
 										if (events.Count > 0)
 										{
-                                            _notehandle.AddBookmarksEvent += addprogess;
+                                            _notehandle.AddBookmarksEvent += addProgress;
 											_datahandle.InsertBookmarks(events);
-                                            _notehandle.AddBookmarksEvent -= addprogess;
+                                            _notehandle.AddBookmarksEvent -= addProgress;
 											Dictionary<object, object> valueObj1 = new Dictionary<object, object>();
 											valueObj1.Add("Command", "AllMedia");
 											GetTracksObj(valueObj1, events, _notehandle);

@@ -85,7 +85,7 @@ namespace MacIosService
 									if (jsonMsg.ContainsKey("AddTracks") && _datahandle is Service_Calendar)
 									{
 										//添加日历事件
-										Service_Calendar.AddCalendarsHandler addprogess = delegate(string msg)
+										Service_Calendar.AddCalendarsHandler addProgress = delegate(string msg)
 										{
 											Dictionary<object, object> valueObj1 = new Dictionary<object, object>();
 											valueObj1.Add("Command", "AllMedia");
@@ -99,9 +99,9 @@ namespace MacIosService
 										List<CalendarEvent> events = _notehandle.ConvertDictionaryToEventCalenders(objDict,true);
 										if (events.Count > 0)
 										{
-											_notehandle.AddCalendarsEvent += addprogess;
+											_notehandle.AddCalendarsEvent += addProgress;
 											_datahandle.InsertCalendars(events);
-											_notehandle.AddCalendarsEvent -= addprogess;
+											_notehandle.AddCalendarsEvent -= addProgress;
 											Dictionary<object, object> valueObj1 = new Dictionary<object, object>();
 											valueObj1.Add("Command", "AllMedia");
 											GetTracksObj(valueObj1, events, _notehandle);
