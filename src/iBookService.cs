@@ -288,51 +288,42 @@ namespace MacIosService
                                             // Year must be a plain unsigned number. Text such as
                                             // "abc" or "-1" makes uint.Parse throw, which ends the
                                             // whole request through the outer catch.
-                                            uint _thechild = uint.Parse(_tempdic["Year"].ToString());
-                                            device.Tracks[j].Year = _thechild;
+                                            device.Tracks[j].Year = uint.Parse(_tempdic["Year"].ToString());
                                         }
                                         if (_tempdic.ContainsKey("Title"))
                                         {
-                                            string _thechild = _tempdic["Title"].ToString();
-                                            device.Tracks[j].Title = _thechild;
+                                            device.Tracks[j].Title = _tempdic["Title"].ToString();
                                         }
                                         if (_tempdic.ContainsKey("Album"))
                                         {
-                                            string _thechild = _tempdic["Album"].ToString();
-                                            device.Tracks[j].Album = _thechild;
+                                            device.Tracks[j].Album = _tempdic["Album"].ToString();
                                         }
                                         if (_tempdic.ContainsKey("Artist"))
                                         {
-                                            string _thechild = _tempdic["Artist"].ToString();
-                                            device.Tracks[j].Artist = _thechild;
+                                            device.Tracks[j].Artist = _tempdic["Artist"].ToString();
                                         }
                                         if (_tempdic.ContainsKey("AlbumArtist"))
                                         {
-                                            string _thechild = _tempdic["AlbumArtist"].ToString();
-                                            device.Tracks[j].AlbumArtist = _thechild;
+                                            device.Tracks[j].AlbumArtist = _tempdic["AlbumArtist"].ToString();
                                         }
                                         if (_tempdic.ContainsKey("Comment"))
                                         {
-                                            string _thechild = _tempdic["Comment"].ToString();
-                                            device.Tracks[j].Comment = _thechild;
+                                            device.Tracks[j].Comment = _tempdic["Comment"].ToString();
                                         }
                                         if (_tempdic.ContainsKey("Genre"))
                                         {
-                                            string _thechild = _tempdic["Genre"].ToString();
-                                            device.Tracks[j].Genre = _thechild;
+                                            device.Tracks[j].Genre = _tempdic["Genre"].ToString();
                                         }
                                         if (_tempdic.ContainsKey("Composer"))
                                         {
-                                            string _thechild = _tempdic["Composer"].ToString();
-                                            device.Tracks[j].Composer = _thechild;
+                                            device.Tracks[j].Composer = _tempdic["Composer"].ToString();
                                         }
                                         if (_tempdic.ContainsKey("ArtworkPath"))
                                         {
-                                            string _thechild = _tempdic["ArtworkPath"].ToString();
                                             // ArtworkPath here is a path supplied by the client
                                             // for new artwork; it is set on the track and passed
                                             // to the update sync with the other fields.
-                                            device.Tracks[j].ArtworkPath = _thechild;
+                                            device.Tracks[j].ArtworkPath = _tempdic["ArtworkPath"].ToString();
                                         }
                                         break;
                                     }
