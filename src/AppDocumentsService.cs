@@ -50,8 +50,8 @@ namespace MacIosService
                             objValue1.Add("Command", "GetFilelist");
                             objValue1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 
-                            List<object> FlieListObj = new List<object>();
-                            objValue1["FlieList"] = FlieListObj;
+                            List<object> FileListObj = new List<object>();
+                            objValue1["FlieList"] = FileListObj;
 
                             if (device.iPhoneObject.AppConnection(appKey))
                             {
@@ -71,7 +71,7 @@ namespace MacIosService
                                             dirDicc.Add("Parent", path);
                                             dirDicc.Add("FilePath", fileInfo.FilePath);
                                             dirDicc.Add("IsFolder", true);
-                                            FlieListObj.Add(dirDicc);
+                                            FileListObj.Add(dirDicc);
                                         }
                                     }
                                     List<FileInfoEntity> pFiles = fileSystem.GetAllFiles(path);
@@ -89,7 +89,7 @@ namespace MacIosService
                                             dirDicc.Add("FilePath", fileInfo.FilePath);
                                             dirDicc.Add("bytecount", fileInfo.bytecount);
                                             dirDicc.Add("IsFolder", false);
-                                            FlieListObj.Add(dirDicc);
+                                            FileListObj.Add(dirDicc);
                                         }
                                     }
                                 }
@@ -115,7 +115,7 @@ namespace MacIosService
                                             dirDicc.Add("Parent", path);
                                             dirDicc.Add("FilePath", fileInfo.FilePath);
                                             dirDicc.Add("IsFolder", true);
-                                            FlieListObj.Add(dirDicc);
+                                            FileListObj.Add(dirDicc);
                                         }
                                     }
                                     List<FileInfoEntity> pFiles = fileSystem.GetAllFiles(path);
@@ -133,10 +133,10 @@ namespace MacIosService
                                             dirDicc.Add("FilePath", fileInfo.FilePath);
                                             dirDicc.Add("bytecount", fileInfo.bytecount);
                                             dirDicc.Add("IsFolder", false);
-                                            FlieListObj.Add(dirDicc);
+                                            FileListObj.Add(dirDicc);
                                         }
                                     }
-                                    if (FlieListObj.Count == 0)
+                                    if (FileListObj.Count == 0)
                                     {
                                         DateTime pDTime = new DateTime();
                                         Dictionary<object, object> dirDicc = new Dictionary<object, object>();
@@ -146,7 +146,7 @@ namespace MacIosService
                                         dirDicc.Add("Parent", path);
                                         dirDicc.Add("FilePath", path);
                                         dirDicc.Add("IsFolder", true);
-                                        FlieListObj.Add(dirDicc);
+                                        FileListObj.Add(dirDicc);
                                     }
                                 }
                                 device.iPhoneObject.CloseAppConnection();

@@ -58,11 +58,11 @@ namespace MacIosService
                             var objValue1 = new Dictionary<object, object>();
                             objValue1.Add("Command", "GetApp");
                             objValue1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                            VelraLixClass.Applications.AppManager aa = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
-                            aa.initDevice(device);
+                            VelraLixClass.Applications.AppManager appManager = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
+                            appManager.initDevice(device);
                             // If LoadDeviceApps returns null, the reply is still sent, but it has
                             // no "Trackslist" key at all instead of an empty list.
-                            List<VelraLixClass.Applications.ApplicationEntry> sourceTracks = aa.LoadDeviceApps(true);
+                            List<VelraLixClass.Applications.ApplicationEntry> sourceTracks = appManager.LoadDeviceApps(true);
                             if (sourceTracks != null)
                             {
                                 GetTracksObj(objValue1, sourceTracks);
@@ -83,8 +83,8 @@ namespace MacIosService
                             string[] packagePaths = new string[pathlist.Length];
                             Dictionary<object, object> objValue1 = new Dictionary<object, object>();
                             objValue1["Trackslist"] = new List<object>();
-                            VelraLixClass.Applications.AppManager aa = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
-                            aa.initDevice(device);
+                            VelraLixClass.Applications.AppManager appManager = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
+                            appManager.initDevice(device);
                             for (int ii = 0; ii < pathlist.Length; ii++)
                             {
                                 packagePaths[ii] = pathlist[ii].ToString();
@@ -98,7 +98,7 @@ namespace MacIosService
                                 VelraLixClass.Parsers.Application.AppModel model = new VelraLixClass.Parsers.Application.AppModel() { AppName = appName, LocationPath = s };
                                 // Packages are installed one after another in request order, and
                                 // each install finishes before its progress message is sent.
-                                aa.InstallApplication(IPhoneConnector.ArchiveTypeEnum.TypeZip, model, true);
+                                appManager.InstallApplication(IPhoneConnector.ArchiveTypeEnum.TypeZip, model, true);
 
                                 Dictionary<object, object> objValuen = new Dictionary<object, object>();
                                 objValuen.Add("Command", "AddApps");
@@ -124,8 +124,8 @@ namespace MacIosService
                             objValue1.Add("Command", "ExportApp");
                             objValue1["pathList"] = new List<object>();
                             objValue1["DBId"] = new List<object>();
-                            VelraLixClass.Applications.AppManager aa = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
-                            aa.initDevice(device);
+                            VelraLixClass.Applications.AppManager appManager = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
+                            appManager.initDevice(device);
                             // Local folder that receives the exported archives. Each archive path
                             // is checked against it through CombineInFolder.
                             string destinationPath = value["destination"].ToString();
@@ -153,20 +153,20 @@ namespace MacIosService
                                 // Each requested key is compared with every AppKey in
                                 // DeviceApplist. A key with no match produces no archive and no
                                 // entry, and a key listed twice is exported twice.
-                                for (int ii = 0; ii < aa.DeviceApplist.Count; ii++)
+                                for (int ii = 0; ii < appManager.DeviceApplist.Count; ii++)
                                 {
-                                    if (aa.DeviceApplist[ii].AppKey == source[i])
+                                    if (appManager.DeviceApplist[ii].AppKey == source[i])
                                     {
                                         VelraLixClass.Applications.AppManager.TransAppValueHanlder c = (long transValue) =>
                                         {
                                         };
-                                        aa.TransAppValueEvent += c;
+                                        appManager.TransAppValueEvent += c;
                                         // After compression, the code looks for the archive on the
                                         // device at /ApplicationArchives/<AppKey>.zip; for
                                         // example, key com.example.app gives
                                         // /ApplicationArchives/com.example.app.zip.
-                                        aa.CompressSingleApp(aa.DeviceApplist[ii], IPhoneConnector.ArchiveTypeEnum.TypeZip);
-                                        aa.TransAppValueEvent -= c;
+                                        appManager.CompressSingleApp(appManager.DeviceApplist[ii], IPhoneConnector.ArchiveTypeEnum.TypeZip);
+                                        appManager.TransAppValueEvent -= c;
                                         string realpath = "/ApplicationArchives/" + source[i] + ".zip";
                                         // Returns null when the key would place the file outside
                                         // the destination; for example, a key starting with "..\"
@@ -208,8 +208,8 @@ namespace MacIosService
                             // outer catch reports it before any app is removed.
                             VelraLixClass.CommonEnum.Nodes nodes = ToNodes(value["nodes"].ToString());
                             object[] deleteApps = value["DeleteApps"] as object[];
-                            VelraLixClass.Applications.AppManager aa = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
-                            aa.initDevice(device);
+                            VelraLixClass.Applications.AppManager appManager = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
+                            appManager.initDevice(device);
                             // Only items that have both "AppKey" and "Title" are removed; other
                             // dictionaries are skipped. An item that is not a dictionary causes a
                             // NullReferenceException, which the outer catch handles.
@@ -220,7 +220,7 @@ namespace MacIosService
                                 {
                                     string AppKey = aitem["AppKey"].ToString();
                                     string Title = aitem["Title"].ToString();
-                                    aa.RemoveApplication(AppKey, Title, true);
+                                    appManager.RemoveApplication(AppKey, Title, true);
                                 }
                             }
                             var objValue1 = new Dictionary<object, object>();
@@ -232,8 +232,8 @@ namespace MacIosService
                         }
                         else if (command == "AllMedia")
                         {
-                            VelraLixClass.Applications.AppManager aa = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
-                            aa.initDevice(device);
+                            VelraLixClass.Applications.AppManager appManager = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
+                            appManager.initDevice(device);
                             // "AddTracks" and "DeleteTracks" are both optional. When both are
                             // present, all installs finish before any removal starts.
                             if (value.ContainsKey("AddTracks"))
@@ -268,14 +268,14 @@ namespace MacIosService
                                         // whereas AddApps sends it after each install.
                                         SendData(objValuen);
 
-                                        aa.TransSingleValueEvent += cb;
+                                        appManager.TransSingleValueEvent += cb;
                                         try
                                         {
-                                            aa.InstallApplication(IPhoneConnector.ArchiveTypeEnum.TypeZip, model, true);
+                                            appManager.InstallApplication(IPhoneConnector.ArchiveTypeEnum.TypeZip, model, true);
                                         }
                                         finally
                                         {
-                                            aa.TransSingleValueEvent -= cb;
+                                            appManager.TransSingleValueEvent -= cb;
                                         }
                                     }
                                 }
@@ -290,7 +290,7 @@ namespace MacIosService
                                     {
                                         string AppKey = titem["AppKey"].ToString();
                                         string Title = titem["Title"].ToString();
-                                        aa.RemoveApplication(AppKey, Title, true);
+                                        appManager.RemoveApplication(AppKey, Title, true);
                                     }
                                 }
                             }
@@ -313,8 +313,8 @@ namespace MacIosService
                             // inside the final reply.
                             Dictionary<object, object> ArtworkList = new Dictionary<object, object>();
 
-                            VelraLixClass.Applications.AppManager aa = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
-                            aa.initDevice(device);
+                            VelraLixClass.Applications.AppManager appManager = VelraLixClass.Applications.AppManager.getSharedAppManager(device);
+                            appManager.initDevice(device);
 
                             objValue1["ArtworkList"] = ArtworkList;
 
@@ -331,13 +331,13 @@ namespace MacIosService
 
                             for (int i = 0; i < appKeys.Length; i++)
                             {
-                                for (int ii = 0; ii < aa.DeviceApplist.Count; ii++)
+                                for (int ii = 0; ii < appManager.DeviceApplist.Count; ii++)
                                 {
-                                    if (aa.DeviceApplist[ii].AppKey == appKeys[i])
+                                    if (appManager.DeviceApplist[ii].AppKey == appKeys[i])
                                     {
                                         try
                                         {
-                                            string name = aa.DeviceApplist[ii].AppKey;
+                                            string name = appManager.DeviceApplist[ii].AppKey;
                                             string fileName = CombineInFolder(pathFolder, name);
                                             // A key that would leave the folder stops the search
                                             // for that key, so the key never appears in
@@ -355,7 +355,7 @@ namespace MacIosService
                                             // When no icon data comes back, no file is written.
                                             // The key is still added to ArtworkList with the
                                             // computed path.
-                                            byte[] iconData = aa.GetAppIconData(appKeys[i]);
+                                            byte[] iconData = appManager.GetAppIconData(appKeys[i]);
                                             if (iconData != null)
                                             {
                                                 using (FileStream fp = File.Create(fileName))

@@ -47,10 +47,10 @@ namespace MacIosService
 									if (!_datahandle.CheckBookmarkValid())
 									{
 										List<Bookmark> _listdata = _datahandle.QueryBookmarks();
-                                        Service_Bookmark _notehandle = _datahandle.getBookmarkObject() as Service_Bookmark;
+                                        Service_Bookmark _bookmarkhandle = _datahandle.getBookmarkObject() as Service_Bookmark;
 										if (_listdata != null)
 										{
-                                            GetTracksObj(valueObj, _listdata, _notehandle);
+                                            GetTracksObj(valueObj, _listdata, _bookmarkhandle);
 										}
 										valueObj.Add("state", "ok");
 
@@ -80,8 +80,8 @@ namespace MacIosService
 									Dictionary<object, object> valueObj = new Dictionary<object, object>();
 									valueObj.Add("Command", "AllMedia");
 									valueObj.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-									object _notehandleObj = _datahandle.getBookmarkObject();
-                                    Service_Bookmark _notehandle = _notehandleObj as Service_Bookmark;
+									object _bookmarkhandleObj = _datahandle.getBookmarkObject();
+                                    Service_Bookmark _bookmarkhandle = _bookmarkhandleObj as Service_Bookmark;
 									if (jsonMsg.ContainsKey("AddTracks") && _datahandle is Service_Bookmark)
 									{
 										//添加书签
@@ -95,16 +95,16 @@ namespace MacIosService
 											SendData(valueObj1);
 										};
 										Dictionary<object, object> AddTracksDict = jsonMsg["AddTracks"] as Dictionary<object, object>;
-										Dictionary<string, object> objDict = _notehandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
-										List<Bookmark> events = _notehandle.ConvertDictionaryToBookmarks(objDict);
-										if (events.Count > 0)
+										Dictionary<string, object> objDict = _bookmarkhandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
+										List<Bookmark> bookmarks = _bookmarkhandle.ConvertDictionaryToBookmarks(objDict);
+										if (bookmarks.Count > 0)
 										{
-                                            _notehandle.AddBookmarksEvent += addProgress;
-											_datahandle.InsertBookmarks(events);
-                                            _notehandle.AddBookmarksEvent -= addProgress;
+                                            _bookmarkhandle.AddBookmarksEvent += addProgress;
+											_datahandle.InsertBookmarks(bookmarks);
+                                            _bookmarkhandle.AddBookmarksEvent -= addProgress;
 											Dictionary<object, object> valueObj1 = new Dictionary<object, object>();
 											valueObj1.Add("Command", "AllMedia");
-											GetTracksObj(valueObj1, events, _notehandle);
+											GetTracksObj(valueObj1, bookmarks, _bookmarkhandle);
 
 											valueObj1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 											valueObj1.Add("state", "AddTracks");
@@ -115,14 +115,14 @@ namespace MacIosService
 									{
 										//修改书签
 										Dictionary<object, object> AddTracksDict = jsonMsg["EditTracks"] as Dictionary<object, object>;
-										Dictionary<string, object> objDict = _notehandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
-										List<Bookmark> events = _notehandle.ConvertDictionaryToBookmarks(objDict);
-										if (events.Count > 0)
+										Dictionary<string, object> objDict = _bookmarkhandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
+										List<Bookmark> bookmarks = _bookmarkhandle.ConvertDictionaryToBookmarks(objDict);
+										if (bookmarks.Count > 0)
 										{
-											_datahandle.ModifyBookmarks(events);
+											_datahandle.ModifyBookmarks(bookmarks);
 											Dictionary<object, object> valueObj1 = new Dictionary<object, object>();
 											valueObj1.Add("Command", "AllMedia");
-											GetTracksObj(valueObj1, events, _notehandle);
+											GetTracksObj(valueObj1, bookmarks, _bookmarkhandle);
 
 											valueObj1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 											valueObj1.Add("state", "EditTracks");
@@ -133,11 +133,11 @@ namespace MacIosService
 									{
 										//删除书签
 										Dictionary<object, object> AddTracksDict = jsonMsg["DeleteTracks"] as Dictionary<object, object>;
-										Dictionary<string, object> objDict = _notehandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
-										List<Bookmark> events = _notehandle.ConvertDictionaryToBookmarks(objDict);
-										if (events.Count > 0)
+										Dictionary<string, object> objDict = _bookmarkhandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
+										List<Bookmark> bookmarks = _bookmarkhandle.ConvertDictionaryToBookmarks(objDict);
+										if (bookmarks.Count > 0)
 										{
-											_datahandle.DeleteBookmarks(events);
+											_datahandle.DeleteBookmarks(bookmarks);
 										}
 									}
 									valueObj.Add("state", "ok");

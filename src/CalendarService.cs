@@ -47,10 +47,10 @@ namespace MacIosService
 									if (!_datahandle.CheckCalendarValid())
 									{
 										List<CalendarEvent> _listdata = _datahandle.QueryCalendar();
-                                        Service_Calendar _notehandle = _datahandle.getCalendarObject() as Service_Calendar;
+                                        Service_Calendar _calendarhandle = _datahandle.getCalendarObject() as Service_Calendar;
 										if (_listdata != null)
 										{
-                                            GetTracksObj(valueObj, _listdata, _notehandle);
+                                            GetTracksObj(valueObj, _listdata, _calendarhandle);
 										}
 										valueObj.Add("state", "ok");
 
@@ -80,8 +80,8 @@ namespace MacIosService
 									Dictionary<object, object> valueObj = new Dictionary<object, object>();
 									valueObj.Add("Command", "AllMedia");
 									valueObj.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
-                                    object _notehandleObj = _datahandle.getCalendarObject();
-                                    Service_Calendar _notehandle = _notehandleObj as Service_Calendar;
+                                    object _calendarhandleObj = _datahandle.getCalendarObject();
+                                    Service_Calendar _calendarhandle = _calendarhandleObj as Service_Calendar;
 									if (jsonMsg.ContainsKey("AddTracks") && _datahandle is Service_Calendar)
 									{
 										//添加日历事件
@@ -95,16 +95,16 @@ namespace MacIosService
 											SendData(valueObj1);
 										};
 										Dictionary<object, object> AddTracksDict = jsonMsg["AddTracks"] as Dictionary<object, object>;
-										Dictionary<string, object> objDict = _notehandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
-										List<CalendarEvent> events = _notehandle.ConvertDictionaryToEventCalenders(objDict,true);
+										Dictionary<string, object> objDict = _calendarhandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
+										List<CalendarEvent> events = _calendarhandle.ConvertDictionaryToEventCalenders(objDict,true);
 										if (events.Count > 0)
 										{
-											_notehandle.AddCalendarsEvent += addProgress;
+											_calendarhandle.AddCalendarsEvent += addProgress;
 											_datahandle.InsertCalendars(events);
-											_notehandle.AddCalendarsEvent -= addProgress;
+											_calendarhandle.AddCalendarsEvent -= addProgress;
 											Dictionary<object, object> valueObj1 = new Dictionary<object, object>();
 											valueObj1.Add("Command", "AllMedia");
-											GetTracksObj(valueObj1, events, _notehandle);
+											GetTracksObj(valueObj1, events, _calendarhandle);
 
 											valueObj1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 											valueObj1.Add("state", "AddTracks");
@@ -115,14 +115,14 @@ namespace MacIosService
 									{
 										//修改日历事件
 										Dictionary<object, object> AddTracksDict = jsonMsg["EditTracks"] as Dictionary<object, object>;
-										Dictionary<string, object> objDict = _notehandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
-										List<CalendarEvent> events = _notehandle.ConvertDictionaryToEventCalenders(objDict, true);
+										Dictionary<string, object> objDict = _calendarhandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
+										List<CalendarEvent> events = _calendarhandle.ConvertDictionaryToEventCalenders(objDict, true);
 										if (events.Count > 0)
 										{
 											_datahandle.ModifyCalendars(events, null);
 											Dictionary<object, object> valueObj1 = new Dictionary<object, object>();
 											valueObj1.Add("Command", "AllMedia");
-											GetTracksObj(valueObj1, events, _notehandle);
+											GetTracksObj(valueObj1, events, _calendarhandle);
 
 											valueObj1.Add("Udid", device.DeviceInfo.SerialNumberForHashing);
 											valueObj1.Add("state", "EditTracks");
@@ -133,8 +133,8 @@ namespace MacIosService
 									{
 										//删除日历事件
 										Dictionary<object, object> AddTracksDict = jsonMsg["DeleteTracks"] as Dictionary<object, object>;
-										Dictionary<string, object> objDict = _notehandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
-										List<CalendarEvent> events = _notehandle.ConvertDictionaryToEventCalenders(objDict, true);
+										Dictionary<string, object> objDict = _calendarhandle.ObjectKeyDictToStringKeyDict(AddTracksDict);
+										List<CalendarEvent> events = _calendarhandle.ConvertDictionaryToEventCalenders(objDict, true);
 										if (events.Count > 0)
 										{
 											_datahandle.DeleteCalendars(events);

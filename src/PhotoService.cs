@@ -715,11 +715,11 @@ namespace MacIosService
                                         // /DCIM/100APPLE/IMG_0001.HEIC give IMG_42.HEIC in the
                                         // destination folder.
                                         string _savepath = CombineFileName(exportpath, "IMG_" + dict10["Key"] + Path.GetExtension(dict10["Path"].ToString()));//存储的路径
-                                        string _savegifpath = CombineFileName(exportpath, "IMG_" + dict10["Key"] + ".MOV");//存储的路径
+                                        string _savemovpath = CombineFileName(exportpath, "IMG_" + dict10["Key"] + ".MOV");//存储的路径
                                         // A companion video is looked up beside the device file
                                         // with the same base name and .MOV, e.g.
                                         // /DCIM/100APPLE/IMG_0001.MOV, and saved as IMG_42.MOV.
-                                        string _getgifpath = Path.Combine(Path.GetDirectoryName(dict10["Path"].ToString()), Path.GetFileNameWithoutExtension(dict10["Path"].ToString()) + ".MOV");//要取出的路径
+                                        string _getmovpath = Path.Combine(Path.GetDirectoryName(dict10["Path"].ToString()), Path.GetFileNameWithoutExtension(dict10["Path"].ToString()) + ".MOV");//要取出的路径
                                         string _originalFileName = _savepath;
                                         bool _isConvertHeicToJpg = false;
                                         string renderFilePath = string.Empty;
@@ -795,12 +795,12 @@ namespace MacIosService
                                                 // The companion video is copied only when it exists on
                                                 // the device and no local file with its save name is
                                                 // present yet.
-                                                if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                if (!File.Exists(_savemovpath) && device.FileSystem.FileExists(_getmovpath))
                                                 {
                                                     if (isTempEncrypt)
-                                                        device.FileSystem.CopyFileFromDeviceWithEncrypt(_getgifpath, _savegifpath, 0);
+                                                        device.FileSystem.CopyFileFromDeviceWithEncrypt(_getmovpath, _savemovpath, 0);
                                                     else
-                                                        device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                        device.FileSystem.CopyFileFromDevice(_getmovpath, _savemovpath);
                                                 }
                                             }
                                             finally
@@ -820,9 +820,9 @@ namespace MacIosService
                                                 _savepath = CombineFileName(exportpath,
                                                    "IMG_" + dict10["Key"] + "(" + j + ")" + Path.GetExtension(dict10["Path"].ToString()));
                                                 //导出视频
-                                                _savegifpath = CombineFileName(exportpath, "IMG_" + dict10["Key"] + "(" + j + ")" + ".MOV");//存储的路径
+                                                _savemovpath = CombineFileName(exportpath, "IMG_" + dict10["Key"] + "(" + j + ")" + ".MOV");//存储的路径
                                                 //取出视频
-                                                _getgifpath = Path.Combine(Path.GetDirectoryName(dict10["Path"].ToString()), Path.GetFileNameWithoutExtension(dict10["Path"].ToString()) + ".MOV");//要取出的路径
+                                                _getmovpath = Path.Combine(Path.GetDirectoryName(dict10["Path"].ToString()), Path.GetFileNameWithoutExtension(dict10["Path"].ToString()) + ".MOV");//要取出的路径
 
 
                                                 _originalFileName = _savepath;
@@ -848,12 +848,12 @@ namespace MacIosService
                                                                 device.FileSystem.CopyFileFromDeviceWithEncrypt(dict10["Path"].ToString(), _savepath, 0);
                                                             else
                                                                 device.FileSystem.CopyFileFromDevice(dict10["Path"].ToString(), _savepath);
-                                                            if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                            if (!File.Exists(_savemovpath) && device.FileSystem.FileExists(_getmovpath))
                                                             {
                                                                 if (isTempEncrypt)
-                                                                    device.FileSystem.CopyFileFromDeviceWithEncrypt(_getgifpath, _savegifpath, 0);
+                                                                    device.FileSystem.CopyFileFromDeviceWithEncrypt(_getmovpath, _savemovpath, 0);
                                                                 else
-                                                                    device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                                    device.FileSystem.CopyFileFromDevice(_getmovpath, _savemovpath);
                                                             }
                                                         }
                                                         finally
@@ -909,8 +909,8 @@ namespace MacIosService
                                         // pattern as ExportPhoto, with the plain dictionary key in
                                         // place of the Key entry.
                                         string _savepath = CombineFileName(_exportpath, "IMG_" + item.Key + Path.GetExtension(item.Value.ToString()));//存储的路径
-                                        string _savegifpath = CombineFileName(_exportpath, "IMG_" + item.Key + ".MOV");//存储的路径
-                                        string _getgifpath = Path.Combine(Path.GetDirectoryName(item.Value.ToString()), Path.GetFileNameWithoutExtension(item.Value.ToString()) + ".MOV");//要取出的路径
+                                        string _savemovpath = CombineFileName(_exportpath, "IMG_" + item.Key + ".MOV");//存储的路径
+                                        string _getmovpath = Path.Combine(Path.GetDirectoryName(item.Value.ToString()), Path.GetFileNameWithoutExtension(item.Value.ToString()) + ".MOV");//要取出的路径
                                         //编辑获取图片路径
                                         string adjustmentsPath = string.Format(@"\PhotoData\Mutations{0}\{1}\Adjustments", Path.GetDirectoryName(item.Value.ToString()), Path.GetFileNameWithoutExtension(item.Value.ToString()));
                                         string renderFilePath = Path.Combine(adjustmentsPath, "FullSizeRender.jpg");
@@ -929,9 +929,9 @@ namespace MacIosService
                                             try
                                             {
                                                 device.FileSystem.CopyFileFromDevice(item.Value.ToString(), CombineFileName(_exportpath, "IMG_" + item.Key + Path.GetExtension(item.Value.ToString())));
-                                                if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                if (!File.Exists(_savemovpath) && device.FileSystem.FileExists(_getmovpath))
                                                 {
-                                                    device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                    device.FileSystem.CopyFileFromDevice(_getmovpath, _savemovpath);
                                                 }
                                             }
                                             finally
@@ -949,9 +949,9 @@ namespace MacIosService
                                             {
                                                 _savepath = CombineFileName(_exportpath, "IMG_" + item.Key + "(" + j + ")" + Path.GetExtension(item.Value.ToString()));
                                                 //导出视频
-                                                _savegifpath = CombineFileName(_exportpath, "IMG_" + item.Key + "(" + j + ")" + ".MOV");//存储的路径
+                                                _savemovpath = CombineFileName(_exportpath, "IMG_" + item.Key + "(" + j + ")" + ".MOV");//存储的路径
                                                 //取出视频
-                                                _getgifpath = Path.Combine(Path.GetDirectoryName(item.Value.ToString()), Path.GetFileNameWithoutExtension(item.Value.ToString()) + ".MOV");//要取出的路径
+                                                _getmovpath = Path.Combine(Path.GetDirectoryName(item.Value.ToString()), Path.GetFileNameWithoutExtension(item.Value.ToString()) + ".MOV");//要取出的路径
 
 
                                                 // A copy failure inside the loop sends "off" with
@@ -965,9 +965,9 @@ namespace MacIosService
                                                         try
                                                         {
                                                             device.FileSystem.CopyFileFromDevice(item.Value.ToString(), _savepath);
-                                                            if (!File.Exists(_savegifpath) && device.FileSystem.FileExists(_getgifpath))
+                                                            if (!File.Exists(_savemovpath) && device.FileSystem.FileExists(_getmovpath))
                                                             {
-                                                                device.FileSystem.CopyFileFromDevice(_getgifpath, _savegifpath);
+                                                                device.FileSystem.CopyFileFromDevice(_getmovpath, _savemovpath);
                                                             }
                                                         }
                                                         finally
@@ -1148,22 +1148,22 @@ namespace MacIosService
             try
             {
                 //先新增文件路径
-                string _thumerbfilepath = CombineFileName(drpath, "IMG_" + photoKey + System.IO.Path.GetExtension(FilePath));// 存储的路径
+                string _thumbnailfilepath = CombineFileName(drpath, "IMG_" + photoKey + System.IO.Path.GetExtension(FilePath));// 存储的路径
                 // Any previous file with that name is deleted both before fetching the data and
                 // again right before writing, so File.Create starts from no file.
-                if (System.IO.File.Exists(_thumerbfilepath))
-                    System.IO.File.Delete(_thumerbfilepath);
+                if (System.IO.File.Exists(_thumbnailfilepath))
+                    System.IO.File.Delete(_thumbnailfilepath);
                 //获取图片的缩略图
                 byte[] content = _photoManager.GetPhotoThumbnailData(FilePath, ThumbnailImageDirectory, false, true);
-                if (System.IO.File.Exists(_thumerbfilepath))
-                    System.IO.File.Delete(_thumerbfilepath);
+                if (System.IO.File.Exists(_thumbnailfilepath))
+                    System.IO.File.Delete(_thumbnailfilepath);
                 //写缩略图
-                using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath))
+                using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumbnailfilepath))
                 {
                     _fsstream.Write(content, 0, content.Length);
                 }
                 // The returned path is what GetThumbnail sends to the client for this source path.
-                return _thumerbfilepath;
+                return _thumbnailfilepath;
             }
             catch { }
             // Reached only after an exception, including an invalid file name from
@@ -1184,19 +1184,19 @@ namespace MacIosService
             try
             {
                 //先新增文件路径
-                string _thumerbfilepath = System.IO.Path.Combine(drpath, System.IO.Path.GetFileName(FilePath));//存储的路径
-                if (System.IO.File.Exists(_thumerbfilepath))
-                    System.IO.File.Delete(_thumerbfilepath);
+                string _thumbnailfilepath = System.IO.Path.Combine(drpath, System.IO.Path.GetFileName(FilePath));//存储的路径
+                if (System.IO.File.Exists(_thumbnailfilepath))
+                    System.IO.File.Delete(_thumbnailfilepath);
                 //获取图片的缩略图
                 byte[] content = _photoManager.GetPhotoThumbnailData(FilePath, ThumbnailImageDirectory, false, true);
-                if (System.IO.File.Exists(_thumerbfilepath))
-                    System.IO.File.Delete(_thumerbfilepath);
+                if (System.IO.File.Exists(_thumbnailfilepath))
+                    System.IO.File.Delete(_thumbnailfilepath);
                 //写缩略图
-                using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath))
+                using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumbnailfilepath))
                 {
                     _fsstream.Write(content, 0, content.Length);
                 }
-                return _thumerbfilepath;
+                return _thumbnailfilepath;
             }
             catch { }
             return string.Empty;
@@ -1213,17 +1213,17 @@ namespace MacIosService
             {
                 //先新增文件路径
 
-                string _thumerbfilepath = System.IO.Path.Combine(drpath, System.IO.Path.GetFileName(photo.FilePath));//存储的路径
-                if (System.IO.File.Exists(_thumerbfilepath))
-                    System.IO.File.Delete(_thumerbfilepath);
+                string _thumbnailfilepath = System.IO.Path.Combine(drpath, System.IO.Path.GetFileName(photo.FilePath));//存储的路径
+                if (System.IO.File.Exists(_thumbnailfilepath))
+                    System.IO.File.Delete(_thumbnailfilepath);
                 //获取图片的缩略图
                 byte[] content = _photoManager.GetPhotoThumbnailData(photo.FilePath, photo.ThumbnailImageDirectory, false);
                 //写缩略图
-                using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumerbfilepath))
+                using (System.IO.FileStream _fsstream = System.IO.File.Create(_thumbnailfilepath))
                 {
                     _fsstream.Write(content, 0, content.Length);
                 }
-                return _thumerbfilepath;
+                return _thumbnailfilepath;
             }
             catch { }
             return string.Empty;
